@@ -1,0 +1,18 @@
+using Microsoft.Extensions.Logging;
+using NLog;
+
+namespace SignalRClientCore.Providers
+{
+    /// <summary>
+    /// Dispose has nothing to release; loggers hold only NLog references.
+    /// </summary>
+    public class MaskingLoggerProvider : ILoggerProvider
+    {
+        public ILogger CreateLogger(string categoryName)
+        {
+            return new MaskingLogger(categoryName);
+        }
+
+        public void Dispose() { }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+
+namespace Utils
+{
+    public static class TimeHelper
+    {
+        // Windows standard timezone id for Korea Standard Time
+        private const string KOREAN_STANDARD_TIME = "Korea Standard Time";
+
+        /// <summary>
+        /// Converts a KST time string (e.g. from server responses) into the local PC's time zone.
+        /// Returns null if the string cannot be parsed.
+        /// </summary>
+        public static DateTime? GetLocalTime(string dateTimeString)
+        {
+            if (string.IsNullOrWhiteSpace(dateTimeString))
+                return null;
+
+            // TryParse uses the current culture, so the same string can parse differently on
+            // differently configured PCs.
+            if (!DateTime.TryParse(dateTimeString, out var kstTime))
+                return null;
+
+            return GetLocalTime(kstTime);
+        }
+
+        /// <summary>
+        /// Converts a KST (UTC+9) DateTime to the local PC's time zone.
+        /// </summary>
+        public static DateTime GetLocalTime(DateTime kstDateTime)
+        {
+            // Ensure we treat the input as unspecified (KST) before converting.
+            var dt = DateTime.SpecifyKind(kstDateTime, DateTimeKind.Unspecified);
+
+            // Get KST TimeZoneInfo; On Windows it's "Korea Standard Time".
+            var korLocation = TimeZoneInfo.FindSystemTimeZoneById(KOREAN_STANDARD_TIME);
+
+            // Convert from KST (korLocation) to local
+            var localDateTime = TimeZoneInfo.ConvertTime(dt, korLocation, TimeZoneInfo.Local);
+            return localDateTime;
+        }
+
+        /// <summary>
+        /// Gets the current time in KST as a DateTime.
+        /// </summary>
+        public static DateTime GetKoreaNow()
+        {
+            // Returns a DateTime with Kind Unspecified holding the wall-clock time in KST.
+            return TimeZoneInfo.ConvertTimeFromUtc(
+                DateTime.UtcNow,
+                TimeZoneInfo.FindSystemTimeZoneById(KOREAN_STANDARD_TIME)
+            );
+        }
+    }
+}
