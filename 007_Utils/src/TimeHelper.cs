@@ -6,6 +6,14 @@ namespace Utils
     {
         // Windows standard timezone id for Korea Standard Time
         private const string KOREAN_STANDARD_TIME = "Korea Standard Time";
+        // IANA id of the same zone, for systems (Mono on Linux) that lack the Windows id
+        private const string KOREAN_IANA_TIME = "Asia/Seoul";
+
+        private static TimeZoneInfo FindKoreaTimeZone()
+        {
+            try { return TimeZoneInfo.FindSystemTimeZoneById(KOREAN_STANDARD_TIME); }
+            catch (TimeZoneNotFoundException) { return TimeZoneInfo.FindSystemTimeZoneById(KOREAN_IANA_TIME); }
+        }
 
         /// <summary>
         /// Converts a KST time string (e.g. from server responses) into the local PC's time zone.
@@ -33,7 +41,7 @@ namespace Utils
             var dt = DateTime.SpecifyKind(kstDateTime, DateTimeKind.Unspecified);
 
             // Get KST TimeZoneInfo; On Windows it's "Korea Standard Time".
-            var korLocation = TimeZoneInfo.FindSystemTimeZoneById(KOREAN_STANDARD_TIME);
+            var korLocation = FindKoreaTimeZone();
 
             // Convert from KST (korLocation) to local
             var localDateTime = TimeZoneInfo.ConvertTime(dt, korLocation, TimeZoneInfo.Local);
@@ -48,7 +56,7 @@ namespace Utils
             // Returns a DateTime with Kind Unspecified holding the wall-clock time in KST.
             return TimeZoneInfo.ConvertTimeFromUtc(
                 DateTime.UtcNow,
-                TimeZoneInfo.FindSystemTimeZoneById(KOREAN_STANDARD_TIME)
+                FindKoreaTimeZone()
             );
         }
     }
