@@ -374,6 +374,50 @@ public partial class RaltavelPrescriptionsMapper : IRaltavelPrescriptionsMapper
         => GetMainIngredientGuide(codes, TEXT_LANGUAGE.ko);
 
     /// <summary>
+    /// 주성분코드별 A4/A5 복약안내와 픽토그램 일괄 조회 (삭제된 행 제외).
+    /// Localized and 중요도 come from the _다국어 rows of the language; without a row they stay null.
+    /// </summary>
+    private Dictionary<string, 주성분복약안내> GetMainIngredientGuide(ImmutableHashSet<string> codes, TEXT_LANGUAGE textLanguage)
+    {
+        var keys = codes.Where(n => !string.IsNullOrEmpty(n)).ToList();
+        if (keys.Count == 0) return new Dictionary<string, 주성분복약안내>();
+
+        var a4 = (from m in _pharmInfoDbContext.터울주성분A4복약안내매핑.AsNoTracking()
+                  join g in _pharmInfoDbContext.터울복약안내A4.AsNoTracking() on m.복약안내A4ID equals (int?)g.복약안내A4ID
+                  where keys.Contains(m.심평원성분코드) && (g.IsDeleted == null || g.IsDeleted == false)
+                  select new 주성분복약안내Work { 주성분코드 = m.심평원성분코드, A4 = g }).ToList();
+        var a5 = (from m in _pharmInfoDbContext.터울주성분A5복약안내매핑.AsNoTracking()
+                  join g in _pharmInfoDbContext.터울복약안내A5.AsNoTracking() on m.복약안내A5ID equals (int?)g.복약안내A5ID
+                  where keys.Contains(m.심평원성분코드) && (g.IsDeleted == null || g.IsDeleted == false)
+                  select new 주성분복약안내Work { 주성분코드 = m.심평원성분코드, A5 = g }).ToList();
+        var pictos = (from m in _pharmInfoDbContext.터울주성분픽토그램매핑.AsNoTracking()
+                      join p in _pharmInfoDbContext.터울픽토그램.AsNoTracking() on m.픽토그램Code equals p.Code
+                      where keys.Contains(m.심평원성분코드) && (p.IsDeleted == null || p.IsDeleted == false)
+                      select new 주성분복약안내Work { 주성분코드 = m.심평원성분코드, Picto = p }).ToList();
+
+        var works = a4.Concat(a5).Concat(pictos).ToList();
+        var a4Localized = GetA4Localized(works, textLanguage);
+        var a5Localized = GetA5Localized(works, textLanguage);
+
+        return works.GroupBy(n => n.주성분코드)
+            .Select(g => _replaceWithA4(g.First(), g.ToList()))
+            .ToDictionary(w => w.주성분코드, w => new 주성분복약안내
+            {
+                A4 = w.A4s.Select(n =>
+                {
+                    a4Localized.TryGetValue(n.복약안내A4ID, out var loc);
+                    return new KoEnString { Id = n.복약안내A4ID, Ko = n.터울버전, En = n.EnglishText, Category = n.분류, RegisteredDate = n.등록일, Localized = loc?.복약안내문, 중요도 = loc?.중요도 };
+                }).ToImmutableHashSet(),
+                A5 = w.A5s.Select(n =>
+                {
+                    a5Localized.TryGetValue(n.복약안내A5ID, out var loc);
+                    return new KoEnString { Id = n.복약안내A5ID, Ko = n.터울버전, En = n.EnglishText, Category = n.분류, RegisteredDate = n.등록일, Localized = loc?.복약안내문, 중요도 = loc?.중요도 };
+                }).ToImmutableHashSet(),
+                Picto = w.Pictos.ToImmutableHashSet()
+            });
+    }
+
+    /// <summary>
     /// 터울복약안내A4_다국어 일괄 조회 → ID 재 매핑.
     /// 행이 없으면 결과 키 없음 (EF 폴백 쪽에서 영문 노출).
     /// </summary>

@@ -2,7 +2,7 @@ using AgentModel.Model.DrugInfo;
 using AgentModel.Model.Enums;
 using AgentModel.Model.MedicationGuide;
 using AgentModel.Model.NamedPipe;
-using AgentModel.Model.NamedPipe.RalvitraRequest;
+using static AgentModel.Model.NamedPipe.RalvitraRequest;
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using AgentModel.ContentItemWashHandler.Extension;
-using AgentModel.ContentItemWashHandler.Models;
 using AgentModel.Interfaces;
 using AgentModel.MedicationGuide.Extension;
 using AgentModel.Model;
@@ -7,9 +6,6 @@ using AgentModel.Model.DrugInfo;
 using AgentModel.Model.MedicationGuide;
 using AgentModel.Model.MedicationGuide.PharmacistAdvice;
 using AgentModel.Model.NamedPipe;
-using AgentModel.Model.Prescriptions;
-using AgentModel.Repositories.Interfaces;
-using AgentModel.Validation;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,7 +14,6 @@ using System;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Linq.Expressions;
-using Utils = AgentModel.MedicationGuide.Extension.Utils;
 
 namespace AgentModel.Services
 {

@@ -1,25 +1,16 @@
 using AgentModel.Api.Res;
 using AgentModel.ContentItemWashHandler;
 using AgentModel.ContentItemWashHandler.Extension;
-using AgentModel.ContentItemWashHandler.Models;
 using AgentModel.Interfaces;
 using AgentModel.MedicationGuide;
 using AgentModel.MedicationGuide.Extension;
 using AgentModel.Model;
-using AgentModel.Model.Constants;
-using AgentModel.Model.Consumer;
 using AgentModel.Model.DrugInfo;
 using AgentModel.Model.DrugInfo.DBContext;
 using AgentModel.Model.Enums;
-using AgentModel.Model.Industry;
-using AgentModel.Model.Industry.Bol;
 using AgentModel.Model.MedicationGuide;
 using AgentModel.Model.MedicationGuide.PharmacistAdvice;
 using AgentModel.Model.NamedPipe;
-using AgentModel.Model.Prescriptions;
-using AgentModel.Models.Dtos;
-using AgentModel.Repositories.Interfaces;
-using AgentModel.Validation;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -33,7 +24,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Utils = AgentModel.MedicationGuide.Extension.Utils;
 
 namespace AgentModel.Services
 {

@@ -20,7 +20,7 @@ namespace AgentModel.Util
                 .Select(n => n.Replace("\r", "")).ToList();
         }
 
-        public static List<StringOrderPair> ConvertCaution(List<string> filtered) 
+        public static List<StringOrderPair> ConvertCaution(this List<string> filtered) 
         {
             // Keeps at most the first three lines, trimmed, each with OrderNumber 0.
             return filtered.Take(3)

@@ -1,4 +1,3 @@
-using AgentModel.Model.PrintLog;
 using System.Collections.Generic;
 
 namespace AgentModel.Model.API.Requests.PrintLog

@@ -1,0 +1,6 @@
+namespace AgentModel.NamedPipe
+{
+    public enum MessageType
+    {
+    }
+}
