@@ -20,7 +20,7 @@ namespace Repository
             // Rows in PrintSuccess status are the ones still waiting to be sent. They are returned
             // oldest first by ReceivedDate. The query runs synchronously despite the method name.
             return _context.PrintRequestSyncLog
-                            .Where(x => x.Status == PrintRequestSyncStatus.PrintSuccess)
+                            .Where(x => x.Status == PrintRequestSyncLogStatus.PrintSuccess)
                             .OrderBy(x => x.ReceivedDate)
                             .ToList();
         }
