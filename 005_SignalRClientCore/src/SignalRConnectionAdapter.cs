@@ -31,7 +31,7 @@ namespace SignalRClientCore
 
         public Task StopAsync() => _connection.StopAsync();
 
-        public Task DisposeAsync() => _connection.DisposeAsync();
+        public Task DisposeAsync() => _connection.DisposeAsync().AsTask();
 
         public Task InvokeAsync(string method, params object[] args)
         {

@@ -1,5 +1,7 @@
 using Microsoft.Extensions.Logging;
 using NLog;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 using System;
 using System.Text.RegularExpressions;
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using NLog;
 
 namespace SignalRClientCore.Providers
 {
