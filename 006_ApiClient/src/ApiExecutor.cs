@@ -1,5 +1,4 @@
 using AgentModel.Common;
-using AgentModel.Enums;
 using AgentModel.Events;
 using AgentModel.Interfaces;
 using AgentModel.Model;

@@ -29,7 +29,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Utils;
 
-namespace ApiClient
+namespace APIClient
 {
     /// <summary>
     /// RalviTra 서버와 통신하는 HTTP 클라이언트입니다.
@@ -419,17 +419,18 @@ namespace ApiClient
         /// <param name="productCode">제품 코드</param>
         /// <param name="bizNo">사업자 번호</param>
         /// <param name="ediCode">EDI 코드</param>
-        /// <param name="etag">ETAG 값 (기존 이미지와 비교)</param>
+        /// <param name="eTag">ETAG 값 (기존 이미지와 비교)</param>
+        /// <param name="disableLog">true: 이 조회는 로그를 남기지 않음</param>
         /// <returns>약품 정보 Blob 이미지 응답</returns>
-        public async Task<APIResponseDrugInfoBlobImage> GetDrugInfoBlobImageByEdiCodeAsync(string productCode, string bizNo, string ediCode, string etag = "", bool needHealthCheck = true)
+        public async Task<APIResponseDrugInfoBlobImage> GetDrugInfoBlobImageByEdiCodeAsync(string productCode, string bizNo, string ediCode, string eTag = "", bool needHealthCheck = true, bool disableLog = false)
         {
-            _logger.Info("Get drug info blob image by EdiCode: {ediCode}, ProductCode: {productCode}", ediCode, productCode);
+            if (!disableLog) _logger.Info("Get drug info blob image by EdiCode: {ediCode}, ProductCode: {productCode}", ediCode, productCode);
             try
             {
                 var headers = new Dictionary<string, string>();
-                if (!string.IsNullOrEmpty(etag))
+                if (!string.IsNullOrEmpty(eTag))
                 {
-                    headers["If-None-Match"] = $"\"{etag}\"";
+                    headers["If-None-Match"] = $"\"{eTag}\"";
                 }
 
                 var response = await _apiExecutor.ExecuteAsync<APIResponseDrugInfoBlobImage>(_config.DrugInfoBlobImageByEdiCodeEndpoint.Replace("{productCode}", productCode)
@@ -440,7 +441,7 @@ namespace ApiClient
                 // content가 없거나 valid하지 않으면 이미지 없음으로 간주
                 if (string.IsNullOrWhiteSpace(response?.Content) || !FileHelper.IsValidBase64Image(response?.Content))
                 {
-                    _logger.Warn($"Image not found or invalid. bizNo: {bizNo}, ediCode: {ediCode}, productCode: {productCode}. Reason: NOT_FOUND");
+                    if (!disableLog) _logger.Warn($"Image not found or invalid. bizNo: {bizNo}, ediCode: {ediCode}, productCode: {productCode}. Reason: NOT_FOUND");
                     response.Base64Blob = null;
                     response.Extension = string.Empty;
                     response.Reason = "NOT_FOUND";
@@ -455,7 +456,7 @@ namespace ApiClient
             }
             catch (OfflineException ex)
             {
-                _logger.Warn(ex, $"Error while fetching image. bizNo: {bizNo}, ediCode: {ediCode}, productCode: {productCode}. Reason: NO_INTERNET");
+                if (!disableLog) _logger.Warn(ex, $"Error while fetching image. bizNo: {bizNo}, ediCode: {ediCode}, productCode: {productCode}. Reason: NO_INTERNET");
                 return new APIResponseDrugInfoBlobImage
                 {
                     Base64Blob = null,
@@ -467,7 +468,7 @@ namespace ApiClient
             {
                 if (ex.InnerException is HttpRequestException httpEx && httpEx.Message.Contains("status code NotModified"))
                 {
-                    _logger.Info($"No new image. bizNo: {bizNo}, ediCode: {ediCode}, productCode: {productCode}. Reason: NOT_MODIFIED");
+                    if (!disableLog) _logger.Info($"No new image. bizNo: {bizNo}, ediCode: {ediCode}, productCode: {productCode}. Reason: NOT_MODIFIED");
                     return new APIResponseDrugInfoBlobImage
                     {
                         Base64Blob = null,
@@ -476,7 +477,7 @@ namespace ApiClient
                     };
                 }
 
-                _logger.Warn(ex, $"Error while fetching image. bizNo: {bizNo}, ediCode: {ediCode}, productCode: {productCode}. Reason: EXCEPTION");
+                if (!disableLog) _logger.Warn(ex, $"Error while fetching image. bizNo: {bizNo}, ediCode: {ediCode}, productCode: {productCode}. Reason: EXCEPTION");
                 return new APIResponseDrugInfoBlobImage
                 {
                     Base64Blob = null,

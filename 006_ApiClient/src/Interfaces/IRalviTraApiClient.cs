@@ -96,7 +96,7 @@ namespace APIClient.Interfaces
         /// <summary>
         /// EDI 코드로 의약품 이미지 조회
         /// </summary>
-        Task<APIResponseDrugInfoBlobImage> GetDrugInfoBlobImageByEdiCodeAsync(string productCode, string bizNo, string ediCode, string etag = "", bool needHealthCheck = true);
+        Task<APIResponseDrugInfoBlobImage> GetDrugInfoBlobImageByEdiCodeAsync(string productCode, string bizNo, string ediCode, string eTag = "", bool needHealthCheck = true, bool disableLog = false);
 
         /// <summary>
         /// 서버 연결 확인
