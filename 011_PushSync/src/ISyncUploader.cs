@@ -1,6 +1,8 @@
 using AgentModel.Model.PushPush;
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace PushSync
 {
@@ -73,5 +75,17 @@ namespace PushSync
 			: base(message, inner)
 		{
 		}
+	}
+
+	/// <summary>
+	/// Uploads collected PushPush rows to the sync server (HttpSyncUploader over HTTP).
+	/// </summary>
+	public interface ISyncUploader
+	{
+		Task<SyncUploadResult> UploadWarehousingsAsync(string institutionNo, IReadOnlyList<RawWarehousing> rows, CancellationToken ct = default);
+		Task<SyncUploadResult> UploadClaimsAsync(string institutionNo, ClaimBatch batch, CancellationToken ct = default);
+		Task<SyncUploadResult> UploadCollectSchedulesAsync(string institutionNo, IReadOnlyList<CollectSchedule> rows, CancellationToken ct = default);
+		Task<SyncUploadResult> UploadCertificateMetaAsync(string institutionNo, CertificateMetaPayload meta, CancellationToken ct = default);
+		Task<SyncUploadResult> UploadConsentsAsync(string institutionNo, IReadOnlyList<DataConsent> rows, IReadOnlyList<DataConsentHistory> history, CancellationToken ct = default);
 	}
 }
