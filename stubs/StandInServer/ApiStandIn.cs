@@ -51,6 +51,7 @@ public static class ApiStandIn
     public static void Map(WebApplication app)
     {
         var s = app.Services.GetRequiredService<StandInState>();
+        app.Lifetime.ApplicationStopped.Register(() => { try { Directory.Delete(s.FilesDir, true); } catch (IOException) { } });
         app.MapHub<AgentHub>("/hubs/agent");
 
         app.MapGet("/api/health", () => Results.Text("OK"));

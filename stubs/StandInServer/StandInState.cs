@@ -63,7 +63,7 @@ public class StandInState
         PersonalDbPath = Path.Combine(FilesDir, "personal.db");
         BuildDb(PersonalDbPath, File.ReadAllText(Path.Combine(dataDir, "personal.sql")), 0);
         PersonalDbSha1 = Sha1(File.ReadAllBytes(PersonalDbPath));
-        PersonalDbUpdated = DateTime.UtcNow;
+        PersonalDbUpdated = File.GetLastWriteTimeUtc(Path.Combine(dataDir, "personal.sql"));
     }
 
     private readonly string _sqlDir;
@@ -82,7 +82,7 @@ public class StandInState
                 archive.CreateEntryFromFile(path, "druginfo.db");
             (DrugDbVersion, DrugDbPath, DrugDbZipPath) = (version, path, zip);
             DrugDbSha1 = Sha1(File.ReadAllBytes(path));
-            DrugDbUpdated = DateTime.UtcNow;
+            DrugDbUpdated = version == 1 ? File.GetLastWriteTimeUtc(Path.Combine(_sqlDir, "druginfo.sql")) : DateTime.UtcNow;
         }
     }
 
