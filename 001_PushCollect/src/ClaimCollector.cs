@@ -1,5 +1,5 @@
 using HiraClient;
-using HiraClient.HiraApiClient;
+using static HiraClient.HiraApiClient;
 using HiraClient.Models;
 using Microsoft.Extensions.Logging;
 using System;

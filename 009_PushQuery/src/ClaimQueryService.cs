@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using AgentModel.Model.PushPush;
-using HiraClient.HiraApiClient;
+using static HiraClient.HiraApiClient;
 using PushQuery.Models;
 
 namespace PushQuery
