@@ -61,7 +61,10 @@ namespace HiraClient
                 var res = await PostAsync(http, HiraRequests.Login, body, cancellationToken).ConfigureAwait(false);
                 if (!IsOk(res))
                     throw new HiraException(CodeOf(res), res.ErrorMsg ?? "인증서 로그인이 거부되었습니다.");
-                var session = new HiraSession(http, res.Variables["InstitutionNo"], res.Variables["OrganizationName"]);
+                // 기관번호가 빠진 응답도 세션은 연다 — 확인 못 한 기관번호는 호출자가 거른다.
+                res.Variables.TryGetValue("InstitutionNo", out var institutionNo);
+                res.Variables.TryGetValue("OrganizationName", out var organizationName);
+                var session = new HiraSession(http, institutionNo, organizationName);
                 _logger.LogInformation("HIRA 로그인. 요양기관번호 {InstitutionNo} ({Name}), 개인키 {Algorithm}",
                     session.InstitutionNo, session.OrganizationName, cert.KeyAlgorithm);
                 return session;
