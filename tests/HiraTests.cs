@@ -12,10 +12,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Starts stubs/StandInServer on 127.0.0.1:5080 unless something already listens there.</summary>
+    /// <summary>Starts stubs/StandInServer on 127.0.0.1:5080 (or $STANDIN_PORT) unless something already listens there.</summary>
     public sealed class StandInServerFixture : IDisposable
     {
-        public const string HiraBaseUrl = "http://127.0.0.1:5080/hira";
+        public static readonly string Port = Environment.GetEnvironmentVariable("STANDIN_PORT") ?? "5080";
+        public static readonly string HiraBaseUrl = $"http://127.0.0.1:{Port}/hira";
         private readonly Process _server;
 
         public StandInServerFixture()
@@ -26,13 +27,13 @@ namespace Tests
             var project = Path.Combine(dir.FullName, "stubs", "StandInServer");
             var dll = Path.Combine(project, "bin", "Debug", "net10.0", "StandInServer.dll");
             if (!File.Exists(dll)) Process.Start(new ProcessStartInfo("dotnet", $"build \"{project}\"") { UseShellExecute = false }).WaitForExit();
-            _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:5080") { UseShellExecute = false });
+            _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{Port}") { UseShellExecute = false });
             for (int i = 0; i < 150 && !IsUp(); i++) Thread.Sleep(200);
         }
 
         private static bool IsUp()
         {
-            try { using (new TcpClient("127.0.0.1", 5080)) return true; }
+            try { using (new TcpClient("127.0.0.1", int.Parse(Port))) return true; }
             catch (SocketException) { return false; }
         }
 
