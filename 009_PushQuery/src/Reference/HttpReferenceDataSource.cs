@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -15,6 +14,9 @@ namespace PushQuery.Reference
     /// </summary>
     public class HttpReferenceDataSource : IReferenceDataSource
     {
+        /// <summary>한 요청에 묻는 보험코드 수.</summary>
+        private const int CodesPerRequest = 200;
+
         private readonly Func<ApiEndpoint> _endpoint;
         private readonly Func<HttpClient> _httpClient;
 
@@ -26,31 +28,33 @@ namespace PushQuery.Reference
 
         public async Task<IReadOnlyList<ReferencePrice>> GetPricesAsync(IReadOnlyCollection<string> ediCodes, DateTime fromDate, CancellationToken ct = default)
         {
-            if (ediCodes == null || ediCodes.Count == 0) return new List<ReferencePrice>();
+            var prices = new List<ReferencePrice>();
+            if (ediCodes == null) return prices;
 
-            // 코드가 수백 개일 수 있어 본문으로 보낸다.
-            var body = JsonConvert.SerializeObject(new
+            // 코드가 수백 개일 수 있어 주소 길이를 넘지 않게 나눠 묻는다.
+            var codes = ediCodes.Distinct().ToList();
+            for (int i = 0; i < codes.Count; i += CodesPerRequest)
             {
-                ediCodes = ediCodes.ToList(),
-                fromDate = fromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
-            });
-            return await SendAsync<ReferencePrice>(HttpMethod.Post, "api/reference/price-history",
-                new StringContent(body, Encoding.UTF8, "application/json"), ct).ConfigureAwait(false);
+                var path = "api/reference/price-history?ediCodes=" + Uri.EscapeDataString(string.Join(",", codes.Skip(i).Take(CodesPerRequest)))
+                           + "&fromDate=" + fromDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                prices.AddRange(await SendAsync<ReferencePrice>(path, ct).ConfigureAwait(false));
+            }
+            return prices;
         }
 
         public Task<IReadOnlyList<ReferenceRecall>> GetRecallsAsync(int months, CancellationToken ct = default)
         {
             var path = "api/reference/recalls" + (months > 0 ? "?months=" + months.ToString(CultureInfo.InvariantCulture) : "");
-            return SendAsync<ReferenceRecall>(HttpMethod.Get, path, null, ct);
+            return SendAsync<ReferenceRecall>(path, ct);
         }
 
-        private async Task<IReadOnlyList<T>> SendAsync<T>(HttpMethod method, string path, HttpContent content, CancellationToken ct)
+        private async Task<IReadOnlyList<T>> SendAsync<T>(string path, CancellationToken ct)
         {
             var endpoint = _endpoint();
             if (string.IsNullOrWhiteSpace(endpoint?.ApiHost))
                 throw new ReferenceUnavailableException("기준정보 서버 주소를 알 수 없습니다.");
 
-            var request = new HttpRequestMessage(method, new Uri(endpoint.ApiHost.TrimEnd('/') + "/" + path)) { Content = content };
+            var request = new HttpRequestMessage(HttpMethod.Get, new Uri(endpoint.ApiHost.TrimEnd('/') + "/" + path));
             if (!string.IsNullOrWhiteSpace(endpoint.AccessToken))
                 request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + endpoint.AccessToken);
 
