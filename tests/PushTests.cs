@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -22,7 +21,7 @@ namespace Tests
 {
     public class PushTests : IDisposable
     {
-        private const string Inst = "12345678";
+        private readonly string Inst = "T" + Guid.NewGuid().ToString("N").Substring(0, 9);
         private readonly string _dbPath = Path.Combine(Path.GetTempPath(), "pushpush-" + Guid.NewGuid().ToString("N") + ".db");
 
         private PushPushLocalDBContext NewDb()
@@ -39,13 +38,13 @@ namespace Tests
         }
 
         /// <summary>입고 한 줄을 수집기(WarehousingCollector.MapToEntity)처럼 만든다.</summary>
-        private static RawWarehousing Row(string receiptNo, string drugName, DateTime supplyDate, DateTime? expiration = null)
+        private RawWarehousing Row(string receiptNo, string drugName, DateTime supplyDate, DateTime? expiration = null)
         {
             var now = DateTime.Now;
             var row = new RawWarehousing
             {
                 PharmacyName = "테스트약국", InstitutionNo = Inst, SupplierName = "가나약품", SupplierBizNo = "1112233333",
-                ReceiptNo = receiptNo, Seq = "1", ContractMethod = "M1", SupplyType = "출고", EdiCode = "641900010",
+                ReceiptNo = receiptNo, Seq = "1", ContractMethod = "M1", SupplyType = "출고", EdiCode = "671800060",
                 DrugName = drugName, StandardCode = "8806419000101", PackageQty = 1, SupplyQty = 30, SupplyDate = supplyDate,
                 SupplyUnitPrice = 100, SupplyTotalPrice = 3000, LotNumber = "L1", ExpirationDate = expiration,
                 SignDate = now, CreationDateTime = now, UpdatedAt = now
@@ -54,53 +53,36 @@ namespace Tests
             return row;
         }
 
-        /// <summary>서버 /push/sync/* 자리: 받은 본문을 남기고, fail 이 켜져 있으면 500.</summary>
-        private class SyncServer : HttpMessageHandler
-        {
-            public readonly List<(string Path, JObject Body)> Received = new List<(string, JObject)>();
-            public bool Fail;
-
-            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-            {
-                if (Fail) return new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent("down") };
-                var body = JObject.Parse(await request.Content.ReadAsStringAsync());
-                Received.Add((request.RequestUri.AbsolutePath, body));
-                var rows = (JArray)(body["warehousings"] ?? body["schedules"] ?? body["rows"] ?? new JArray());
-                var json = "{\"success\":true,\"message\":\"OK\",\"data\":{\"appliedCount\":" + rows.Count + ",\"acceptedLocalId\":" + ((long?)body["maxLocalId"] ?? 0) + "}}";
-                return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-            }
-        }
-
         [Fact]
         public async Task SyncWorker_RetriesAFailedUpload_ThenSendsOnlyNewRows()
         {
-            var server = new SyncServer { Fail = true };
-            var http = new HttpClient(server);
-            var uploader = new HttpSyncUploader(() => new SyncEndpoint { ApiHost = "http://127.0.0.1:5080", AccessToken = "t" }, () => http);
+            var baseUrl = StandInServerFixture.EnsureStarted();
+            var http = new HttpClient();
+            var endpoint = new SyncEndpoint { ApiHost = baseUrl, AccessToken = "not-a-token" };
+            var uploader = new HttpSyncUploader(() => endpoint, () => http);
             using (var db = NewDb())
             {
-                db.LocalCertificates.Add(new LocalCertificate { InstitutionNo = Inst, CertType = "PFX", CertFile = "x", CertName = "테스트" });
+                db.LocalCertificates.Add(new LocalCertificate { InstitutionNo = Inst, CertType = "DER", CertFile = "x", CertName = "테스트" });
                 db.DataConsents.Add(new DataConsent { InstitutionNo = Inst, IsAgreed = true, AgreedAt = DateTime.Now });
                 db.RawWarehousings.AddRange(Row("R1", "가나정", DateTime.Today), Row("R2", "다라정", DateTime.Today));
                 db.SaveChanges();
 
-                var failed = await new SyncWorker(db, uploader).RunAsync(DateTime.Now);
-                Assert.True(failed.HasFailure);
+                // The stand-in refuses the token (401): nothing is marked, the failure is counted.
+                Assert.True((await new SyncWorker(db, uploader).RunAsync(DateTime.Now)).HasFailure);
                 Assert.Equal(1, db.SyncStates.Find(nameof(RawWarehousing)).ConsecutiveFailureCount);
 
-                server.Fail = false;
-                var first = await new SyncWorker(db, uploader).RunAsync(DateTime.Now);
-                Assert.False(first.HasFailure);
-                Assert.Equal(2, server.Received.Single(x => x.Path == "/push/sync/warehousing").Body["warehousings"].Count());
+                var signIn = await http.PostAsync(baseUrl + "/api/auth/signin",
+                    new StringContent("{\"userId\":\"standin\",\"password\":\"standin1234\"}", Encoding.UTF8, "application/json"));
+                endpoint.AccessToken = (string)JObject.Parse(await signIn.Content.ReadAsStringAsync())["data"]["accessToken"];
+                Assert.False((await new SyncWorker(db, uploader).RunAsync(DateTime.Now)).HasFailure);
 
                 db.RawWarehousings.Add(Row("R3", "마바정", DateTime.Today));
                 db.SaveChanges();
-                server.Received.Clear();
                 await new SyncWorker(db, uploader).RunAsync(DateTime.Now);
 
-                var sent = server.Received.Single();
-                Assert.Equal("/push/sync/warehousing", sent.Path);
-                Assert.Equal("R3", (string)sent.Body["warehousings"].Single()["receiptNo"]);
+                var kept = JArray.Parse(await http.GetStringAsync(baseUrl + "/standin/push/warehousing"))
+                    .Where(x => (string)x["institutionNo"] == Inst).ToList();
+                Assert.Equal(new[] { "R1,R2", "R3" }, kept.Select(x => string.Join(",", x["warehousings"].Select(w => (string)w["receiptNo"]))));
                 Assert.Equal(0, db.SyncStates.Find(nameof(RawWarehousing)).ConsecutiveFailureCount);
             }
         }
@@ -159,46 +141,23 @@ namespace Tests
             }
         }
 
-        /// <summary>기준정보 서버 자리: /api/reference/price-history 에 약가 이력을 답하거나, down 이면 503.</summary>
-        private class ReferenceServer : HttpMessageHandler
-        {
-            public bool Down;
-
-            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-            {
-                if (Down) return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { Content = new StringContent("") };
-                Assert.Equal("/api/reference/price-history", request.RequestUri.AbsolutePath);
-                Assert.Equal("Bearer t", request.Headers.Authorization.ToString());
-                var body = JObject.Parse(await request.Content.ReadAsStringAsync());
-                Assert.Equal("641900010", (string)body["ediCodes"].Single());
-                var json = "{\"success\":true,\"data\":[" +
-                    "{\"ediCode\":\"641900010\",\"appliedDate\":\"2025-06-01\",\"price\":1000,\"benefitType\":\"급여\"}," +
-                    "{\"ediCode\":\"641900010\",\"appliedDate\":\"2026-03-01\",\"price\":900,\"benefitType\":\"급여\"}]}";
-                return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-            }
-        }
-
         [Fact]
         public async Task DrugPriceCut_IsMatchedToPurchases_AndAReferenceOutageThrowsUnavailable()
         {
-            var server = new ReferenceServer();
-            var http = new HttpClient(server);
-            var reference = new HttpReferenceDataSource(() => new ApiEndpoint { ApiHost = "http://127.0.0.1:5080", AccessToken = "t" }, () => http);
+            var baseUrl = StandInServerFixture.EnsureStarted();
+            var http = new HttpClient();
             using (var db = NewDb())
             {
-                db.RawWarehousings.Add(Row("R1", "가나정", new DateTime(2026, 2, 10)));
+                // The stand-in's 671800060 went from 468 (2024-01-01) to 421 (2025-04-01).
+                db.RawWarehousings.Add(Row("R1", "가나정", new DateTime(2025, 2, 10)));
                 db.SaveChanges();
-                var service = new DrugPriceQueryService(db, reference);
+                var service = new DrugPriceQueryService(db, new HttpReferenceDataSource(() => new ApiEndpoint { ApiHost = baseUrl }, () => http));
 
-                var list = await service.GetListAsync(Inst, new DrugPriceQuery(), new DateTime(2026, 3, 15));
-                var item = list.Items.Single();
-                Assert.Equal(1000m, item.BeforePrice);
-                Assert.Equal(900m, item.AfterPrice);
-                Assert.True(item.IsPriceCut);
-                Assert.Equal(1, item.WarehousingCount);
+                var item = (await service.GetListAsync(Inst, new DrugPriceQuery(), new DateTime(2025, 4, 15))).Items.Single();
+                Assert.Equal((468m, 421m, true, 1), (item.BeforePrice.Value, item.AfterPrice, item.IsPriceCut, item.WarehousingCount));
 
-                server.Down = true;
-                await Assert.ThrowsAsync<ReferenceUnavailableException>(() => service.GetListAsync(Inst, new DrugPriceQuery(), new DateTime(2026, 3, 15)));
+                var down = new DrugPriceQueryService(db, new HttpReferenceDataSource(() => new ApiEndpoint { ApiHost = "http://127.0.0.1:9" }, () => http));
+                await Assert.ThrowsAsync<ReferenceUnavailableException>(() => down.GetListAsync(Inst, new DrugPriceQuery(), new DateTime(2025, 4, 15)));
             }
         }
     }
