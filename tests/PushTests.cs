@@ -21,7 +21,7 @@ namespace Tests
 {
     public class PushTests : IDisposable
     {
-        private readonly string Inst = "T" + Guid.NewGuid().ToString("N").Substring(0, 9);
+        private readonly string _inst = "T" + Guid.NewGuid().ToString("N").Substring(0, 9);
         private readonly string _dbPath = Path.Combine(Path.GetTempPath(), "pushpush-" + Guid.NewGuid().ToString("N") + ".db");
 
         private PushPushLocalDBContext NewDb()
@@ -38,15 +38,15 @@ namespace Tests
         }
 
         /// <summary>입고 한 줄을 수집기(WarehousingCollector.MapToEntity)처럼 만든다.</summary>
-        private RawWarehousing Row(string receiptNo, string drugName, DateTime supplyDate, DateTime? expiration = null)
+        private RawWarehousing Row(string receiptNo, string drugName, DateTime supplyDate)
         {
             var now = DateTime.Now;
             var row = new RawWarehousing
             {
-                PharmacyName = "테스트약국", InstitutionNo = Inst, SupplierName = "가나약품", SupplierBizNo = "1112233333",
+                PharmacyName = "테스트약국", InstitutionNo = _inst, SupplierName = "가나약품", SupplierBizNo = "1112233333",
                 ReceiptNo = receiptNo, Seq = "1", ContractMethod = "M1", SupplyType = "출고", EdiCode = "671800060",
                 DrugName = drugName, StandardCode = "8806419000101", PackageQty = 1, SupplyQty = 30, SupplyDate = supplyDate,
-                SupplyUnitPrice = 100, SupplyTotalPrice = 3000, LotNumber = "L1", ExpirationDate = expiration,
+                SupplyUnitPrice = 100, SupplyTotalPrice = 3000, LotNumber = "L1",
                 SignDate = now, CreationDateTime = now, UpdatedAt = now
             };
             row.MakeMd5Checksum();
@@ -62,8 +62,8 @@ namespace Tests
             var uploader = new HttpSyncUploader(() => endpoint, () => http);
             using (var db = NewDb())
             {
-                db.LocalCertificates.Add(new LocalCertificate { InstitutionNo = Inst, CertType = "DER", CertFile = "x", CertName = "테스트" });
-                db.DataConsents.Add(new DataConsent { InstitutionNo = Inst, IsAgreed = true, AgreedAt = DateTime.Now });
+                db.LocalCertificates.Add(new LocalCertificate { InstitutionNo = _inst, CertType = "DER", CertFile = "x", CertName = "테스트" });
+                db.DataConsents.Add(new DataConsent { InstitutionNo = _inst, IsAgreed = true, AgreedAt = DateTime.Now });
                 db.RawWarehousings.AddRange(Row("R1", "가나정", DateTime.Today), Row("R2", "다라정", DateTime.Today));
                 db.SaveChanges();
 
@@ -81,7 +81,7 @@ namespace Tests
                 await new SyncWorker(db, uploader).RunAsync(DateTime.Now);
 
                 var kept = JArray.Parse(await http.GetStringAsync(baseUrl + "/standin/push/warehousing"))
-                    .Where(x => (string)x["institutionNo"] == Inst).ToList();
+                    .Where(x => (string)x["institutionNo"] == _inst).ToList();
                 Assert.Equal(new[] { "R1,R2", "R3" }, kept.Select(x => string.Join(",", x["warehousings"].Select(w => (string)w["receiptNo"]))));
                 Assert.Equal(0, db.SyncStates.Find(nameof(RawWarehousing)).ConsecutiveFailureCount);
             }
@@ -106,8 +106,8 @@ namespace Tests
         {
             using (var db = NewDb())
             {
-                new DataConsentRepository(db).Agree(Inst, "v1", "tester");
-                var created = new CollectScheduleQueryService(db).Create(Inst, new ReqPushCollectSchedule
+                new DataConsentRepository(db).Agree(_inst, "v1", "tester");
+                var created = new CollectScheduleQueryService(db).Create(_inst, new ReqPushCollectSchedule
                 {
                     IsAutoCollect = true, RepeatType = REPEAT_TYPE.DAILY, CollectTime = "09:00"
                 }, true);
@@ -134,10 +134,10 @@ namespace Tests
                 db.SaveChanges();
                 var service = new WarehousingQueryService(db);
 
-                var march = service.GetList(Inst, new WarehousingListQuery { FromDate = "20260301", ToDate = "20260331" });
+                var march = service.GetList(_inst, new WarehousingListQuery { FromDate = "20260301", ToDate = "20260331" });
                 Assert.Equal(new[] { "R2", "R1" }, march.Items.Select(x => x.ReceiptNo));
                 Assert.Equal(2, march.TotalCount);
-                Assert.Empty(service.GetList(Inst, new WarehousingListQuery { FromDate = "20250101", ToDate = "20250131" }).Items);
+                Assert.Empty(service.GetList(_inst, new WarehousingListQuery { FromDate = "20250101", ToDate = "20250131" }).Items);
             }
         }
 
@@ -153,11 +153,11 @@ namespace Tests
                 db.SaveChanges();
                 var service = new DrugPriceQueryService(db, new HttpReferenceDataSource(() => new ApiEndpoint { ApiHost = baseUrl }, () => http));
 
-                var item = (await service.GetListAsync(Inst, new DrugPriceQuery(), new DateTime(2025, 4, 15))).Items.Single();
+                var item = (await service.GetListAsync(_inst, new DrugPriceQuery(), new DateTime(2025, 4, 15))).Items.Single();
                 Assert.Equal((468m, 421m, true, 1), (item.BeforePrice.Value, item.AfterPrice, item.IsPriceCut, item.WarehousingCount));
 
                 var down = new DrugPriceQueryService(db, new HttpReferenceDataSource(() => new ApiEndpoint { ApiHost = "http://127.0.0.1:9" }, () => http));
-                await Assert.ThrowsAsync<ReferenceUnavailableException>(() => down.GetListAsync(Inst, new DrugPriceQuery(), new DateTime(2025, 4, 15)));
+                await Assert.ThrowsAsync<ReferenceUnavailableException>(() => down.GetListAsync(_inst, new DrugPriceQuery(), new DateTime(2025, 4, 15)));
             }
         }
     }
