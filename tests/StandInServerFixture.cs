@@ -32,7 +32,7 @@ namespace Tests
                 var dll = Path.Combine(RepoRoot, "stubs", "StandInServer", "bin", "Debug", "net10.0", "StandInServer.dll");
                 if (!File.Exists(dll))
                     throw new InvalidOperationException("build the solution first: " + dll);
-                _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {BaseUrl}")
+                _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {BaseUrl} --parentPid {Process.GetCurrentProcess().Id}")
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,

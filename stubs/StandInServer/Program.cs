@@ -15,6 +15,13 @@ public static class Program
         var app = builder.Build();
         ApiStandIn.Map(app);
         HiraStandIn.Map(app);
+        // --parentPid N: stop when the process that started this one (the tests) has ended
+        if (int.TryParse(builder.Configuration["parentPid"], out var parentPid))
+            _ = Task.Run(async () =>
+            {
+                try { await System.Diagnostics.Process.GetProcessById(parentPid).WaitForExitAsync(); } catch { }
+                app.Lifetime.StopApplication();
+            });
         app.Run();
     }
 }
