@@ -61,8 +61,6 @@ using BeltaDex.UserControls;
 using System.Data.Common;
 using PushQuery;
 using BeltaDex.Scheduler;
-using BadRequestException = AgentModel.Exceptions.BadRequestException;
-using NotFoundException = AgentModel.Exceptions.NotFoundException;
 
 namespace BeltaDex
 {
@@ -803,7 +801,7 @@ namespace BeltaDex
                             ApiHost = settings.GetApiHost(),
                             AccessToken = settings.GetAccessToken(),
                         },
-                        httpClient: () => ReferenceHttpClient);
+                        clientFactory: () => ReferenceHttpClient);
                 }).As<PushQuery.Reference.IReferenceDataSource>().SingleInstance();
 
                 // Slice 5: drug policy reference (약가기준) + recall flags.
@@ -837,7 +835,7 @@ namespace BeltaDex
                             ApiHost = settings.GetApiHost(),
                             AccessToken = settings.GetAccessToken(),
                         },
-                        httpClient: () => ReferenceHttpClient);
+                        clientFactory: () => ReferenceHttpClient);
                 }).As<PushSync.ISyncUploader>().SingleInstance();
 
                 builder.RegisterType<PushSync.SyncWorker>().AsSelf()
@@ -1299,7 +1297,7 @@ namespace BeltaDex
                     logger.Info($"Chromium downloaded successfully to: {chromiumPath}");
 
                     // Create an independent browser instance after downloading Chromium.
-                    await BeltaDex.Helpers.PuppeteerHost.EnsureChromiumAvailableAsync(forceRefresh: true, apiClient, logger);
+                    await BeltaDex.Helpers.PuppeteerHost.EnsureChromiumAvailableAsync(needCheckMissingChromiumFiles: true, apiClient, logger);
 
                     bool warmed = await BeltaDex.Helpers.PuppeteerHost.WarmUpAsync(isInternetAvailable, logger);
                     if (warmed)
@@ -1394,7 +1392,7 @@ namespace BeltaDex
 
                 // This runs for both a valid install and a repaired one. The browser is prepared
                 // without forcing a refresh and then warmed up.
-                await BeltaDex.Helpers.PuppeteerHost.EnsureChromiumAvailableAsync(forceRefresh: false, apiClient, logger);
+                await BeltaDex.Helpers.PuppeteerHost.EnsureChromiumAvailableAsync(needCheckMissingChromiumFiles: false, apiClient, logger);
                 bool warmedUp = await BeltaDex.Helpers.PuppeteerHost.WarmUpAsync(isInternetAvailable, logger);
                 if (warmedUp)
                 {

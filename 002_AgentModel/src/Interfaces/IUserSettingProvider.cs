@@ -56,6 +56,7 @@ namespace AgentModel.Interfaces
         string GetAuthenticationToken();
         void SetAuthenticationToken(string authenticationToken);
         string GetAgentSetting();
+        AgentModel.Model.WebViewAdapter.Webview2.WebViewMessage GetWebviewMessage();
         void SetAgentSetting(string agentSetting);
         string GetPrintLanguageCode();
         void SetPrintLanguageCode(string languageCode);

@@ -10,7 +10,7 @@ namespace BeltaDex.Handler
     /// Relays events between components. Every event is raised with a null sender, so subscribers
     /// must rely only on the event arguments.
     /// </summary>
-    public class RxEventHandler : IRxEventHandler
+    public partial class RxEventHandler : IRxEventHandler
     {
         public event EventHandler<NamedMessageInfo> ResponseTemplateBodyEvent;
         public event EventHandler<RalvitraRequest> InvokeProcessingReceivedMessageEvent;

@@ -14,7 +14,7 @@ using System.Reactive.Subjects;
 
 namespace BeltaDex.Handler
 {
-    public sealed class RxEventHandler : IRxEventHandler
+    public sealed partial class RxEventHandler : IRxEventHandler
     {
         private readonly ILifetimeScope _globalScope;
         private readonly IUserSettingProvider _provider;

@@ -624,7 +624,7 @@ namespace BeltaDex.Helpers
             }
         }
 
-        public static async Task WaitForImagesLoadAsync(Page page, int timeoutMs = 5000)
+        public static async Task WaitForImagesLoadAsync(IPage page, int timeoutMs = 5000)
         {
             var imgEls = await page.QuerySelectorAllAsync("img");
             // A page without images returns at once, so the timeout is never spent.
@@ -676,7 +676,7 @@ namespace BeltaDex.Helpers
             }
         }
 
-        private static async Task<Page> CreatePageWithTimeoutAsync(Browser browser, int timeoutMs)
+        private static async Task<IPage> CreatePageWithTimeoutAsync(IBrowser browser, int timeoutMs)
 
         {
             // Cancelling the delay once the page arrives releases its timer.

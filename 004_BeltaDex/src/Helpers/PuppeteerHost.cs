@@ -24,7 +24,7 @@ namespace BeltaDex.Helpers
     public static class PuppeteerHost
     {
         private static readonly SemaphoreSlim _initLock = new SemaphoreSlim(1, 1);
-        private static Browser? _browser = null;
+        private static IBrowser? _browser = null;
         private static string? _executablePath = null;
         private static int _requestCount = 0;
         private static int _targetClosedCounter = 0;
@@ -36,7 +36,7 @@ namespace BeltaDex.Helpers
         private static DateTime _browserLaunchTime;
         private static volatile bool _browserClosing = false;
         private static volatile bool _forceChromiumRedownload = false;
-        public static async Task<Browser> GetBrowserAsync(bool isInternetAvailable, NLog.ILogger logger)
+        public static async Task<IBrowser> GetBrowserAsync(bool isInternetAvailable, NLog.ILogger logger)
         {
             Stopwatch swTotal = Stopwatch.StartNew();
             var browserCache = _browser;
@@ -600,7 +600,7 @@ namespace BeltaDex.Helpers
                     {
                         ExecutablePath = revisionInfo.ExecutablePath,
                         Headless = true,
-                        IgnoreHTTPSErrors = true,
+                        AcceptInsecureCerts = true,
                         Timeout = 30000
                     };
 
@@ -642,7 +642,7 @@ namespace BeltaDex.Helpers
                         {
                             ExecutablePath = customFetcher.RevisionInfo(revision).ExecutablePath,
                             Headless = true,
-                            IgnoreHTTPSErrors = true,
+                            AcceptInsecureCerts = true,
                             Timeout = 30000
                         };
                         ApplyWindows7WebSocketWorkaround(retryOptions);
@@ -680,7 +680,7 @@ namespace BeltaDex.Helpers
             {
                 ExecutablePath = executablePath,
                 Headless = true,
-                IgnoreHTTPSErrors = true,
+                AcceptInsecureCerts = true,
                 Timeout = 60000,
                 DumpIO = true,
                 Args = [
@@ -837,7 +837,7 @@ namespace BeltaDex.Helpers
         /// or 6 hours from _browserLaunchTime in UTC. The request limit trips on the 501st counted
         /// call after a launch.
         /// </summary>
-        private static bool ShouldRestartBrowser(Browser browser, NLog.ILogger logger, bool incrementRequest)
+        private static bool ShouldRestartBrowser(IBrowser browser, NLog.ILogger logger, bool incrementRequest)
         {
             if (browser == null || browser.IsClosed)
                 return true;
@@ -878,10 +878,8 @@ namespace BeltaDex.Helpers
                 {
                     // chromium 폴더 경로
                     string chromiumDir = FileUtils.GetChromiumPath();
-                    // This uses the stock BrowserFetcher only to work out the install location of
-                    // the revision, and it must resolve to the same folder as
-                    // BrowserFetcherCustom.
-                    var fetcher2 = new BrowserFetcher(new BrowserFetcherOptions { Path = chromiumDir });
+                    // This only works out the install location of the revision.
+                    var fetcher2 = new BrowserFetcherCustom(new BrowserFetcherOptions { Path = chromiumDir });
                     string revision = "884014";
                     var revisionInfo = fetcher2.RevisionInfo(revision);
                     string chromeWinPath = Path.GetDirectoryName(revisionInfo.ExecutablePath);
@@ -928,7 +926,7 @@ namespace BeltaDex.Helpers
         {
             // The warm-up page is closed in the finally block, so no extra tab is left open. The
             // method returns false instead of throwing for every failure.
-            PuppeteerSharp.Page page = null;
+            PuppeteerSharp.IPage page = null;
             try
             {
                 var initBrowser = await GetBrowserAsync(isInternetAvailable, logger);
@@ -1110,7 +1108,7 @@ namespace BeltaDex.Helpers
             }
         }
 
-        private static void AttachLogging(PuppeteerSharp.Page page)
+        private static void AttachLogging(PuppeteerSharp.IPage page)
         {
             NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
@@ -1329,7 +1327,7 @@ namespace BeltaDex.Helpers
 
         /// <summary>
         /// Applies only to Windows 7 (NT 6.1); every other OS keeps the default socket. Keep-alive
-        /// is turned off on both client types.
+        /// is turned off on the BCL's ClientWebSocket.
         /// </summary>
         private static void ApplyWindows7WebSocketWorkaround(LaunchOptions options)
         {
@@ -1341,21 +1339,16 @@ namespace BeltaDex.Helpers
 
             options.WebSocketFactory = async (uri, socketOptions, cancellationToken) =>
             {
-                WebSocket client = SystemClientWebSocket.CreateClientWebSocket();
-                if (client is System.Net.WebSockets.Managed.ClientWebSocket managedClient)
-                {
-                    managedClient.Options.KeepAliveInterval = TimeSpan.Zero;
-                    await managedClient.ConnectAsync(uri, cancellationToken);
-                }
-                else if (client is ClientWebSocket systemClient)
+                WebSocket client = new ClientWebSocket();
+                if (client is ClientWebSocket systemClient)
                 {
                     systemClient.Options.KeepAliveInterval = TimeSpan.Zero;
                     await systemClient.ConnectAsync(uri, cancellationToken);
                 }
                 else
                 {
-                    // Only the two client types above can be configured here; any other type
-                    // returned by the factory stops the connection.
+                    // Only the client type above can be configured here; any other type stops
+                    // the connection.
                     throw new NotSupportedException("Unsupported WebSocket implementation: " + client.GetType().FullName);
                 }
 
@@ -1367,13 +1360,13 @@ namespace BeltaDex.Helpers
         /// 경량 PuppeteerSharp 버전 호환 페이지 생성.
         /// 10초 이내 반환 없으면 PuppeteerException 유발.
         /// </summary>
-        private static async Task<PuppeteerSharp.Page> CreateWarmupPageAsync(Browser targetBrowser)
+        private static async Task<PuppeteerSharp.IPage> CreateWarmupPageAsync(IBrowser targetBrowser)
         {
             // The 10 s delay is cancelled when the page arrives, so the timer does not keep
             // running. On a timeout, the NewPageAsync task is left running.
             using (var pageCts = new CancellationTokenSource())
             {
-                Task<PuppeteerSharp.Page> pageTask = targetBrowser.NewPageAsync();
+                Task<PuppeteerSharp.IPage> pageTask = targetBrowser.NewPageAsync();
                 Task delayTask = Task.Delay(10000, pageCts.Token);
                 var completed = await Task.WhenAny(pageTask, delayTask);
                 if (completed != pageTask)

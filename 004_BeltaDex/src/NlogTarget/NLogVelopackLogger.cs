@@ -54,10 +54,10 @@ namespace BeltaDex.NlogTarget
             {
                 case VelopackLogLevel.Trace: return LogLevel.Trace;
                 case VelopackLogLevel.Debug: return LogLevel.Debug;
-                case VelopackLogLevel.Info: return LogLevel.Info;
+                case VelopackLogLevel.Information: return LogLevel.Info;
                 case VelopackLogLevel.Warning: return LogLevel.Warn;
                 case VelopackLogLevel.Error: return LogLevel.Error;
-                case VelopackLogLevel.Fatal: return LogLevel.Fatal;
+                case VelopackLogLevel.Critical: return LogLevel.Fatal;
                 // Unknown levels fall back to Info, so they are logged but never reach the Sentry
                 // target, which sends Error and above only.
                 default: return LogLevel.Info;

@@ -709,6 +709,14 @@ namespace BeltaDex.Providers
         }
 
         /// <summary>
+        /// The current settings as a web view message, the state a UI change is applied against.
+        /// </summary>
+        public AgentModel.Model.WebViewAdapter.Webview2.WebViewMessage GetWebviewMessage()
+        {
+            return new AgentModel.Model.WebViewAdapter.Webview2.WebViewMessage { Data = GetAgentSetting() };
+        }
+
+        /// <summary>
         /// This method retrieves the agent setting json
         /// </summary>
         /// <returns>Agent setting in json format</returns>

@@ -1,0 +1,8 @@
+namespace BeltaDex.Scheduler.Interfaces
+{
+    public interface ILocalCollectScheduler
+    {
+        void InitializeLocalCollectSchedule();
+        void Stop();
+    }
+}

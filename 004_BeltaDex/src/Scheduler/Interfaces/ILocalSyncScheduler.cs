@@ -1,0 +1,9 @@
+namespace BeltaDex.Scheduler.Interfaces
+{
+    public interface ILocalSyncScheduler
+    {
+        void InitializeLocalSyncSchedule();
+        void RequestSyncNow();
+        void Stop();
+    }
+}

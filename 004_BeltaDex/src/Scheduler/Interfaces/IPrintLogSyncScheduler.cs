@@ -1,0 +1,7 @@
+namespace BeltaDex.Scheduler.Interfaces
+{
+    public interface IPrintLogSyncScheduler
+    {
+        void InitializePrintLogSyncSchedule();
+    }
+}
