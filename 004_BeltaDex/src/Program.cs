@@ -48,7 +48,6 @@ using NuGet.Versioning;
 using System.Net.Http;
 using Velopack.Sources;
 using HiraClient;
-using ApiClient;
 using APIClient;
 using System.Net.Security;
 using BeltaDex.CustomControls;

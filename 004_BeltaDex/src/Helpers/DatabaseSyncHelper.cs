@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Repository.Interfaces;
-using Repository.Repositories;
+using Repository;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.Threading;
 using System.Threading.Tasks;
-using AgentModel.Definition;
 using NLog;
 
 namespace BeltaDex.Helpers

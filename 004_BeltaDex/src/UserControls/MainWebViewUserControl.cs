@@ -1,9 +1,7 @@
 using APIClient.Helpers;
 using APIClient.Interfaces;
 using AgentModel.Common;
-using AgentModel.Enums;
 using AgentModel.Interfaces;
-using AgentModel.LabelPrinter;
 using AgentModel.Model;
 using AgentModel.Model.API;
 using AgentModel.Model.API.Responses.DrugInfo;
