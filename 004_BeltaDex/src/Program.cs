@@ -800,7 +800,7 @@ namespace BeltaDex
                             ApiHost = settings.GetApiHost(),
                             AccessToken = settings.GetAccessToken(),
                         },
-                        clientFactory: () => ReferenceHttpClient);
+                        httpClient: () => ReferenceHttpClient);
                 }).As<PushQuery.Reference.IReferenceDataSource>().SingleInstance();
 
                 // Slice 5: drug policy reference (약가기준) + recall flags.

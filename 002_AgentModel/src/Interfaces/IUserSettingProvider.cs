@@ -57,6 +57,7 @@ namespace AgentModel.Interfaces
         void SetAuthenticationToken(string authenticationToken);
         string GetAgentSetting();
         AgentModel.Model.WebViewAdapter.Webview2.WebViewMessage GetWebviewMessage();
+        int GetDrugImageCacheExpiryDays();
         void SetAgentSetting(string agentSetting);
         string GetPrintLanguageCode();
         void SetPrintLanguageCode(string languageCode);

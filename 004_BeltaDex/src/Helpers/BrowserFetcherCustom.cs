@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace BeltaDex.Helpers
@@ -16,6 +17,10 @@ namespace BeltaDex.Helpers
         public string FolderPath { get; set; }
         public string ExecutablePath { get; set; }
         public bool Local { get; set; }
+        /// <summary>
+        /// Where the revision's archive would be downloaded from; null, since nothing is.
+        /// </summary>
+        public string Url { get; set; }
     }
 
     /// <summary>
@@ -66,7 +71,7 @@ namespace BeltaDex.Helpers
         /// <summary>
         /// Gives the local revision; without a system Chromium it fails instead of downloading.
         /// </summary>
-        public Task<ChromiumFetchResult> DownloadAsync(string revision)
+        public Task<ChromiumFetchResult> DownloadAsync(string revision, CancellationToken cancellationToken = default)
         {
             var info = RevisionInfo(revision);
             if (!info.Local)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -8,6 +9,7 @@ using PdfiumViewer;
 using PdfSharpCore.Pdf.IO;
 
 using PuppeteerSharp;
+using PuppeteerSharp.Media;
 using System.IO;
 using System.Drawing;
 using System.Drawing.Printing;
@@ -621,6 +623,75 @@ namespace BeltaDex.Helpers
             {
                 logger.Warn(ex, "Failed to retrieve hard margins for printer '{PrinterName}'. Assuming printer is not borderless.", defaultPageSettings.PrinterSettings?.PrinterName);
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Renders each HTML page in the shared headless Chromium and joins the results into one
+        /// PDF of the guide's paper size (A4 for A4 guides, A5 otherwise), without margins. A
+        /// closed target is reported to PuppeteerHost, so repeated failures restart Chromium.
+        /// </summary>
+        public static async Task<byte[]> GeneratePdfByPuppeteerSharp(
+            List<string> htmlPages,
+            AgentModel.Model.MedicationGuideType medicationGuideType,
+            AgentModel.Model.NamedPipe.RalvitraRequest ralvitraRequest,
+            bool landscape,
+            bool isInternetAvailable,
+            bool printBackground)
+        {
+            var pdfOptions = new PdfOptions
+            {
+                Format = MedicationGuideTypeHelper.IsA4(medicationGuideType) ? PaperFormat.A4 : PaperFormat.A5,
+                Landscape = landscape,
+                PrintBackground = printBackground,
+                MarginOptions = new PuppeteerSharp.Media.MarginOptions { Top = "0", Bottom = "0", Left = "0", Right = "0" }
+            };
+
+            var browser = await PuppeteerHost.GetBrowserAsync(isInternetAvailable, logger);
+            IPage page = null;
+            try
+            {
+                page = await CreatePageWithTimeoutAsync(browser, 10000);
+
+                using var merged = new PdfSharpCore.Pdf.PdfDocument();
+                foreach (var html in htmlPages)
+                {
+                    await page.SetContentAsync(html);
+                    await WaitForImagesLoadAsync(page);
+                    byte[] pagePdf = await page.PdfDataAsync(pdfOptions);
+
+                    using var pageStream = new MemoryStream(pagePdf);
+                    using var pageDocument = PdfReader.Open(pageStream, PdfDocumentOpenMode.Import);
+                    foreach (var pdfPage in pageDocument.Pages)
+                    {
+                        merged.AddPage(pdfPage);
+                    }
+                }
+
+                using var outputStream = new MemoryStream();
+                merged.Save(outputStream, false);
+                PuppeteerHost.ReportSuccess();
+                logger.Info($"PDF generated for {ralvitraRequest?.PatientName}: {htmlPages.Count} HTML page(s), {merged.PageCount} PDF page(s), {pdfOptions.Format}");
+                return outputStream.ToArray();
+            }
+            catch (TargetClosedException)
+            {
+                PuppeteerHost.ReportTargetClosed(logger);
+                throw;
+            }
+            finally
+            {
+                if (page != null)
+                {
+                    try
+                    {
+                        await page.CloseAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Warn(ex, "Failed to close the PDF page.");
+                    }
+                }
             }
         }
 

@@ -1,6 +1,7 @@
 using APIClient.Helpers;
 using APIClient.Interfaces;
 using AgentModel.Common;
+using AgentModel.Enums;
 using AgentModel.Interfaces;
 using AgentModel.Model;
 using AgentModel.Model.API;
