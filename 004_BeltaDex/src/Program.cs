@@ -746,7 +746,7 @@ namespace BeltaDex
 
                 // HIRA API 클라이언트 등록 (just-in-time 약가 조회용)
                 // 생성자가 ILogger<HiraApiClient>를 요구하므로 컨테이너 해석으로 주입하고, 타임아웃만 기존 값 유지
-                builder.Register(c => new HiraApiClient(c.Resolve<ILogger<HiraApiClient>>(), 120))
+                builder.Register(c => new HiraApiClient(c.Resolve<ILogger<HiraApiClient>>(), 120) { BaseUrl = Properties.Settings.Default.HiraBaseUrl })
                     .AsSelf()
                     .InstancePerLifetimeScope();
 

@@ -654,7 +654,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/download/font/NanumBarunGothic.exe")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/files/NanumBarunGothic.exe")]
         public string FontDownloadUrl {
             get {
                 return ((string)(this["FontDownloadUrl"]));
@@ -672,7 +672,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/download/webview2/win7/x86")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/files/webview2-win7-x86.zip")]
         public string WebView2RuntimeX86DownloadUrl {
             get {
                 return ((string)(this["WebView2RuntimeX86DownloadUrl"]));
@@ -681,7 +681,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/download/webview2/win7/x64")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/files/webview2-win7-x64.zip")]
         public string WebView2RuntimeX64DownloadUrl {
             get {
                 return ((string)(this["WebView2RuntimeX64DownloadUrl"]));
@@ -690,7 +690,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/download/webview2/x86")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/files/webview2-x86.zip")]
         public string Win10WebView2RuntimeX86DownloadUrl {
             get {
                 return ((string)(this["Win10WebView2RuntimeX86DownloadUrl"]));
@@ -699,7 +699,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/download/webview2/x64")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/files/webview2-x64.zip")]
         public string Win10WebView2RuntimeX64DownloadUrl {
             get {
                 return ((string)(this["Win10WebView2RuntimeX64DownloadUrl"]));
@@ -708,7 +708,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/download/webview2/arm64")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/files/webview2-arm64.zip")]
         public string Win10WebView2RuntimeArm64DownloadUrl {
             get {
                 return ((string)(this["Win10WebView2RuntimeArm64DownloadUrl"]));
@@ -717,7 +717,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/app/")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/home")]
         public string HomePageUrl {
             get {
                 return ((string)(this["HomePageUrl"]));
@@ -735,7 +735,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/support")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/home")]
         public string AdvertisementRemoteSupportUrl {
             get {
                 return ((string)(this["AdvertisementRemoteSupportUrl"]));
@@ -798,7 +798,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/auth/signin")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/auth/signin")]
         public string APIAuthSigninEndpoint {
             get {
                 return ((string)(this["APIAuthSigninEndpoint"]));
@@ -807,7 +807,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/auth/migration/signin")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/auth/migration-signin")]
         public string APIAuthMigrationSigninEndpoint {
             get {
                 return ((string)(this["APIAuthMigrationSigninEndpoint"]));
@@ -816,7 +816,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/auth/refresh")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/auth/refresh")]
         public string APIAuthRefreshEndpoint {
             get {
                 return ((string)(this["APIAuthRefreshEndpoint"]));
@@ -825,7 +825,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/auth/tokens")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/auth/ralvitra-tokens")]
         public string APIAuthRalvitraTokensEndpoint {
             get {
                 return ((string)(this["APIAuthRalvitraTokensEndpoint"]));
@@ -834,7 +834,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/license/issue")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/license/issue")]
         public string APILicenseIssueEndpoint {
             get {
                 return ((string)(this["APILicenseIssueEndpoint"]));
@@ -843,7 +843,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/license/refresh")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/license/refresh")]
         public string APILicenseRefreshEndpoint {
             get {
                 return ((string)(this["APILicenseRefreshEndpoint"]));
@@ -852,7 +852,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/druginfo/db/update")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/druginfo/db/update")]
         public string APIUpdateDbDrugEndpoint {
             get {
                 return ((string)(this["APIUpdateDbDrugEndpoint"]));
@@ -861,7 +861,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/druginfo/db/delta")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/me/druginfo/delta")]
         public string APIDrugDbDeltaChangesEndpoint {
             get {
                 return ((string)(this["APIDrugDbDeltaChangesEndpoint"]));
@@ -870,7 +870,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/me")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/me")]
         public string APIQueryUserInfoEndpoint {
             get {
                 return ((string)(this["APIQueryUserInfoEndpoint"]));
@@ -879,7 +879,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/me/dashboard")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/dashboard")]
         public string APIDashboardEndpoint {
             get {
                 return ((string)(this["APIDashboardEndpoint"]));
@@ -888,7 +888,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/me/image/logo")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/me/image/logo")]
         public string APIQueryUserLogoImageEndpoint {
             get {
                 return ((string)(this["APIQueryUserLogoImageEndpoint"]));
@@ -897,7 +897,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/me/image/stamp")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/me/image/stamp")]
         public string APIQueryUserStampImageEndpoint {
             get {
                 return ((string)(this["APIQueryUserStampImageEndpoint"]));
@@ -906,7 +906,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/personaldb/check")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/me/personal-db/check")]
         public string APICheckPersonalDbEndpoint {
             get {
                 return ((string)(this["APICheckPersonalDbEndpoint"]));
@@ -915,7 +915,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/personaldb/download")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/me/personal-db/download")]
         public string APIDownloadPersonalDbEndpoint {
             get {
                 return ((string)(this["APIDownloadPersonalDbEndpoint"]));
@@ -924,7 +924,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/druginfo/blob/image/pill/encoded/{productCode}")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/druginfo/blob/image/pill/encoded/{productCode}")]
         public string APIDrugInfoBlobImageEndpoint {
             get {
                 return ((string)(this["APIDrugInfoBlobImageEndpoint"]));
@@ -933,7 +933,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/druginfo/blob/image/pill/encoded/{productCode}/edi/{ediCode}/biz/{bizNo}")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/druginfo/blob/image/pill/encoded/edi/{bizNo}/{ediCode}/{productCode}")]
         public string APIDrugInfoBlobImageByEdiCodeEndpoint {
             get {
                 return ((string)(this["APIDrugInfoBlobImageByEdiCodeEndpoint"]));
@@ -942,7 +942,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/health")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/health")]
         public string APIHealthCheckEndpoint {
             get {
                 return ((string)(this["APIHealthCheckEndpoint"]));
@@ -951,7 +951,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/device/settings/sync-status")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/settings-sync/status")]
         public string APISettingsSyncStatusEndpoint {
             get {
                 return ((string)(this["APISettingsSyncStatusEndpoint"]));
@@ -960,7 +960,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/device/settings/sync-status/update")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/settings-sync/update")]
         public string APIUpdateSyncStatusEndpoint {
             get {
                 return ((string)(this["APIUpdateSyncStatusEndpoint"]));
@@ -969,7 +969,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/me/print-options")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/me/print-options")]
         public string APIPullPrintOptionsEndpoint {
             get {
                 return ((string)(this["APIPullPrintOptionsEndpoint"]));
@@ -978,7 +978,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/device/register")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/devices/register")]
         public string APIDeviceRegistrationEndpoint {
             get {
                 return ((string)(this["APIDeviceRegistrationEndpoint"]));
@@ -987,7 +987,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/device/release-version")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/devices/release-version")]
         public string APIUpdateDeviceReleaseVersionEndpoint {
             get {
                 return ((string)(this["APIUpdateDeviceReleaseVersionEndpoint"]));
@@ -996,7 +996,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/print-log")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/print-logs")]
         public string APIPrintLogEndpoint {
             get {
                 return ((string)(this["APIPrintLogEndpoint"]));
@@ -1005,7 +1005,7 @@ namespace BeltaDex.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("/api/v1/print-log/batch")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/api/print-logs/batch")]
         public string APIPrintLogBatchEndpoint {
             get {
                 return ((string)(this["APIPrintLogBatchEndpoint"]));
