@@ -82,5 +82,14 @@ namespace AgentModel.Interfaces
         void SetNumberOfMedicineKindsQuantityLimit(int value);
         int GetTotalCountOfPowderAndSyrupsQuantityLimit();
         void SetTotalCountOfPowderAndSyrupsQuantityLimit(int value);
+        bool IsUserTokenAvailable();
+        bool GetTotalCountOfMedicineChecked();
+        void SetTotalCountOfMedicineChecked(bool value);
+        bool GetTotalDosingDateChecked();
+        void SetTotalDosingDateChecked(bool value);
+        bool GetNumberOfMedicineKindsChecked();
+        void SetNumberOfMedicineKindsChecked(bool value);
+        bool GetTotalCountOfPowderAndSyrupsChecked();
+        void SetTotalCountOfPowderAndSyrupsChecked(bool value);
     }
 }

@@ -8,8 +8,8 @@ using AgentModel.Common;
 using AgentModel.Events;
 using AgentModel.Interfaces;
 using APIClient.Interfaces;
-using BeltaDex.Common;
 using BeltaDex.CustomControls;
+using BeltaDex.Handler;
 using BeltaDex.Helpers;
 using BeltaDex.Scheduler.Interfaces;
 using BeltaDex.Security.Interfaces;
@@ -17,7 +17,7 @@ using BeltaDex.UserControls;
 using BeltaDex.WebView;
 using NLog;
 using SignalRClientCore;
-using ZenroZo.Request;
+using AgentModel.Model.NamedPipe;
 using TabName = BeltaDex.UserControls.MainWebViewUserControl.TabName;
 
 namespace BeltaDex
@@ -44,7 +44,7 @@ namespace BeltaDex
         private readonly Dictionary<TabName, CustomButton> tabButtons = new Dictionary<TabName, CustomButton>();
 
         private readonly IUserSettingProvider userSettingProvider;
-        private readonly IRxEventHandler rxEventHandler;
+        private readonly RxEventHandler rxEventHandler;
         private LoginForm loginForm;
         private ITokenService tokenService;
         private ILocalCollectScheduler localCollectScheduler;
@@ -59,7 +59,8 @@ namespace BeltaDex
         public MainForm()
         {
             userSettingProvider = ServiceResolver.Resolve<IUserSettingProvider>();
-            rxEventHandler = ServiceResolver.Resolve<IRxEventHandler>();
+            // The status events are raised by the handler class, not declared on IRxEventHandler.
+            rxEventHandler = (RxEventHandler)ServiceResolver.Resolve<IRxEventHandler>();
 
             SuspendLayout();
             FormBorderStyle = FormBorderStyle.None;
@@ -159,7 +160,7 @@ namespace BeltaDex
             }
 
             isSignedIn = false;
-            tokenService?.Dispose();
+            (tokenService as IDisposable)?.Dispose();
             tokenService = null;
 
             if (loginForm == null || loginForm.IsDisposed)
@@ -480,7 +481,7 @@ namespace BeltaDex
                 signalRClientService?.Stop();
                 localCollectScheduler?.Stop();
                 localSyncScheduler?.Stop();
-                tokenService?.Dispose();
+                (tokenService as IDisposable)?.Dispose();
                 tokenService = null;
                 (cachedPillImageBlobWriteQueue as IDisposable)?.Dispose();
                 cachedPillImageBlobWriteQueue = null;
