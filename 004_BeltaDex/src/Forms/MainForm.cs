@@ -338,13 +338,15 @@ namespace BeltaDex
         // ------------------------------------------------------------------
         // Events
         // ------------------------------------------------------------------
+        /// <summary>A licence that is not valid is reported with the token service's status text.</summary>
         private void RxEventHandler_LicenseStatusChanged(object sender, LicenseStatusChangedEvent e)
         {
             logger.Info($"License status changed: valid={e.IsValid}, offline={e.IsOffline}, {e.Message}");
             if (e.IsValid) return;
 
-            if (e.IsOffline) ToastNotificationManager.ShowWarning(e.Message, 5000);
-            else ToastNotificationManager.ShowError(e.Message, 5000);
+            string status = tokenService?.GetLicenseStatus() ?? e.Message;
+            if (e.IsOffline) ToastNotificationManager.ShowWarning(status, 5000);
+            else ToastNotificationManager.ShowError(status, 5000);
         }
 
         private void RxEventHandler_AccessRefreshTokenStatusChanged(object sender, AccessRefreshTokenStatusChangedEvent e)
@@ -394,22 +396,25 @@ namespace BeltaDex
         }
 
         /// <summary>
-        /// Prints a received request. Nothing is printed without a signed-in user and a valid
-        /// licence.
+        /// Hook for the print job of a received request (the ERP print path). Nothing is printed
+        /// without a signed-in user and a valid licence.
         /// </summary>
-        private async Task ProcessPrintRequestAsync(RalvitraRequest request)
+        private Task ProcessPrintRequestAsync(RalvitraRequest request)
         {
-            if (!isSignedIn || tokenService == null || !tokenService.IsLicenseValid())
+            if (!isSignedIn || tokenService == null)
             {
-                logger.Warn("Print request refused: no signed-in user or no valid license");
-                ToastNotificationManager.ShowError(tokenService?.GetLicenseStatus() ?? "로그인이 필요합니다.", 3000);
-                return;
+                logger.Warn("Print request ignored: no user is signed in");
+                return Task.CompletedTask;
+            }
+            if (!tokenService.IsLicenseValid())
+            {
+                logger.Warn("Print request refused: the license is not valid");
+                ToastNotificationManager.ShowError(tokenService.GetLicenseStatus(), 3000);
+                return Task.CompletedTask;
             }
 
-            // Hook for the print job: the request goes through the same rendering and printing
-            // path as the test page.
-            logger.Info("Print request received");
-            await Task.CompletedTask;
+            logger.Info("Print request received; the ERP print job is not wired to the printer here yet");
+            return Task.CompletedTask;
         }
 
         private void DatabaseSyncHelper_DrugInfoDatabaseSynchronized()
