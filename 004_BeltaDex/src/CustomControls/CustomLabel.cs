@@ -6,7 +6,7 @@ namespace BeltaDex.CustomControls
 {
     /// <summary>
     /// A label drawn character by character with extra letter spacing. LetterSpacing is in
-    /// hundredths of the font's em size (-5 tightens each gap by 5 % of the font height).
+    /// thousandths of the font's em size (tracking: -5 narrows each gap by 0.5 % of the font size).
     /// TotalWidth is the width of the spaced text as last measured.
     /// </summary>
     public class CustomLabel : Label
@@ -34,15 +34,15 @@ namespace BeltaDex.CustomControls
             SetStyle(ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.SupportsTransparentBackColor, true);
         }
 
-        private float SpacingPx => Font.SizeInPoints * 96f / 72f * letterSpacing / 100f;
+        private float SpacingPx => Font.SizeInPoints * 96f / 72f * letterSpacing / 1000f;
 
-        private float MeasureSpaced(Graphics g)
+        private float MeasureSpaced()
         {
             float width = 0;
             string text = Text ?? string.Empty;
             for (int i = 0; i < text.Length; i++)
             {
-                width += TextRenderer.MeasureText(g, text[i].ToString(), Font, Size.Empty, TextFormatFlags.NoPadding).Width;
+                width += TextRenderer.MeasureText(text[i].ToString(), Font, Size.Empty, TextFormatFlags.NoPadding).Width;
                 if (i < text.Length - 1) width += SpacingPx;
             }
             return Math.Max(0, width);
@@ -50,10 +50,7 @@ namespace BeltaDex.CustomControls
 
         public override Size GetPreferredSize(Size proposedSize)
         {
-            using (var g = CreateGraphics())
-            {
-                TotalWidth = MeasureSpaced(g);
-            }
+            TotalWidth = MeasureSpaced();
             return new Size((int)Math.Ceiling(TotalWidth) + Padding.Horizontal, Font.Height + Padding.Vertical);
         }
 
