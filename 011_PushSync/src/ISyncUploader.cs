@@ -7,18 +7,6 @@ using System.Threading.Tasks;
 namespace PushSync
 {
 	/// <summary>
-	/// 약국 자료를 서버 /push/sync/* 로 올린다. 실패는 <see cref="SyncUploadException"/>.
-	/// </summary>
-	public interface ISyncUploader
-	{
-		Task<SyncUploadResult> UploadWarehousingsAsync(string institutionNo, IReadOnlyList<RawWarehousing> rows, CancellationToken ct = default);
-		Task<SyncUploadResult> UploadClaimsAsync(string institutionNo, ClaimBatch batch, CancellationToken ct = default);
-		Task<SyncUploadResult> UploadCollectSchedulesAsync(string institutionNo, IReadOnlyList<CollectSchedule> rows, CancellationToken ct = default);
-		Task<SyncUploadResult> UploadCertificateMetaAsync(string institutionNo, CertificateMetaPayload meta, CancellationToken ct = default);
-		Task<SyncUploadResult> UploadConsentsAsync(string institutionNo, IReadOnlyList<DataConsent> rows, IReadOnlyList<DataConsentHistory> history, CancellationToken ct = default);
-	}
-
-	/// <summary>
 	/// 🆕 서버 주소(과 토큰). <see cref="HttpSyncUploader"/>가 요청마다 이 값을 받아 쓴다.
 	/// </summary>
 	public class SyncEndpoint
