@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using HiraClient;
 using HiraClient.Models;
@@ -12,38 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Starts stubs/StandInServer on 127.0.0.1:5080 (or $STANDIN_PORT) unless something already listens there.</summary>
-    public sealed class StandInServerFixture : IDisposable
-    {
-        public static readonly string Port = Environment.GetEnvironmentVariable("STANDIN_PORT") ?? "5080";
-        public static readonly string HiraBaseUrl = $"http://127.0.0.1:{Port}/hira";
-        private readonly Process _server;
-
-        public StandInServerFixture()
-        {
-            if (IsUp()) return;
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "StandInServer"))) dir = dir.Parent;
-            var project = Path.Combine(dir.FullName, "stubs", "StandInServer");
-            var dll = Path.Combine(project, "bin", "Debug", "net10.0", "StandInServer.dll");
-            if (!File.Exists(dll)) Process.Start(new ProcessStartInfo("dotnet", $"build \"{project}\"") { UseShellExecute = false }).WaitForExit();
-            _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{Port}") { UseShellExecute = false });
-            for (int i = 0; i < 150 && !IsUp(); i++) Thread.Sleep(200);
-        }
-
-        private static bool IsUp()
-        {
-            try { using (new TcpClient("127.0.0.1", int.Parse(Port))) return true; }
-            catch (SocketException) { return false; }
-        }
-
-        public void Dispose()
-        {
-            if (_server != null && !_server.HasExited) _server.Kill();
-        }
-    }
-
-    public class HiraTests : IClassFixture<StandInServerFixture>
+    public class HiraTests
     {
         // tests/data/hira: a self-made test certificate (CN=TEST-PHARMACY-0001), key encrypted with PBES2/SEED, password test1234!
         private static HiraCertificateMaterial TestCertificate(string password)
@@ -59,7 +25,7 @@ namespace Tests
         }
 
         private static HiraApiClient Client() =>
-            new HiraApiClient(NullLogger<HiraApiClient>.Instance, 30) { BaseUrl = StandInServerFixture.HiraBaseUrl };
+            new HiraApiClient(NullLogger<HiraApiClient>.Instance, 30) { BaseUrl = StandInServerFixture.EnsureStarted() + "/hira" };
 
         [Fact]
         public async Task Login_ThenQueries_GiveTheRowsOfThePeriodAsked()
