@@ -615,7 +615,7 @@ namespace BeltaDex
                         if (!WebView2RuntimeManager.IsRuntimeReady())
                         {
                             WebView2RuntimeManager.EnsureRuntimeAsync(
-                                progress: SplashForm.UpdateStatusSafe
+                                updateStatus: SplashForm.UpdateStatusSafe
                             ).GetAwaiter().GetResult();
                         }
                     }

@@ -8,6 +8,7 @@ using AgentModel.Common;
 using AgentModel.Events;
 using AgentModel.Interfaces;
 using APIClient.Interfaces;
+using BeltaDex.Common;
 using BeltaDex.CustomControls;
 using BeltaDex.Handler;
 using BeltaDex.Helpers;
