@@ -670,286 +670,7 @@ namespace BeltaDex
                     }
                 });
 
-                logger.Info("Building dependency injection container");
-                var builder = new ContainerBuilder();
-
-                logger.Info("Registering AppDBContext");
-                // Each DB context initialises its database on first activation, once per lifetime
-                // scope.
-                builder.RegisterType<AppDBContext>().AsSelf().OnActivated(e =>
-                {
-                    logger.Info("Initializing application database");
-                    e.Instance.InitDatabase();
-                }).InstancePerLifetimeScope();
-
-                logger.Info("Registering DrugInfoDBContext");
-                builder.RegisterType<DrugInfoDBContext>().AsSelf().OnActivated(e =>
-                {
-                    logger.Info("Initializing drug info information database");
-                    e.Instance.InitDatabase();
-                }).InstancePerLifetimeScope();
-
-                logger.Info("Registering PersonalDBContext");
-                builder.RegisterType<PersonalDBContext>().AsSelf().OnActivated(e =>
-                {
-                    logger.Info("Initializing personal information database");
-                    string dbPath = PersonalDBContext.PersonalDBFilePath;
-
-                    // A personal database file that fails validation is deleted before
-                    // InitDatabase runs, so the database is created again from empty.
-                    if (System.IO.File.Exists(dbPath))
-                    {
-                        if (!Utils.FileHelper.IsValidDatabaseFile(dbPath))
-                        {
-                            logger.Warn("Personal database is corrupted. Recreating database.");
-                            System.IO.File.Delete(dbPath);
-                        }
-                    }
-
-                    e.Instance.InitDatabase();
-                }).InstancePerLifetimeScope();
-
-                logger.Info("Registering repositories and services");
-                builder.RegisterType<DrugInfoSynchronizeRepository>().As<IDrugInfoSynchronizeRepository>()
-                    .InstancePerLifetimeScope();
-
-                logger.Info("Registering PushPushLocalDBContext");
-                builder.RegisterType<AgentModel.Model.PushPush.PushPushLocalDBContext>().AsSelf().OnActivated(e =>
-                {
-                    logger.Info("Initializing pushpush local database");
-                    e.Instance.InitDatabase();
-                }).InstancePerLifetimeScope();
-
-                builder.RegisterType<PersonalSynchronizeRepository>().As<IPersonalSynchronizeRepository>()
-                    .InstancePerLifetimeScope();
-
-                // The recall identity-asset blob store (file + SQLite-index, user-data local bootstrap)
-                // and its delta-change log (device_change_logs outbox). Registered as local repositories
-                // (NOT AgentModel services — distinct from admin-ui's recall_index, not a clone of
-                // V2RecallIndexService). The blobstore's pill-axes-version source is the existing
-                // IRalviTraApiClient, injected as IRalviTraApiReader for the on-demand bootstrap.
-                builder.RegisterType<CachedPillImageBlobRepository>().As<ICachedPillImageBlobRepository>()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PersonalDeltaChangeLogRepository>().As<IPersonalDeltaChangeLogRepository>()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PrintRequestSyncLogRepository>().As<IPrintRequestSyncLogRepository>()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<LocalCertificateRepository>().As<ILocalCertificateRepository>()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<DataConsentRepository>().As<IDataConsentRepository>()
-                    .InstancePerLifetimeScope();
-
-                // 로깅 서비스 등록
-                builder.RegisterGeneric(typeof(Logger<>))
-                    .As(typeof(ILogger<>))
-                    .InstancePerLifetimeScope();
-
-                // HIRA API 클라이언트 등록 (just-in-time 약가 조회용)
-                // 생성자가 ILogger<HiraApiClient>를 요구하므로 컨테이너 해석으로 주입하고, 타임아웃만 기존 값 유지
-                builder.Register(c => new HiraApiClient(c.Resolve<ILogger<HiraApiClient>>(), 120) { BaseUrl = Properties.Settings.Default.HiraBaseUrl })
-                    .AsSelf()
-                    .InstancePerLifetimeScope();
-
-                // info.hira.or.kr TLS certificate issuer verifier for HIRA session setup
-                builder.RegisterType<HiraClient.HiraCertificateVerifier>()
-                    .As<HiraClient.IHiraCertificateVerifier>()
-                    .InstancePerLifetimeScope();
-
-                // ----- Claims collection (HIRA purchase-details pull) -----
-                builder.RegisterType<PushCollect.LocalCertificateService>().AsSelf()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PushCollect.HiraSessionOpener>().AsSelf()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PushCollect.ClaimStore>().AsSelf()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PushCollect.ClaimCollector>().AsSelf()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PushCollect.WarehousingCollector>().AsSelf()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PushCollect.CollectTickRunner>().AsSelf()
-                    .InstancePerLifetimeScope();
-
-                builder.RegisterType<PushQuery.WarehousingQueryService>().AsSelf()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PushQuery.ExpirationQueryService>().AsSelf()
-                    .InstancePerLifetimeScope();
-
-                // Local browse views (local-first receiving / disposal slices 4a+4b). IPC-only,
-                // resolved per request inside ExecuteQueryEndpointInternalAsync — mirrors the
-                // WarehousingQueryService registration above.
-                builder.RegisterType<PushQuery.ClaimQueryService>().AsSelf()
-                    .InstancePerLifetimeScope();
-                // Live (re-derived) disposal — the success-claims slice (slice 5).
-                builder.RegisterType<PushQuery.ClaimLiveService>().AsSelf()
-                    .InstancePerLifetimeScope();
-
-                // Reference-data slice (development/reference/type-tree-spec.md):
-                // PC-local SQLite cache populated on demand; a successful pull
-                // overwrites that device's rows only. Token + host are read through
-                // lambdas so the source tracks the user's current login session —
-                // never captured once at startup.
-                builder.Register<PushQuery.Reference.IReferenceDataSource>(c =>
-                {
-                    var settings = c.Resolve<IUserSettingProvider>();
-
-                    // Host and token are read through lambdas on every request, so a later login
-                    // or token refresh takes effect even though the instance is a singleton.
-                    return new PushQuery.Reference.HttpReferenceDataSource(
-                        endpoint: () => new PushQuery.Reference.ApiEndpoint
-                        {
-                            ApiHost = settings.GetApiHost(),
-                            AccessToken = settings.GetAccessToken(),
-                        },
-                        httpClient: () => ReferenceHttpClient);
-                }).As<PushQuery.Reference.IReferenceDataSource>().SingleInstance();
-
-                // Slice 5: drug policy reference (약가기준) + recall flags.
-                builder.RegisterType<PushQuery.DrugPriceQueryService>().AsSelf()
-                    .InstancePerLifetimeScope();
-                builder.RegisterType<PushQuery.RecallQueryService>().AsSelf()
-                    .InstancePerLifetimeScope();
-
-                // Process-status freshness context for the claims-list banner (warehousing-spec.md:
-                // "the last successful snapshot time ... kept in the local process metadata").
-                builder.RegisterType<PushQuery.ProcessStatusService>().AsSelf()
-                    .InstancePerLifetimeScope();
-
-                // Manual collection "now" (warehousing-spec.md manual-collection-button):
-                // claim window by 처방·조제일자 + 입고 date window, fanned out per-entity concurrency 1.
-                builder.RegisterType<PushQuery.ManualCollectService>().AsSelf()
-                    .InstancePerLifetimeScope();
-
-                // Collection-controls slice: effective schedule state for the settings screen.
-                builder.RegisterType<PushQuery.CollectScheduleQueryService>().AsSelf()
-                    .InstancePerLifetimeScope();
-
-                // P-12 sync uploader: POSTs /sync/upload with the caller's bearer token.
-                builder.Register<PushSync.ISyncUploader>(c =>
-                {
-                    var settings = c.Resolve<IUserSettingProvider>();
-
-                    return new PushSync.HttpSyncUploader(
-                        endpoint: () => new PushSync.SyncEndpoint
-                        {
-                            ApiHost = settings.GetApiHost(),
-                            AccessToken = settings.GetAccessToken(),
-                        },
-                        clientFactory: () => ReferenceHttpClient);
-                }).As<PushSync.ISyncUploader>().SingleInstance();
-
-                builder.RegisterType<PushSync.SyncWorker>().AsSelf()
-                    .InstancePerLifetimeScope();
-
-                // The user-setting provider is a singleton, because the RxEventHandler singleton
-                // and the lambda-based endpoints depend on it.
-                builder.RegisterType<UserSettingProvider>().As<IUserSettingProvider>()
-                    .SingleInstance();
-                builder.RegisterType<BeltaDex.Scheduler.CachedPillImageBlobWriteQueue>()
-                    .As<BeltaDex.Scheduler.Interfaces.ICachedPillImageBlobWriteQueue>()
-                    .SingleInstance();
-
-                // 새로운 서비스들을 먼저 등록
-                logger.Info("Registering MedicationService and dependencies");
-                builder.RegisterType<Microsoft.Extensions.Logging.LoggerFactory>()
-                    .As<Microsoft.Extensions.Logging.ILoggerFactory>()
-                    .SingleInstance();
-
-                builder.RegisterType<AgentModel.MedicationGuide.RaltavelPrescriptionsMapper>()
-                    .As<AgentModel.Interfaces.IRaltavelPrescriptionsMapper>()
-                    .InstancePerLifetimeScope();
-
-                // MedicationService 먼저 등록 (IDrugInfoSynchronizeRepository, IPersonalSynchronizeRepository, IRaltavelPrescriptionsMapper 의존)
-                builder.RegisterType<MedicationService>().AsSelf().InstancePerLifetimeScope();
-
-                // This is a singleton because its subject and throttle subscription must last for
-                // the whole process. It is resolved on the UI thread so it captures the UI
-                // SynchronizationContext.
-                builder.RegisterType<RxEventHandler>().As<IRxEventHandler>().SingleInstance();
-
-                logger.Info("Configuring API client with settings from application configuration");
-                // API settings are read from Properties.Settings on first resolution and then
-                // frozen for the rest of the process, because this registration is a singleton.
-                builder.Register(c => new ApiConfiguration
-                {
-                    BaseUrl = Properties.Settings.Default.APIHost,
-                    TimeoutMs = Properties.Settings.Default.APITimeoutMs,
-                    IgnoreSslErrors = Properties.Settings.Default.APIIgnoreSslErrors,
-                    AuthSigninEndpoint = Properties.Settings.Default.APIAuthSigninEndpoint,
-                    AuthMigrationSigninEndpoint = Properties.Settings.Default.APIAuthMigrationSigninEndpoint,
-                    LicenseIssueEndpoint = Properties.Settings.Default.APILicenseIssueEndpoint,
-                    LicenseRefreshEndpoint = Properties.Settings.Default.APILicenseRefreshEndpoint,
-                    UpdateDbDrugEndpoint = Properties.Settings.Default.APIUpdateDbDrugEndpoint,
-                    QueryUserInfoEndpoint = Properties.Settings.Default.APIQueryUserInfoEndpoint,
-                    DashboardEndpoint = Properties.Settings.Default.APIDashboardEndpoint,
-                    QueryUserLogoImageEndpoint = Properties.Settings.Default.APIQueryUserLogoImageEndpoint,
-                    QueryUserStampImageEndpoint = Properties.Settings.Default.APIQueryUserStampImageEndpoint,
-                    AuthRalvitraTokensEndpoint = Properties.Settings.Default.APIAuthRalvitraTokensEndpoint,
-                    AuthRefreshEndpoint = Properties.Settings.Default.APIAuthRefreshEndpoint,
-                    NetworkCheckIP = Properties.Settings.Default.NetworkCheckIP,
-                    CheckPersonalDbEndpoint = Properties.Settings.Default.APICheckPersonalDbEndpoint,
-                    DownloadPersonalDbEndpoint = Properties.Settings.Default.APIDownloadPersonalDbEndpoint,
-                    DrugInfoBlobImageEndpoint = Properties.Settings.Default.APIDrugInfoBlobImageEndpoint, // 에이전트가 호출하는 url은 서버DB에 저장된 각 약품의 개별 이미지 url(WEB으로 바로 접근가능한 EX. https://xxx.blob.core.windows.net/product_info/40/upload/img_file/20181130_093418_6383.jpg)이 아닌 API서버경로를 호출하여 이미지 목록을 가져와야함,
-                    HealthCheckEndpoint = Properties.Settings.Default.APIHealthCheckEndpoint,
-                    SettingsSyncStatusEndpoint = Properties.Settings.Default.APISettingsSyncStatusEndpoint,
-                    UpdateSyncStatusEndpoint = Properties.Settings.Default.APIUpdateSyncStatusEndpoint,
-                    PullPrintOptionsEndpoint = Properties.Settings.Default.APIPullPrintOptionsEndpoint,
-                    DeviceRegistrationEndpoint = Properties.Settings.Default.APIDeviceRegistrationEndpoint,
-                    UpdateDeviceReleaseVersionEndpoint = Properties.Settings.Default.APIUpdateDeviceReleaseVersionEndpoint,
-                    DrugDbDeltaChangesEndpoint = Properties.Settings.Default.APIDrugDbDeltaChangesEndpoint,
-                    DrugInfoBlobImageByEdiCodeEndpoint = Properties.Settings.Default.APIDrugInfoBlobImageByEdiCodeEndpoint,
-                    PrintLogEndpoint = Properties.Settings.Default.APIPrintLogEndpoint,
-                    PrintLogBatchEndpoint = Properties.Settings.Default.APIPrintLogBatchEndpoint,
-                }).SingleInstance();
-
-                // NLog 인스턴스 등록
-                builder.Register(c => LogManager.GetCurrentClassLogger())
-                    .As<NLog.ILogger>()
-                    .InstancePerLifetimeScope();
-
-                logger.Info("Registering API client");
-                builder.RegisterType<ApiExecutor>()
-                    .As<APIClient.Interfaces.IApiExecutor>()
-                    .SingleInstance();
-
-                builder.RegisterType<RalviTraApiClient>()
-                    .As<APIClient.Interfaces.IRalviTraApiClient>()
-                    .SingleInstance();
-
-                logger.Info("Registering license service");
-
-                // A new token service is created for every resolution.
-                builder.RegisterType<TokenService>()
-                    .As<BeltaDex.Security.Interfaces.ITokenService>()
-                    .InstancePerDependency();
-
-                logger.Info("Registering MainWebViewUserControl");
-                builder.RegisterType<MainWebViewUserControl>().AsSelf().InstancePerLifetimeScope();
-
-                logger.Info("Registering HiddenWebViewRenderer");
-                builder.RegisterType<HiddenWebViewRenderer>().AsSelf().SingleInstance();
-
-                logger.Info("Registering SignalR client service");
-                builder.RegisterType<SignalRConnectionFactory>().As<ISignalRConnectionFactory>().SingleInstance();
-                builder.RegisterType<SignalRClientService>().AsSelf().SingleInstance();
-
-                logger.Info("Registering Print log sync scheduler");
-                builder.RegisterType<PrintLogSyncScheduler>().As<IPrintLogSyncScheduler>().InstancePerDependency();
-
-                logger.Info("Registering local collect scheduler");
-                builder.RegisterType<LocalCollectScheduler>().As<ILocalCollectScheduler>().SingleInstance();
-
-                logger.Info("Registering local sync scheduler");
-                builder.RegisterType<LocalSyncScheduler>().As<ILocalSyncScheduler>().SingleInstance();
-
-                logger.Info("Registering DatabaseSyncHelper");
-                builder.RegisterType<BeltaDex.Helpers.DatabaseSyncHelper>()
-                    .AsSelf().SingleInstance();
-
-                logger.Info("Registering main application form");
-                builder.RegisterType<MainForm>().AsSelf();
-
-                logger.Info("Building dependency container");
-                Container = builder.Build();
+                Container = BuildContainer();
 
                 // Async void handler: the process may exit before CloseAsyncSafe has finished.
                 Application.ApplicationExit += async (s, e) =>
@@ -1048,6 +769,293 @@ namespace BeltaDex
                 SplashForm.CloseSplashForm();
                 LogManager.Shutdown();
             }
+        }
+
+        /// <summary>
+        /// Registers the program's services; RunApplication builds its container with it (and the tests too).
+        /// </summary>
+        public static IContainer BuildContainer()
+        {
+            logger.Info("Building dependency injection container");
+            var builder = new ContainerBuilder();
+
+            logger.Info("Registering AppDBContext");
+            // Each DB context initialises its database on first activation, once per lifetime
+            // scope.
+            builder.RegisterType<AppDBContext>().AsSelf().OnActivated(e =>
+            {
+                logger.Info("Initializing application database");
+                e.Instance.InitDatabase();
+            }).InstancePerLifetimeScope();
+
+            logger.Info("Registering DrugInfoDBContext");
+            builder.RegisterType<DrugInfoDBContext>().AsSelf().OnActivated(e =>
+            {
+                logger.Info("Initializing drug info information database");
+                e.Instance.InitDatabase();
+            }).InstancePerLifetimeScope();
+
+            logger.Info("Registering PersonalDBContext");
+            builder.RegisterType<PersonalDBContext>().AsSelf().OnActivated(e =>
+            {
+                logger.Info("Initializing personal information database");
+                string dbPath = PersonalDBContext.PersonalDBFilePath;
+
+                // A personal database file that fails validation is deleted before
+                // InitDatabase runs, so the database is created again from empty.
+                if (System.IO.File.Exists(dbPath))
+                {
+                    if (!Utils.FileHelper.IsValidDatabaseFile(dbPath))
+                    {
+                        logger.Warn("Personal database is corrupted. Recreating database.");
+                        System.IO.File.Delete(dbPath);
+                    }
+                }
+
+                e.Instance.InitDatabase();
+            }).InstancePerLifetimeScope();
+
+            logger.Info("Registering repositories and services");
+            builder.RegisterType<DrugInfoSynchronizeRepository>().As<IDrugInfoSynchronizeRepository>()
+                .InstancePerLifetimeScope();
+
+            logger.Info("Registering PushPushLocalDBContext");
+            builder.RegisterType<AgentModel.Model.PushPush.PushPushLocalDBContext>().AsSelf().OnActivated(e =>
+            {
+                logger.Info("Initializing pushpush local database");
+                e.Instance.InitDatabase();
+            }).InstancePerLifetimeScope();
+
+            builder.RegisterType<PersonalSynchronizeRepository>().As<IPersonalSynchronizeRepository>()
+                .InstancePerLifetimeScope();
+
+            // The recall identity-asset blob store (file + SQLite-index, user-data local bootstrap)
+            // and its delta-change log (device_change_logs outbox). Registered as local repositories
+            // (NOT AgentModel services — distinct from admin-ui's recall_index, not a clone of
+            // V2RecallIndexService). The blobstore's pill-axes-version source is the existing
+            // IRalviTraApiClient, injected as IRalviTraApiReader for the on-demand bootstrap.
+            builder.RegisterType<CachedPillImageBlobRepository>().As<ICachedPillImageBlobRepository>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PersonalDeltaChangeLogRepository>().As<IPersonalDeltaChangeLogRepository>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PrintRequestSyncLogRepository>().As<IPrintRequestSyncLogRepository>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<LocalCertificateRepository>().As<ILocalCertificateRepository>()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<DataConsentRepository>().As<IDataConsentRepository>()
+                .InstancePerLifetimeScope();
+
+            // 로깅 서비스 등록
+            builder.RegisterGeneric(typeof(Logger<>))
+                .As(typeof(ILogger<>))
+                .InstancePerLifetimeScope();
+
+            // HIRA API 클라이언트 등록 (just-in-time 약가 조회용)
+            // 생성자가 ILogger<HiraApiClient>를 요구하므로 컨테이너 해석으로 주입하고, 타임아웃만 기존 값 유지
+            builder.Register(c => new HiraApiClient(c.Resolve<ILogger<HiraApiClient>>(), 120) { BaseUrl = Properties.Settings.Default.HiraBaseUrl })
+                .AsSelf()
+                .InstancePerLifetimeScope();
+
+            // info.hira.or.kr TLS certificate issuer verifier for HIRA session setup
+            builder.RegisterType<HiraClient.HiraCertificateVerifier>()
+                .As<HiraClient.IHiraCertificateVerifier>()
+                .InstancePerLifetimeScope();
+
+            // ----- Claims collection (HIRA purchase-details pull) -----
+            builder.RegisterType<PushCollect.LocalCertificateService>().AsSelf()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PushCollect.HiraSessionOpener>().AsSelf()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PushCollect.ClaimStore>().AsSelf()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PushCollect.ClaimCollector>().AsSelf()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PushCollect.WarehousingCollector>().AsSelf()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PushCollect.CollectTickRunner>().AsSelf()
+                .InstancePerLifetimeScope();
+
+            builder.RegisterType<PushQuery.WarehousingQueryService>().AsSelf()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PushQuery.ExpirationQueryService>().AsSelf()
+                .InstancePerLifetimeScope();
+
+            // Local browse views (local-first receiving / disposal slices 4a+4b). IPC-only,
+            // resolved per request inside ExecuteQueryEndpointInternalAsync — mirrors the
+            // WarehousingQueryService registration above.
+            builder.RegisterType<PushQuery.ClaimQueryService>().AsSelf()
+                .InstancePerLifetimeScope();
+            // Live (re-derived) disposal — the success-claims slice (slice 5).
+            builder.RegisterType<PushQuery.ClaimLiveService>().AsSelf()
+                .InstancePerLifetimeScope();
+
+            // Reference-data slice (development/reference/type-tree-spec.md):
+            // PC-local SQLite cache populated on demand; a successful pull
+            // overwrites that device's rows only. Token + host are read through
+            // lambdas so the source tracks the user's current login session —
+            // never captured once at startup.
+            builder.Register<PushQuery.Reference.IReferenceDataSource>(c =>
+            {
+                var settings = c.Resolve<IUserSettingProvider>();
+
+                // Host and token are read through lambdas on every request, so a later login
+                // or token refresh takes effect even though the instance is a singleton.
+                return new PushQuery.Reference.HttpReferenceDataSource(
+                    endpoint: () => new PushQuery.Reference.ApiEndpoint
+                    {
+                        ApiHost = settings.GetApiHost(),
+                        AccessToken = settings.GetAccessToken(),
+                    },
+                    httpClient: () => ReferenceHttpClient);
+            }).As<PushQuery.Reference.IReferenceDataSource>().SingleInstance();
+
+            // Slice 5: drug policy reference (약가기준) + recall flags.
+            builder.RegisterType<PushQuery.DrugPriceQueryService>().AsSelf()
+                .InstancePerLifetimeScope();
+            builder.RegisterType<PushQuery.RecallQueryService>().AsSelf()
+                .InstancePerLifetimeScope();
+
+            // Process-status freshness context for the claims-list banner (warehousing-spec.md:
+            // "the last successful snapshot time ... kept in the local process metadata").
+            builder.RegisterType<PushQuery.ProcessStatusService>().AsSelf()
+                .InstancePerLifetimeScope();
+
+            // Manual collection "now" (warehousing-spec.md manual-collection-button):
+            // claim window by 처방·조제일자 + 입고 date window, fanned out per-entity concurrency 1.
+            builder.RegisterType<PushQuery.ManualCollectService>().AsSelf()
+                .InstancePerLifetimeScope();
+
+            // Collection-controls slice: effective schedule state for the settings screen.
+            builder.RegisterType<PushQuery.CollectScheduleQueryService>().AsSelf()
+                .InstancePerLifetimeScope();
+
+            // P-12 sync uploader: POSTs /sync/upload with the caller's bearer token.
+            builder.Register<PushSync.ISyncUploader>(c =>
+            {
+                var settings = c.Resolve<IUserSettingProvider>();
+
+                return new PushSync.HttpSyncUploader(
+                    endpoint: () => new PushSync.SyncEndpoint
+                    {
+                        ApiHost = settings.GetApiHost(),
+                        AccessToken = settings.GetAccessToken(),
+                    },
+                    clientFactory: () => ReferenceHttpClient);
+            }).As<PushSync.ISyncUploader>().SingleInstance();
+
+            builder.RegisterType<PushSync.SyncWorker>().AsSelf()
+                .InstancePerLifetimeScope();
+
+            // The user-setting provider is a singleton, because the RxEventHandler singleton
+            // and the lambda-based endpoints depend on it.
+            builder.RegisterType<UserSettingProvider>().As<IUserSettingProvider>()
+                .SingleInstance();
+            builder.RegisterType<BeltaDex.Scheduler.CachedPillImageBlobWriteQueue>()
+                .As<BeltaDex.Scheduler.Interfaces.ICachedPillImageBlobWriteQueue>()
+                .SingleInstance();
+
+            // 새로운 서비스들을 먼저 등록
+            logger.Info("Registering MedicationService and dependencies");
+            builder.RegisterType<Microsoft.Extensions.Logging.LoggerFactory>()
+                .As<Microsoft.Extensions.Logging.ILoggerFactory>()
+                .SingleInstance();
+
+            builder.RegisterType<AgentModel.MedicationGuide.RaltavelPrescriptionsMapper>()
+                .As<AgentModel.Interfaces.IRaltavelPrescriptionsMapper>()
+                .InstancePerLifetimeScope();
+
+            // MedicationService 먼저 등록 (IDrugInfoSynchronizeRepository, IPersonalSynchronizeRepository, IRaltavelPrescriptionsMapper 의존)
+            builder.RegisterType<MedicationService>().AsSelf().InstancePerLifetimeScope();
+
+            // This is a singleton because its subject and throttle subscription must last for
+            // the whole process. It is resolved on the UI thread so it captures the UI
+            // SynchronizationContext.
+            builder.RegisterType<RxEventHandler>().As<IRxEventHandler>().SingleInstance();
+
+            logger.Info("Configuring API client with settings from application configuration");
+            // API settings are read from Properties.Settings on first resolution and then
+            // frozen for the rest of the process, because this registration is a singleton.
+            builder.Register(c => new ApiConfiguration
+            {
+                BaseUrl = Properties.Settings.Default.APIHost,
+                TimeoutMs = Properties.Settings.Default.APITimeoutMs,
+                IgnoreSslErrors = Properties.Settings.Default.APIIgnoreSslErrors,
+                AuthSigninEndpoint = Properties.Settings.Default.APIAuthSigninEndpoint,
+                AuthMigrationSigninEndpoint = Properties.Settings.Default.APIAuthMigrationSigninEndpoint,
+                LicenseIssueEndpoint = Properties.Settings.Default.APILicenseIssueEndpoint,
+                LicenseRefreshEndpoint = Properties.Settings.Default.APILicenseRefreshEndpoint,
+                UpdateDbDrugEndpoint = Properties.Settings.Default.APIUpdateDbDrugEndpoint,
+                QueryUserInfoEndpoint = Properties.Settings.Default.APIQueryUserInfoEndpoint,
+                DashboardEndpoint = Properties.Settings.Default.APIDashboardEndpoint,
+                QueryUserLogoImageEndpoint = Properties.Settings.Default.APIQueryUserLogoImageEndpoint,
+                QueryUserStampImageEndpoint = Properties.Settings.Default.APIQueryUserStampImageEndpoint,
+                AuthRalvitraTokensEndpoint = Properties.Settings.Default.APIAuthRalvitraTokensEndpoint,
+                AuthRefreshEndpoint = Properties.Settings.Default.APIAuthRefreshEndpoint,
+                NetworkCheckIP = Properties.Settings.Default.NetworkCheckIP,
+                CheckPersonalDbEndpoint = Properties.Settings.Default.APICheckPersonalDbEndpoint,
+                DownloadPersonalDbEndpoint = Properties.Settings.Default.APIDownloadPersonalDbEndpoint,
+                DrugInfoBlobImageEndpoint = Properties.Settings.Default.APIDrugInfoBlobImageEndpoint, // 에이전트가 호출하는 url은 서버DB에 저장된 각 약품의 개별 이미지 url(WEB으로 바로 접근가능한 EX. https://xxx.blob.core.windows.net/product_info/40/upload/img_file/20181130_093418_6383.jpg)이 아닌 API서버경로를 호출하여 이미지 목록을 가져와야함,
+                HealthCheckEndpoint = Properties.Settings.Default.APIHealthCheckEndpoint,
+                SettingsSyncStatusEndpoint = Properties.Settings.Default.APISettingsSyncStatusEndpoint,
+                UpdateSyncStatusEndpoint = Properties.Settings.Default.APIUpdateSyncStatusEndpoint,
+                PullPrintOptionsEndpoint = Properties.Settings.Default.APIPullPrintOptionsEndpoint,
+                DeviceRegistrationEndpoint = Properties.Settings.Default.APIDeviceRegistrationEndpoint,
+                UpdateDeviceReleaseVersionEndpoint = Properties.Settings.Default.APIUpdateDeviceReleaseVersionEndpoint,
+                DrugDbDeltaChangesEndpoint = Properties.Settings.Default.APIDrugDbDeltaChangesEndpoint,
+                DrugInfoBlobImageByEdiCodeEndpoint = Properties.Settings.Default.APIDrugInfoBlobImageByEdiCodeEndpoint,
+                PrintLogEndpoint = Properties.Settings.Default.APIPrintLogEndpoint,
+                PrintLogBatchEndpoint = Properties.Settings.Default.APIPrintLogBatchEndpoint,
+            }).SingleInstance();
+
+            // NLog 인스턴스 등록
+            builder.Register(c => LogManager.GetCurrentClassLogger())
+                .As<NLog.ILogger>()
+                .InstancePerLifetimeScope();
+
+            logger.Info("Registering API client");
+            builder.RegisterType<ApiExecutor>()
+                .As<APIClient.Interfaces.IApiExecutor>()
+                .SingleInstance();
+
+            builder.RegisterType<RalviTraApiClient>()
+                .As<APIClient.Interfaces.IRalviTraApiClient>()
+                .SingleInstance();
+
+            logger.Info("Registering license service");
+
+            // A new token service is created for every resolution.
+            builder.RegisterType<TokenService>()
+                .As<BeltaDex.Security.Interfaces.ITokenService>()
+                .InstancePerDependency();
+
+            logger.Info("Registering MainWebViewUserControl");
+            builder.RegisterType<MainWebViewUserControl>().AsSelf().InstancePerLifetimeScope();
+
+            logger.Info("Registering HiddenWebViewRenderer");
+            builder.RegisterType<HiddenWebViewRenderer>().AsSelf().SingleInstance();
+
+            logger.Info("Registering SignalR client service");
+            builder.RegisterType<SignalRConnectionFactory>().As<ISignalRConnectionFactory>().SingleInstance();
+            builder.RegisterType<SignalRClientService>().AsSelf().SingleInstance();
+
+            logger.Info("Registering Print log sync scheduler");
+            builder.RegisterType<PrintLogSyncScheduler>().As<IPrintLogSyncScheduler>().InstancePerDependency();
+
+            logger.Info("Registering local collect scheduler");
+            builder.RegisterType<LocalCollectScheduler>().As<ILocalCollectScheduler>().SingleInstance();
+
+            logger.Info("Registering local sync scheduler");
+            builder.RegisterType<LocalSyncScheduler>().As<ILocalSyncScheduler>().SingleInstance();
+
+            logger.Info("Registering DatabaseSyncHelper");
+            builder.RegisterType<BeltaDex.Helpers.DatabaseSyncHelper>()
+                .AsSelf().SingleInstance();
+
+            logger.Info("Registering main application form");
+            builder.RegisterType<MainForm>().AsSelf();
+
+            logger.Info("Building dependency container");
+            return builder.Build();
         }
 
         /// <summary>
