@@ -10,7 +10,8 @@ namespace Tests
     // unless one already answers on its address.
     public static class StandInServerFixture
     {
-        public const string BaseUrl = "http://127.0.0.1:5080";
+        // STANDIN_URL picks another port, e.g. for two checkouts testing side by side
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("STANDIN_URL") ?? "http://127.0.0.1:5080";
         private static readonly object Gate = new object();
         private static Process _server;
 
