@@ -111,7 +111,6 @@ namespace BeltaDex
             rxEventHandler.LicenseStatusChangedEvent += RxEventHandler_LicenseStatusChanged;
             rxEventHandler.AccessRefreshTokenStatusChangedEvent += RxEventHandler_AccessRefreshTokenStatusChanged;
             rxEventHandler.AuthenticationTokenStatusChangedEvent += RxEventHandler_AuthenticationTokenStatusChanged;
-            rxEventHandler.InvokeProcessingReceivedMessageEvent += RxEventHandler_InvokeProcessingReceivedMessage;
             ApiAuthEvents.InvalidUserDetected += ApiAuthEvents_InvalidUserDetected;
             DatabaseSyncHelper.DrugInfoDatabaseSynchronized += DatabaseSyncHelper_DrugInfoDatabaseSynchronized;
         }
@@ -161,6 +160,7 @@ namespace BeltaDex
             }
 
             isSignedIn = false;
+            rxEventHandler.InvokeProcessingReceivedMessageEvent -= RxEventHandler_InvokeProcessingReceivedMessage;
             (tokenService as IDisposable)?.Dispose();
             tokenService = null;
 
@@ -231,6 +231,10 @@ namespace BeltaDex
             tokenService.InitializeAccessTokenRefresh();
             _ = tokenService.InitializeLicense();
             tokenService.InitializeAuthenticationTokenRefresh();
+
+            // Print requests from the named pipe are taken while a user is signed in.
+            rxEventHandler.InvokeProcessingReceivedMessageEvent -= RxEventHandler_InvokeProcessingReceivedMessage;
+            rxEventHandler.InvokeProcessingReceivedMessageEvent += RxEventHandler_InvokeProcessingReceivedMessage;
 
             // A repeated Initialize after a new sign-in replaces the scheduler's earlier timer.
             localCollectScheduler = localCollectScheduler ?? ServiceResolver.Resolve<ILocalCollectScheduler>();
@@ -396,26 +400,10 @@ namespace BeltaDex
             BeginInvoke(new Action(() => _ = ProcessPrintRequestAsync(request)));
         }
 
-        /// <summary>
-        /// Hook for the print job of a received request (the ERP print path). Nothing is printed
-        /// without a signed-in user and a valid licence.
-        /// </summary>
+        /// <summary>The ERP print: the test print's pipeline with the request received.</summary>
         private Task ProcessPrintRequestAsync(RalvitraRequest request)
         {
-            if (!isSignedIn || tokenService == null)
-            {
-                logger.Warn("Print request ignored: no user is signed in");
-                return Task.CompletedTask;
-            }
-            if (!tokenService.IsLicenseValid())
-            {
-                logger.Warn("Print request refused: the license is not valid");
-                ToastNotificationManager.ShowError(tokenService.GetLicenseStatus(), 3000);
-                return Task.CompletedTask;
-            }
-
-            logger.Info("Print request received; the ERP print job is not wired to the printer here yet");
-            return Task.CompletedTask;
+            return mainPanel.GetWebViewUserControl().PrintPrescriptionGuide(request, hiddenWebViewRenderer, bottomBarPanel, false);
         }
 
         private void DatabaseSyncHelper_DrugInfoDatabaseSynchronized()

@@ -37,9 +37,9 @@ namespace BeltaDex.Helpers
 
         /// <summary>
         /// The printer, tray, paper size, orientation, duplex and render path are all chosen from
-        /// the guide type and config. Failures are logged and never rethrown.
+        /// the guide type and config. Failures are logged and never rethrown; false tells the caller nothing was printed.
         /// </summary>
-        public static void PrintPdf(byte[] memory,
+        public static bool PrintPdf(byte[] memory,
             AgentModel.Model.UserConfig config,
             AgentModel.Model.MedicationGuideType medicationGuideType,
             AgentModel.Model.WebView2Message.vo.PrintOptions printOptions,
@@ -68,7 +68,7 @@ namespace BeltaDex.Helpers
                 {
                     ToastNotificationManager.ShowError(isA4 ? $"프린터 설정에서 A4 용지용 프린터가 설정되지 않아 {ralvitraRequest?.PatientName}님의 복약안내 출력작업에 실패했습니다." : $"프린터 설정에서 전산약봉투용 프린터가 설정되지 않아 {ralvitraRequest?.PatientName}님의 복약안내 출력작업에 실패했습니다.", 3000);
                     logger.Warn(string.IsNullOrEmpty(printerName) ? "No printer selected." : $"Printer '{printerName}' is not installed on this system.");
-                    return;
+                    return false;
                 }
 
                 var currentPage = 0;
@@ -350,10 +350,12 @@ namespace BeltaDex.Helpers
                 }
 
                 printAction();
+                return true;
             }
             catch (Exception ex)
             {
                 logger.Error(ex, $"Print failed. MemorySize={memory?.Length ?? 0}, Printer={printerName}, GuideType={medicationGuideType}");
+                return false;
             }
         }
 
@@ -671,6 +673,12 @@ namespace BeltaDex.Helpers
                 using var outputStream = new MemoryStream();
                 merged.Save(outputStream, false);
                 PuppeteerHost.ReportSuccess();
+                // With save-as-PDF on, every generated guide is also kept in the chosen folder.
+                var config = AgentConfig.GetConfig();
+                if (config.IsSaveAsPDF && !string.IsNullOrEmpty(config.PDFSavePath))
+                {
+                    File.WriteAllBytes(Path.Combine(config.PDFSavePath, GetFileName()), outputStream.ToArray());
+                }
                 logger.Info($"PDF generated for {ralvitraRequest?.PatientName}: {htmlPages.Count} HTML page(s), {merged.PageCount} PDF page(s), {pdfOptions.Format}");
                 return outputStream.ToArray();
             }

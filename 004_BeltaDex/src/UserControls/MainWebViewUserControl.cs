@@ -1685,6 +1685,36 @@ namespace BeltaDex.UserControls
 
             return responseJson;
         }
+        /// <summary>The test print's result goes to the page; a pipe request's result goes back to the pipe client that sent it.</summary>
+        private void SendPrintResult(RalvitraRequest ralvitraRequest, bool isTestPrint, bool isSuccess, string message)
+        {
+            if (isTestPrint)
+            {
+                SendMessageToReact(PrepareMessageForPrintPrintTestPage(isSuccess, message));
+                return;
+            }
+            var response = JsonConvert.SerializeObject(new { isSuccess, message, ralvitraRequest.PatientName });
+            ((Handler.RxEventHandler)ServiceResolver.Resolve<IRxEventHandler>()).ResponseTemplateBodySending(
+                new ZenroZo.Request.NamedMessageInfo { Message = response, ConnectionName = ralvitraRequest.NAMEDPIPENAME });
+        }
+
+        /// <summary>A printed pipe request is logged as PrintSuccess; PrintLogSyncScheduler uploads it and marks it.</summary>
+        private void AddPrintRequestSyncLog(RalvitraRequest ralvitraRequest, string agentVersion, int maxPageCount, TEXT_LANGUAGE textLanguage)
+        {
+            var printRequestSync = AgentModel.Util.ObjectMapper.MapTo<RalvitraRequest, PrintRequestSync>(ralvitraRequest);
+            printRequestSync.AgentVersion = agentVersion;
+            printRequestSync.TokenBody = _userSettingProvider.GetAuthenticationToken();
+            printRequestSync.MaxPageCount = maxPageCount;
+            printRequestSync.TextLanguage = textLanguage;
+            printRequestSync.BirthYear = ralvitraRequest.GetPatientBirthYear();
+            printRequestSync.Gender = ralvitraRequest.PatientGender;
+            ServiceResolver.Resolve<IPrintRequestSyncLogRepository>().Add(new PrintRequestSyncLog
+            {
+                RequestJson = JsonConvert.SerializeObject(printRequestSync),
+                Status = PrintRequestSyncLogStatus.PrintSuccess
+            });
+        }
+
         public void SendMessageToReact(string message)
         {
             if (!IsCoreWebViewReady())
@@ -1856,28 +1886,35 @@ namespace BeltaDex.UserControls
             return true;
         }
 
-        public async Task HandlePrintTestPage(RalvitraRequest ralvitraRequest, HiddenWebViewRenderer webViewRenderer, BottomBarPanel bottomBarPanel)
+        public Task HandlePrintTestPage(RalvitraRequest ralvitraRequest, HiddenWebViewRenderer webViewRenderer, BottomBarPanel bottomBarPanel)
+            => PrintPrescriptionGuide(ralvitraRequest, webViewRenderer, bottomBarPanel, true);
+
+        /// <summary>
+        /// The print pipeline of the test print (test meta, result to the page) and of a request received through the
+        /// named pipe (ERP meta, a print-log row, result to the pipe client that sent it).
+        /// </summary>
+        public async Task PrintPrescriptionGuide(RalvitraRequest ralvitraRequest, HiddenWebViewRenderer webViewRenderer, BottomBarPanel bottomBarPanel, bool isTestPrint)
         {
             try
             {
                 logger.Info("Starting Print Test Page process...");
-                ToastNotificationManager.ShowPrint("복약안내문 테스트 출력작업이 시작되었습니다.", 3000);
+                ToastNotificationManager.ShowPrint(isTestPrint ? "복약안내문 테스트 출력작업이 시작되었습니다." : $"{ralvitraRequest.PatientName}님의 복약안내문 출력작업이 시작되었습니다.", 3000);
 
                 var userInfoTask = _userSettingProvider.LoadUserInfo();
                 var checkInternetAvailableTask = CheckInternetAvailabilityAsync();
 
                 var printOptions = _userSettingProvider.GetPrintOptionType(true);
-                int printType = AgentConfig.GetConfig().SelectedPaperSizeName == "A4" ? 1 : 3;
+                int printType = isTestPrint ? (AgentConfig.GetConfig().SelectedPaperSizeName == "A4" ? 1 : 3) : (int)ralvitraRequest.PrintType;
                 MedicationGuideType medicalGuideType = RalvitraRequestConverter.GetMedicalGuideType(printType, _userSettingProvider, null);
                 var config = AgentConfig.GetConfig();
                 string selectedPrinterName = MedicationGuideTypeHelper.IsA4(medicalGuideType)
                     ? config.A4SelectedPrinterName
                     : config.A5SelectedPrinterName;
 
-                if (string.IsNullOrWhiteSpace(selectedPrinterName))
+                if (isTestPrint && string.IsNullOrWhiteSpace(selectedPrinterName))
                 {
                     string noPrinterMessage = "No printer is selected. Please select a printer in the print settings before printing the test page.";
-                    SendMessageToReact(PrepareMessageForPrintPrintTestPage(false, "선택된 프린터가 없습니다. 테스트 페이지 인쇄를 하기 전에 프린터설정에서 프린터를 선택하세요."));
+                    SendPrintResult(ralvitraRequest, isTestPrint, false, "선택된 프린터가 없습니다. 테스트 페이지 인쇄를 하기 전에 프린터설정에서 프린터를 선택하세요.");
                     ToastNotificationManager.ShowError(noPrinterMessage, 3000);
                     logger.Warn("Print Test Page process has been aborted due to no printer selected.");
                     return;
@@ -1935,7 +1972,8 @@ namespace BeltaDex.UserControls
                     IsOffline = !isInternetAvailable,
                     APIHost = _userSettingProvider.GetApiHost()
                 };
-                RalvitraRequestConverter.AttachTestPrintMeta(printData);
+                if (isTestPrint) RalvitraRequestConverter.AttachTestPrintMeta(printData);
+                else RalvitraRequestConverter.AttachErpPrintMeta(printData, ralvitraRequest);
 
                 if (!IsCoreWebViewReady())
                 {
@@ -1955,7 +1993,7 @@ namespace BeltaDex.UserControls
                 if (string.IsNullOrEmpty(renderResult))
                 {
                     string renderErrorMessage = "Failed to generate print content. Please try again.";
-                    SendMessageToReact(PrepareMessageForPrintPrintTestPage(false, "인쇄 내용을 생성하지 못했습니다. 다시 시도해 주세요."));
+                    SendPrintResult(ralvitraRequest, isTestPrint, false, "인쇄 내용을 생성하지 못했습니다. 다시 시도해 주세요.");
                     ToastNotificationManager.ShowError(renderErrorMessage, 3000);
                     logger.Warn("Printing test page process has been aborted due to empty render result.");
                     return;
@@ -1965,7 +2003,7 @@ namespace BeltaDex.UserControls
                 if (htmlPages == null || !htmlPages.Any())
                 {
                     string noContentMessage = "No print content is available at the moment. Please try again.";
-                    SendMessageToReact(PrepareMessageForPrintPrintTestPage(false, "현재 인쇄할 내용이 없습니다. 다시 시도해 주세요."));
+                    SendPrintResult(ralvitraRequest, isTestPrint, false, "현재 인쇄할 내용이 없습니다. 다시 시도해 주세요.");
                     ToastNotificationManager.ShowError(noContentMessage, 3000);
                     logger.Warn("Printing test page process has been aborted due to no HTML content generated.");
                     return;
@@ -1986,13 +2024,14 @@ namespace BeltaDex.UserControls
 
                 try
                 {
-                    PdfUtils.PrintPdf(pdfBytes, config, medicalGuideType, printOptions, ralvitraRequest, false);
-                    SendMessageToReact(PrepareMessageForPrintPrintTestPage(true, "Test page printed successfully."));
+                    bool isPrinted = PdfUtils.PrintPdf(pdfBytes, config, medicalGuideType, printOptions, ralvitraRequest, !isTestPrint);
+                    if (isPrinted && !isTestPrint) AddPrintRequestSyncLog(ralvitraRequest, printData.AgentVersion, maxPageCount, textLanguage);
+                    SendPrintResult(ralvitraRequest, isTestPrint, isPrinted, isPrinted ? (isTestPrint ? "Test page printed successfully." : "Printed successfully.") : "PDF 문서를 인쇄하지 못했습니다. 프린터설정을 확인하고 다시 시도해 주세요.");
                 }
                 catch (Exception ex)
                 {
                     string printErrorMessage = "Failed to print the PDF document. Please check the printer settings and try again.";
-                    SendMessageToReact(PrepareMessageForPrintPrintTestPage(false, "PDF 문서를 인쇄하지 못했습니다. 프린터설정을 확인하고 다시 시도해 주세요."));
+                    SendPrintResult(ralvitraRequest, isTestPrint, false, "PDF 문서를 인쇄하지 못했습니다. 프린터설정을 확인하고 다시 시도해 주세요.");
                     ToastNotificationManager.ShowError(printErrorMessage, 3000);
                     logger.Error(ex, "Printing test page process has failed due to unexpected exception.");
                 }
@@ -2000,7 +2039,7 @@ namespace BeltaDex.UserControls
             catch (Exception ex)
             {
                 string unexpectedErrorMessage = "An unexpected error occurred while printing the test page. Please try again.";
-                SendMessageToReact(PrepareMessageForPrintPrintTestPage(false, "테스트 페이지 인쇄 중 예상치 못한 오류가 발생했습니다. 다시 시도해 주세요."));
+                SendPrintResult(ralvitraRequest, isTestPrint, false, isTestPrint ? "테스트 페이지 인쇄 중 예상치 못한 오류가 발생했습니다. 다시 시도해 주세요." : "복약안내문 인쇄 중 예상치 못한 오류가 발생했습니다.");
 
                 bool isBlocked = PuppeteerHost.IsApplicationControlBlocked(ex);
                 bool isSmartAppControlEnabled = false;
