@@ -12,9 +12,11 @@ using AgentModel.Model;
 using AgentModel.Model.AppDatabase;
 using AgentModel.Model.NamedPipe;
 using AgentModel.Model.WebView2Message;
+using AgentModel.Model.WebView2Message.Callback;
 using APIClient.Interfaces;
 using Autofac;
 using BeltaDex;
+using BeltaDex.Handler;
 using BeltaDex.Helpers;
 using BeltaDex.NamedPipeServer;
 using BeltaDex.Providers;
@@ -43,7 +45,6 @@ namespace Tests
         public PrintProgram()
         {
             StandInServerFixture.EnsureStarted();
-            var dbg = new NLog.Config.LoggingConfiguration(); dbg.AddRuleForAllLevels(new NLog.Targets.FileTarget("f") { FileName = "/tmp/print_test.log" }); NLog.LogManager.Configuration = dbg; // DEBUG
             var started = new TaskCompletionSource<bool>();
             var ui = new Thread(() =>
             {
@@ -90,17 +91,18 @@ namespace Tests
             AgentConfig.SaveConfig(JsonConvert.SerializeObject(config));
         }
 
-        /// <summary>Sends one request through a pipe client and returns the reply the program sends back.</summary>
-        public static JObject Send(JObject request)
+        /// <summary>Sends messages in a row through one pipe client and returns the replies the program sends back.</summary>
+        public static JObject[] Send(params object[] requests)
         {
-            var reply = new TaskCompletionSource<string>();
+            var replies = new System.Collections.Concurrent.BlockingCollection<string>();
             var client = new NamedPipeClient<string>(PipeName, ".");
-            client.ServerMessage += (c, m) => reply.TrySetResult(m);
+            client.ServerMessage += (c, m) => replies.Add(m);
             client.Start();
-            client.PushMessage(request.ToString());
-            Assert.True(reply.Task.Wait(TimeSpan.FromSeconds(120)), "no reply from the program");
+            foreach (var request in requests) client.PushMessage(request.ToString());
+            // A message that is not a request gets no reply.
+            var result = requests.OfType<JObject>().Select(r => replies.TryTake(out var m, TimeSpan.FromSeconds(120)) ? JObject.Parse(m) : null).ToArray();
             client.Stop();
-            return JObject.Parse(reply.Task.Result);
+            return result;
         }
 
         public static JObject Request(string patientName)
@@ -139,31 +141,113 @@ namespace Tests
 
         public PrintTests(PrintProgram program) { _program = program; }
 
+        private static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 4);
+
         [Fact]
-        public async Task PipeRequest_PrintsTheGuide_LogsItAndReplies()
+        public async Task TwoPipeRequestsInARow_PrintTwoGuides_LogThemUploadAndReply()
         {
-            var since = DateTime.Now.AddSeconds(-1);
-            var name = "홍길동" + Guid.NewGuid().ToString("N").Substring(0, 4);
+            var since = DateTime.Now;
+            var names = new[] { NewName("홍길동"), NewName("김환자") };
 
-            var reply = PrintProgram.Send(PrintProgram.Request(name));
+            var replies = PrintProgram.Send(PrintProgram.Request(names[0]), PrintProgram.Request(names[1]));
 
-            Assert.True((bool)reply["isSuccess"], reply.ToString());
-            var text = Assert.Single(PrintProgram.SavedTexts(since));
-            Assert.Contains(name, text);
-            Assert.Contains("타이레놀", text);
-            Assert.Contains("무코스타", text);
-            Assert.NotEmpty(PrintProgram.Printed(since));
+            Assert.All(replies, r => Assert.True((bool)r["isSuccess"], r?.ToString()));
+            Assert.Equal(names, replies.Select(r => (string)r["PatientName"]).OrderBy(n => Array.IndexOf(names, n)));
+            var texts = PrintProgram.SavedTexts(since);
+            foreach (var name in names)
+            {
+                var text = Assert.Single(texts, t => t.Contains(name));
+                Assert.Contains("타이레놀정500", text);
+                Assert.Contains("노바스크정5", text);
+                Assert.Contains("무코스타정100", text);
+            }
+            Assert.True(PrintProgram.Printed(since).Length >= 2);
             var repository = ServiceResolver.Resolve<IPrintRequestSyncLogRepository>();
-            var row = repository.GetUnsyncedPrintRequestLogsAsync().Single(r => r.RequestJson.Contains(name));
-            Assert.Equal("645300650", (string)JObject.Parse(row.RequestJson)["PrescriptionList"][0]["EDI_CODE"]);
+            var rows = repository.GetUnsyncedPrintRequestLogsAsync().Where(r => names.Any(r.RequestJson.Contains)).ToList();
+            Assert.Equal(2, rows.Count);
+            Assert.Equal("645300650", (string)JObject.Parse(rows[0].RequestJson)["PrescriptionList"][0]["EDI_CODE"]);
 
-            // The scheduler's run uploads the row to the server and marks it.
+            // The scheduler's run uploads the rows to the server and marks them.
             var scheduler = ServiceResolver.Resolve<IPrintLogSyncScheduler>();
             scheduler.InitializePrintLogSyncSchedule();
             await (Task)scheduler.GetType().GetMethod("ExecutePrintLogSyncInternal", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(scheduler, null);
-            Assert.Equal(PrintRequestSyncLogStatus.Success, repository.GetById(row.Id).Status);
+            Assert.All(rows, r => Assert.Equal(PrintRequestSyncLogStatus.Success, repository.GetById(r.Id).Status));
             using (var http = new HttpClient())
-                Assert.Contains(name, await http.GetStringAsync(StandInServerFixture.BaseUrl + "/standin/print-logs"));
+            {
+                var uploaded = await http.GetStringAsync(StandInServerFixture.BaseUrl + "/standin/print-logs");
+                Assert.All(names, n => Assert.Contains(n, uploaded));
+            }
+        }
+
+        [Fact]
+        public void MissingReceiptKeysAndAnUnknownEdiCode_StillPrint_AndBadJsonIsDropped()
+        {
+            var since = DateTime.Now;
+            var received = new System.Collections.Concurrent.ConcurrentQueue<RalvitraRequest>();
+            var handler = (RxEventHandler)ServiceResolver.Resolve<IRxEventHandler>();
+            EventHandler<RalvitraRequest> capture = (s, r) => received.Enqueue(r);
+            handler.InvokeProcessingReceivedMessageEvent += capture;
+            var name = NewName("영수증");
+            var request = PrintProgram.Request(name);
+            request.Remove("CardPaidAmount");
+            request["ReceiptIssueDate"] = null;
+            ((JArray)request["RescriptionInfoList"])[1]["Edicode"] = "999999999";
+
+            var reply = PrintProgram.Send("{ not json", request).Single();
+            handler.InvokeProcessingReceivedMessageEvent -= capture;
+
+            Assert.True((bool)reply["isSuccess"], reply.ToString());
+            var got = Assert.Single(received);
+            Assert.Equal(new[] { "CardPaidAmount", "ReceiptIssueDate" }, got.MissingReceiptKeys);
+            var data = new PrescriptionPrintData();
+            RalvitraRequestConverter.AttachErpPrintMeta(data, got);
+            Assert.Equal("erp", data.PrintSource);
+            Assert.Equal(got.MissingReceiptKeys, data.Receipt.MissingKeys);
+            // The drug the database lacks keeps the name the request gave it, without guidance.
+            var text = Assert.Single(PrintProgram.SavedTexts(since), t => t.Contains(name));
+            Assert.Contains("노바스크정5밀리그램", text);
+            Assert.DoesNotContain("NV / 5", text);
+            Assert.Contains("무코스타정100", text);
+        }
+
+        [Fact]
+        public void WithoutAnInstalledPrinter_TheRequestFails_AndIsNotLogged()
+        {
+            var name = NewName("무프린터");
+            PrintProgram.SetPrinter("NoSuchPrinter");
+            try
+            {
+                var reply = PrintProgram.Send(PrintProgram.Request(name)).Single();
+
+                Assert.False((bool)reply["isSuccess"]);
+                Assert.DoesNotContain(ServiceResolver.Resolve<IPrintRequestSyncLogRepository>().GetAll(), r => r.RequestJson.Contains(name));
+            }
+            finally { PrintProgram.SetPrinter("PDF"); }
+        }
+
+        [Fact]
+        public void EnglishForOnePrint_PrintsTheGuideInEnglish_ThenTurnsBackToKorean()
+        {
+            var since = DateTime.Now;
+            var settings = ServiceResolver.Resolve<IUserSettingProvider>();
+            settings.SetPrintLanguageCode("en");
+            settings.SetOneTimePrint(true);
+            var name = NewName("Eng");
+            try
+            {
+                Assert.True((bool)PrintProgram.Send(PrintProgram.Request(name)).Single()["isSuccess"]);
+
+                var text = Assert.Single(PrintProgram.SavedTexts(since), t => t.Contains(name));
+                Assert.Contains("Medication Guide", text);
+                Assert.Contains("Tylenol Tab. 500mg", text);
+                Assert.Contains("Lowers blood pressure", text);
+                Assert.Equal(TEXT_LANGUAGE.KOREAN, settings.GetPrintTextLanguage());
+            }
+            finally
+            {
+                settings.SetOneTimePrint(false);
+                settings.SetPrintLanguageCode("ko");
+            }
         }
     }
 }
