@@ -135,6 +135,11 @@ namespace Tests
         }
     }
 
+    /// <summary>The running program answers process-wide events (a refused user signs it out), so these run alone.</summary>
+    [CollectionDefinition("Print", DisableParallelization = true)]
+    public class PrintCollection { }
+
+    [Collection("Print")]
     public class PrintTests : IClassFixture<PrintProgram>
     {
         private readonly PrintProgram _program;
