@@ -705,6 +705,9 @@ namespace BeltaDex
                     }
 
                     var _logger = scope.Resolve<NLog.ILogger>();
+                    // The splash runs on its own thread, so no window has installed the UI
+                    // context on this thread for RxEventHandler to capture.
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                     var _handler = scope.Resolve<IRxEventHandler>();
                     var _client = scope.Resolve<APIClient.Interfaces.IRalviTraApiClient>();
 
@@ -715,7 +718,8 @@ namespace BeltaDex
                     var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                     // Startup waits synchronously for Chromium to be checked, downloaded or
                     // repaired before the main form appears.
-                    CheckAndDownloadChromiumAvailable(_client, logger).Wait();
+                    // On the pool, so its awaits do not wait for this (blocked) UI thread.
+                    Task.Run(() => CheckAndDownloadChromiumAvailable(_client, logger)).Wait();
                     stopwatch.Stop();
                     logger.Info($"Total time taken to check and initiate Chromium download if needed: {stopwatch.ElapsedMilliseconds} ms");
 

@@ -25,7 +25,7 @@ namespace BeltaDex.Helpers
 
     /// <summary>
     /// Finds the Chromium the program drives. Nothing is downloaded: the system's browser
-    /// (Debian's chromium package, /usr/bin/chromium) is linked into the revision folder under
+    /// (Debian's chromium package, /usr/bin/chromium) is started by a launcher in the revision folder under
     /// the fetcher's path, where the rest of the code looks for it and may clean it up without
     /// touching the system's files. An archive in the cache folder is only reported, never fetched.
     /// </summary>
@@ -54,8 +54,10 @@ namespace BeltaDex.Helpers
                 string systemChromium = SystemChromiumPaths.FirstOrDefault(File.Exists);
                 if (systemChromium != null)
                 {
+                    // A one-line launcher: as root (CI, these machines) Chromium starts only without its sandbox.
                     Directory.CreateDirectory(Path.GetDirectoryName(executablePath));
-                    symlink(systemChromium, executablePath);
+                    File.WriteAllText(executablePath, "#!/bin/sh\nexec " + systemChromium + " --no-sandbox \"$@\"\n");
+                    chmod(executablePath, 0x1ED); // 0755
                 }
             }
 
@@ -99,6 +101,6 @@ namespace BeltaDex.Helpers
         }
 
         [DllImport("libc", SetLastError = true)]
-        private static extern int symlink(string target, string linkPath);
+        private static extern int chmod(string path, int mode);
     }
 }

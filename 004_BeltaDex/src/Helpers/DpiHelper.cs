@@ -412,7 +412,9 @@ namespace BeltaDex.Helpers
         private static int GetDpiLegacy()
         {
             // 화면 DC의 LOGPIXELSX로 조회, 실패 시 96.
-            IntPtr dc = GetDC(IntPtr.Zero);
+            IntPtr dc;
+            try { dc = GetDC(IntPtr.Zero); }
+            catch (EntryPointNotFoundException) { return 96; } // no user32 GetDC (Mono on Linux)
             if (dc != IntPtr.Zero)
             {
                 int dpiX = GetDeviceCaps(dc, LOGPIXELSX);

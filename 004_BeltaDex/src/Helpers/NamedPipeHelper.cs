@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace BeltaDex.Helpers
@@ -13,7 +14,8 @@ namespace BeltaDex.Helpers
         /// </summary>
         public static bool IsPipeExist(string pipeName)
         {
-            return WaitNamedPipe(@"\\.\pipe\" + pipeName, 0);
+            try { return WaitNamedPipe(@"\\.\pipe\" + pipeName, 0); }
+            catch (EntryPointNotFoundException) { return false; } // no kernel32 (Mono on Linux): the mutex guards alone
         }
     }
 }

@@ -1014,7 +1014,9 @@ namespace BeltaDex.Helpers
             NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
             var sw = Stopwatch.StartNew();
 
-            var requiredFiles = new[]
+            var requiredFiles = Environment.OSVersion.Platform == PlatformID.Unix
+                ? new[] { "chrome" } // the launcher of the system's Chromium (BrowserFetcherCustom)
+                : new[]
             {
                 "chrome.exe", "chrome.dll", "chrome_elf.dll",
                 "resources.pak", "icudtl.dat", "v8_context_snapshot.bin",
