@@ -525,6 +525,10 @@ namespace BeltaDex
                 // created, and that includes the font dialog and the splash screen.
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
+                // This thread's UI context, for RxEventHandler (resolved below) to capture; built
+                // before the splash's own thread makes a window, as Mono marshals every such
+                // context to the thread that built the first one.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
                 DpiHelper.InitializeUiScale();
                 if (DpiHelper.ForcedScaleForDebug > 0f)
@@ -705,9 +709,6 @@ namespace BeltaDex
                     }
 
                     var _logger = scope.Resolve<NLog.ILogger>();
-                    // The splash runs on its own thread, so no window has installed the UI
-                    // context on this thread for RxEventHandler to capture.
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                     var _handler = scope.Resolve<IRxEventHandler>();
                     var _client = scope.Resolve<APIClient.Interfaces.IRalviTraApiClient>();
 

@@ -54,7 +54,6 @@ namespace BeltaDex
         private ICachedPillImageBlobWriteQueue cachedPillImageBlobWriteQueue;
         private SignalRClientService signalRClientService;
         private bool isSignedIn;
-        private bool hasSignedIn;
         private bool isExiting;
 
         public MainForm()
@@ -215,12 +214,9 @@ namespace BeltaDex
             bottomBarPanel.InitializeRuntimeSettings();
             StartSignedInWork();
 
-            // After a logout the page still shows the previous user's state.
-            if (hasSignedIn)
-            {
-                await mainPanel.ResetTabPanel();
-            }
-            hasSignedIn = true;
+            // The page opens at home, the first time and after a logout (in place of the
+            // previous user's page).
+            await mainPanel.ResetTabPanel();
         }
 
         private void StartSignedInWork()
