@@ -216,6 +216,7 @@ namespace BeltaDex
 
             // The page opens at home, the first time and after a logout (in place of the
             // previous user's page).
+            mainPanel.HandleTabChange(TabName.Home, changeWebViewPage: false);
             await mainPanel.ResetTabPanel();
         }
 

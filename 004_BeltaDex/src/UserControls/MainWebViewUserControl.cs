@@ -1378,6 +1378,9 @@ namespace BeltaDex.UserControls
                     case AgentModel.WebView2.WebMessageType.ForceLogout:
                         _signalRClientService.Stop();
                         _userSettingProvider.Logout();
+                        // As Logout, without asking: back to the sign-in window
+                        mainForm?.Hide();
+                        mainForm?.OpenLoginForm();
                         break;
                     case AgentModel.WebView2.WebMessageType.Logout:
                         // Confirm logout from user
