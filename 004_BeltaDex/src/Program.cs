@@ -525,9 +525,8 @@ namespace BeltaDex
                 // created, and that includes the font dialog and the splash screen.
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                // This thread's UI context, for RxEventHandler (resolved below) to capture; built
-                // before the splash's own thread makes a window, as Mono marshals every such
-                // context to the thread that built the first one.
+                // This thread's UI context, for RxEventHandler (resolved below) to capture: no
+                // window is made on this thread before it when the splash is skipped.
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
                 DpiHelper.InitializeUiScale();
@@ -1433,6 +1432,9 @@ namespace BeltaDex
             try
             {
                 var root = UserConfigMigrationHelper.GetUserConfigRootPath();
+                // No version folders there (Mono keeps user.config elsewhere): nothing to clean.
+                if (!System.IO.Directory.Exists(root))
+                    return;
                 var currentVersion = UserConfigMigrationHelper.GetCurrentAppVersion();
 
                 var versions = UserConfigMigrationHelper.GetVersionFolders(root);

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Threading;
 using System.Windows.Forms;
 using AgentModel.Common;
 using BeltaDex.Helpers;
@@ -9,8 +8,8 @@ using NLog;
 namespace BeltaDex
 {
     /// <summary>
-    /// The start-up splash. It runs on a thread and message loop of its own, because the main
-    /// thread is busy with the start-up work until Application.Run(MainForm). It is not shown when
+    /// The start-up splash, shown on the starting thread before the start-up work; its status and
+    /// its closing are handled once Application.Run(MainForm) pumps messages. It is not shown when
     /// the program restarts after a logout, nor when an installer hook started the program.
     /// UpdateStatusSafe and CloseSplashForm may be called from any thread, with or without a splash.
     /// </summary>
@@ -85,32 +84,18 @@ namespace BeltaDex
                 return;
             }
 
-            using (var shown = new ManualResetEventSlim(false))
+            // On the starting thread: a message loop of its own on another thread would, on
+            // ending, raise Application.ApplicationExit under Mono, which Program takes as the exit.
+            try
             {
-                var thread = new Thread(() =>
-                {
-                    try
-                    {
-                        var splash = new SplashForm();
-                        splash.Shown += (s, e) => shown.Set();
-                        instance = splash;
-                        Application.Run(splash);
-                    }
-                    catch (Exception ex)
-                    {
-                        logger.Warn(ex, "Splash screen failed");
-                    }
-                    finally
-                    {
-                        instance = null;
-                        try { shown.Set(); } catch (ObjectDisposedException) { }
-                    }
-                });
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.IsBackground = true;
-                thread.Start();
-                // The start-up goes on once the splash is on the screen.
-                shown.Wait(TimeSpan.FromSeconds(5));
+                instance = new SplashForm();
+                instance.Show();
+                Application.DoEvents();
+            }
+            catch (Exception ex)
+            {
+                instance = null;
+                logger.Warn(ex, "Splash screen failed");
             }
         }
 
