@@ -3,208 +3,278 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using AgentModel.Common;
+using AgentModel.Events;
+using AgentModel.Interfaces;
+using AgentModel.MedicationGuide;
 using AgentModel.Model;
-using AgentModel.Model.API;
 using AgentModel.Model.API.Requests.Auth;
 using AgentModel.Model.API.Responses.Errors;
-using AgentModel.Interfaces;
-using APIClient;
-using NLog;
+using AgentModel.Model.AppDatabase;
+using AgentModel.Model.DrugInfo.DBContext;
+using AgentModel.Model.Enums;
+using AgentModel.Model.MedicationGuide;
+using APIClient.Interfaces;
+using Autofac;
+using BeltaDex;
+using BeltaDex.Handler;
+using BeltaDex.Helpers;
+using BeltaDex.Scheduler;
+using BeltaDex.Scheduler.Interfaces;
+using BeltaDex.Security.Interfaces;
 using Newtonsoft.Json;
+using Repository.Interfaces;
 using Utils;
 using Xunit;
 
 namespace Tests
 {
-    // Test double until 004's UserSettingProvider compiles: Get<Name>() answers what Set<Name>() or a preset stored
-    // (in memory), anything else its type's default. Also stands for IRxEventHandler (events unused here).
-    public class SettingsDouble : DispatchProxy
-    {
-        public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+    // Tests that build the program's container share its process-wide settings and files: they run one at a time.
+    [CollectionDefinition("Program")]
+    public class ProgramCollection { }
 
-        public static T Create<T>(out SettingsDouble store) where T : class
+    /// <summary>
+    /// The program's services as Program.BuildContainer() registers them (ServiceResolver initialised as RunApplication
+    /// does), with Properties.Settings' APIHost on the stand-in. What the program stores (user settings, its databases,
+    /// config.json and downloads beside the test dll) starts empty and is removed again on Dispose.
+    /// </summary>
+    public sealed class ProgramScope : IDisposable
+    {
+        private readonly IContainer _container;
+        public readonly ILifetimeScope Scope;
+
+        public ProgramScope(string apiHost = null)
         {
-            var proxy = Create<T, SettingsDouble>();
-            store = (SettingsDouble)(object)proxy;
-            return proxy;
+            Clean();
+            BeltaDex.Properties.Settings.Default["APIHost"] = apiHost ?? StandInServerFixture.EnsureStarted();
+            _container = Program.BuildContainer();
+            Scope = _container.BeginLifetimeScope();
+            ServiceResolver.Initialize(Scope);
+            Get<IRxEventHandler>();   // as RunApplication resolves it first, on the thread it keeps its context from
         }
 
-        protected override object Invoke(MethodInfo m, object[] args)
+        public T Get<T>() => Scope.Resolve<T>();
+        public IUserSettingProvider Settings => Get<IUserSettingProvider>();
+        public IRalviTraApiClient Client => Get<IRalviTraApiClient>();
+        public Task SignIn() => Client.SignInAsync("standin", "standin1234");
+
+        public void Dispose()
         {
-            var name = m.Name.Substring(3);
-            if (m.Name.StartsWith("Set") && args.Length == 1) { Values[name] = args[0]; return m.ReturnType == typeof(void) ? null : args[0]; }
-            return Values.TryGetValue(name, out var v) ? v : m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
+            Scope.Dispose();
+            _container.Dispose();
+            Clean();
+        }
+
+        private static void Clean()
+        {
+            BeltaDex.Properties.Settings.Default.Reset();
+            // Mono keeps the user settings in <LocalApplicationData>/<company>/<exe name>_<evidence>/user.config.
+            var settingsDirs = Directory.GetDirectories(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData))
+                .SelectMany(d => Directory.GetDirectories(d, "Tests_*"));
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (var d in settingsDirs.Concat(new[] { AgentModel.Util.FileUtils.GetDatabaseFolderPath(), Path.Combine(dir, "Downloads"), Path.Combine(dir, "ExtractedDB") }))
+                if (Directory.Exists(d)) Directory.Delete(d, true);
+            File.Delete(Constants.CONFIG_JSON_PATH);
+        }
+
+        public static async Task Post(string path) =>
+            (await new HttpClient().PostAsync(StandInServerFixture.BaseUrl + path, null)).EnsureSuccessStatusCode();
+
+        public static async Task Until(Func<bool> done, int seconds = 20)
+        {
+            for (var i = 0; i < seconds * 10 && !done(); i++) await Task.Delay(100);
+            Assert.True(done());
         }
     }
 
+    [Collection("Program")]
     public class ApiClientTests
     {
-        public static ApiConfiguration Config(string baseUrl) => new ApiConfiguration
+        [Fact]
+        public async Task SignIn_UserInfoWithLogoAndStamp_ETag_SignOut()
         {
-            BaseUrl = baseUrl, TimeoutMs = 30000,
-            AuthSigninEndpoint = "/api/auth/signin", AuthMigrationSigninEndpoint = "/api/auth/migration-signin",
-            AuthRefreshEndpoint = "/api/auth/refresh", AuthRalvitraTokensEndpoint = "/api/auth/ralvitra-tokens",
-            LicenseIssueEndpoint = "/api/license/issue", LicenseRefreshEndpoint = "/api/license/refresh",
-            UpdateDbDrugEndpoint = "/api/druginfo/db/update", QueryUserInfoEndpoint = "/api/me", DashboardEndpoint = "/api/dashboard",
-            QueryUserLogoImageEndpoint = "/api/me/image/logo", QueryUserStampImageEndpoint = "/api/me/image/stamp",
-            CheckPersonalDbEndpoint = "/api/me/personal-db/check", DownloadPersonalDbEndpoint = "/api/me/personal-db/download",
-            DrugInfoBlobImageEndpoint = "/api/druginfo/blob/image/pill/encoded/{productCode}",
-            DrugInfoBlobImageByEdiCodeEndpoint = "/api/druginfo/blob/image/pill/encoded/edi/{bizNo}/{ediCode}/{productCode}",
-            HealthCheckEndpoint = "/api/health", SettingsSyncStatusEndpoint = "/api/settings-sync/status",
-            UpdateSyncStatusEndpoint = "/api/settings-sync/update", PullPrintOptionsEndpoint = "/api/me/print-options",
-            DeviceRegistrationEndpoint = "/api/devices/register", UpdateDeviceReleaseVersionEndpoint = "/api/devices/release-version",
-            DrugDbDeltaChangesEndpoint = "/api/me/druginfo/delta", PrintLogEndpoint = "/api/print-logs", PrintLogBatchEndpoint = "/api/print-logs/batch",
-        };
+            using (var program = new ProgramScope())
+            {
+                var settings = program.Settings;
+                var refused = await Assert.ThrowsAsync<APIResponseException>(() => program.Client.SignInAsync("standin", "wrong"));
+                Assert.Contains("잘못된 유저", refused.Message);
+                Assert.False(settings.IsUserTokenAvailable());
 
-        public static IUserSettingProvider NewSettings(string baseUrl, out SettingsDouble store)
-        {
-            var settings = SettingsDouble.Create<IUserSettingProvider>(out store);
-            store.Values["AgentSetting"] = JsonConvert.SerializeObject(new UserConfig { APIServerSelected = "operationServer" });
-            store.Values["APIHost"] = baseUrl;
-            store.Values["SignalRHubName"] = "/hubs/agent";
-            store.Values["DeviceId"] = Guid.NewGuid().ToString("N");
-            return settings;
-        }
+                await program.SignIn();
+                Assert.True(settings.IsUserTokenAvailable());
+                await settings.LoadUserInfo();
+                Assert.Equal("스탠드인약국", settings.GetUserPharmName());
 
-        public static RalviTraApiClient NewClient(string baseUrl, IUserSettingProvider settings)
-        {
-            var config = Config(baseUrl);
-            var executor = new ApiExecutor(config, LogManager.GetCurrentClassLogger(), settings, SettingsDouble.Create<IRxEventHandler>(out _));
-            return new RalviTraApiClient(config, LogManager.GetCurrentClassLogger(), settings, executor);
-        }
+                // The print data fetches logo and stamp into the settings; unchanged ETags keep what is held.
+                var withLogo = new AgentModel.Model.WebView2Message.vo.PrintOptions { 약국정보표시방법 = true, 기본도장이미지사용여부 = true };
+                var data = await RalvitraRequestConverter.GenerateRalvitraServerDataType(program.Client, settings, withLogo, true);
+                Assert.StartsWith("data:image/png;base64,", data.Logo);
+                Assert.StartsWith("data:image/png;base64,", data.PharmStampImage);
+                var etag = settings.GetUserLogoETAG();
+                settings.SetUserLogoBase64Blob("kept");
+                await RalvitraRequestConverter.GenerateRalvitraServerDataType(program.Client, settings, withLogo, true);
+                Assert.Equal("kept", settings.GetUserLogoBase64Blob());
+                await ProgramScope.Post("/standin/images/bump");
+                await RalvitraRequestConverter.GenerateRalvitraServerDataType(program.Client, settings, withLogo, true);
+                Assert.NotEqual(etag, settings.GetUserLogoETAG());
+                Assert.StartsWith("data:image/png;base64,", settings.GetUserLogoBase64Blob());
 
-        public static async Task<(RalviTraApiClient, SettingsDouble)> SignedIn()
-        {
-            var client = NewClient(StandInServerFixture.EnsureStarted(), NewSettings(StandInServerFixture.BaseUrl, out var store));
-            await client.SignInAsync("standin", "standin1234");
-            return (client, store);
+                settings.Logout();
+                Assert.False(settings.IsUserTokenAvailable());
+                Assert.Null(settings.GetUserPharmName());
+            }
         }
 
         [Fact]
-        public async Task SignIn_AuthToken_UserInfo_LogoAndStampWithETag()
+        public async Task Tokens_RefreshedNearExpiry_ByApiExecutorAndTokenServiceTimers()
         {
-            var client = NewClient(StandInServerFixture.EnsureStarted(), NewSettings(StandInServerFixture.BaseUrl, out var store));
-            var refused = await Assert.ThrowsAsync<APIResponseException>(() => client.SignInAsync("standin", "wrong"));
-            Assert.Contains("잘못된 유저", refused.Message);
-            Assert.False(store.Values.ContainsKey("AccessToken"));
-
-            var tokens = await client.SignInAsync("standin", "standin1234");
-            Assert.Equal(tokens.AccessToken, store.Values["AccessToken"]);
-            Assert.NotNull(JwtHelper.GetTokenExpirationInUtc((string)store.Values["RefreshToken"]));
-            Assert.True(JwtHelper.IsJwtFormat(await client.AuthRalviTraTokensAsync("device-1")));
-            Assert.Equal("1018212345", (await client.QueryUserInfoAsync()).BizNo);
-
-            var logo = await client.QueryUserLogoImageAsync();
-            var stamp = await client.QueryUserStampImageAsync();
-            Assert.NotEmpty(logo);
-            Assert.NotEmpty(stamp);
-            Assert.NotNull(store.Values["UserLogoETAG"]);
-            // Same ETag again: the server answers 304 and the client hands back what it holds.
-            var kept = new byte[] { 1, 2, 3 };
-            store.Values["UserLogoBase64Blob"] = FileHelper.ConvertBytesToBase64(kept, "png");
-            Assert.Equal(kept, await client.QueryUserLogoImageAsync());
-        }
-
-        [Fact]
-        public async Task AccessToken_NearExpiry_IsRefreshedBeforeTheCall()
-        {
-            const string url = "http://127.0.0.1:5081";
+            // A second stand-in whose access tokens live 4 minutes: inside the 5 minutes before expiry that both refresh.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
             var dll = Path.Combine(StandInServerFixture.RepoRoot, "stubs", "StandInServer", "bin", "Debug", "net10.0", "StandInServer.dll");
             var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {url}") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(dll) };
             psi.EnvironmentVariables["StandIn__AccessTokenSeconds"] = "240";
             using (var server = Process.Start(psi))
-            using (var http = new HttpClient())
+            using (var program = new ProgramScope(url))
             {
                 try
                 {
-                    for (var i = 0; i < 100; i++)
-                    {
-                        try { await http.GetStringAsync(url + "/api/health"); break; } catch (HttpRequestException) { Thread.Sleep(200); }
-                    }
-                    var client = NewClient(url, NewSettings(url, out var store));
-                    await client.SignInAsync("standin", "standin1234");
-                    var first = (string)store.Values["AccessToken"];
-                    Assert.Equal("스탠드인약국", (await client.QueryUserInfoAsync()).PharmName);
-                    Assert.NotEqual(first, store.Values["AccessToken"]);
+                    await ProgramScope.Until(() => { try { return new HttpClient().GetStringAsync(url + "/api/health").Result == "OK"; } catch { return false; } });
+                    var settings = program.Settings;
+                    await program.SignIn();
+                    var first = settings.GetAccessToken();
+                    Assert.Equal("1018212345", (await program.Client.QueryUserInfoAsync()).BizNo);
+                    var second = settings.GetAccessToken();
+                    Assert.NotEqual(first, second);
+
+                    var tokens = program.Get<ITokenService>();
+                    tokens.InitializeAccessTokenRefresh();
+                    tokens.InitializeAuthenticationTokenRefresh();
+                    await ProgramScope.Until(() => settings.GetAccessToken() != second && JwtHelper.IsJwtFormat(settings.GetAuthenticationToken()));
+                    ((IDisposable)tokens).Dispose();
                 }
                 finally { server.Kill(); }
             }
         }
 
         [Fact]
-        public async Task Licence_IsRefused_AsAnApiRefusal_NotAsValid()
+        public async Task Licence_RefusedByTheServer_IsNotTakenAsValid()
         {
-            var (client, _) = await SignedIn();
-            var issue = await Record.ExceptionAsync(() => client.IssueLicenseAsync("device-1"));
-            var refresh = await Record.ExceptionAsync(() => client.RefreshLicenseAsync("device-1", "any-licence-token"));
-            foreach (var ex in new[] { issue, refresh })
+            using (var program = new ProgramScope())
             {
-                Assert.IsType<APIResponseException>(ex);
-                Assert.Contains("라이선스", ex.Message);
+                await program.SignIn();
+                var events = new List<LicenseStatusChangedEvent>();
+                ((RxEventHandler)program.Get<IRxEventHandler>()).LicenseStatusChangedEvent += (s, e) => events.Add(e);
+                var tokens = program.Get<ITokenService>();
+
+                // A stored token the licence key did not sign counts as expired; the new request is refused.
+                program.Settings.SetLicenseToken(program.Settings.GetAccessToken());
+                Assert.False(await tokens.InitializeLicense());
+                Assert.False(await tokens.RefreshLicense());
+                Assert.False(tokens.IsLicenseValid());
+                Assert.True(tokens.IsLicenseExpired());
+                Assert.Contains("라이선스", events[0].Message);
+                Assert.All(events, e => Assert.False(e.IsValid || e.IsOffline));
+                ((IDisposable)tokens).Dispose();
             }
         }
 
         [Fact]
-        public async Task DrugDb_Download_PersonalDb_AndDeltaChanges()
+        public async Task DrugDb_FirstDownloadAndUpdate_PersonalDb_DeltaChanges()
         {
-            var (client, _) = await SignedIn();
-            var update = await client.UpdateDrugDatabaseAsync();
-            var dbFile = FileHelper.DownloadAndExtractDBFile(update.CDNFileUrl, update.IsZipCompress);
-            Assert.True(FileHelper.IsValidDatabaseFile(dbFile));
-            Assert.Equal(update.SHA1Hash, FileHelper.GetFileSha1(dbFile));
-
-            var check = await client.CheckPersonalDbAsync();
-            var personal = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            FileHelper.SaveFile(await client.DownloadPersonalDbAsync(), personal);
-            Assert.Equal(check.SHA1Hash, FileHelper.GetFileSha1(personal));
-            File.Delete(personal);
-
-            var delta = await client.GetDrugDbDeltaChangesAsync(new List<string> { "drug_mapping", "pill_info" }, "1018212345");
-            Assert.Equal(new[] { "drug_mapping", "pill_info" }, delta.Select(d => d.EntityType));
-            Assert.All(delta, d => Assert.True(d.Count > 0 && d.Changes.Count == d.Count));
-        }
-
-        [Fact]
-        public async Task PillImages_ByProductAndByEdiCode_WithETag()
-        {
-            var (client, _) = await SignedIn();
-            var byProduct = await client.GetDrugInfoBlobImageAsync("199303108");
-            Assert.NotEmpty(byProduct.Base64Blob);
-            Assert.Equal("NOT_MODIFIED", (await client.GetDrugInfoBlobImageAsync("199303108", byProduct.ETAG)).Reason);
-            var byEdi = await client.GetDrugInfoBlobImageByEdiCodeAsync("", "1018212345", "645300650");
-            Assert.Equal(byProduct.Base64Blob, byEdi.Base64Blob);
-            Assert.Equal("NOT_FOUND", (await client.GetDrugInfoBlobImageAsync("000000000")).Reason);
-        }
-
-        [Fact]
-        public async Task PrintOptions_PrintLogs_HealthCheck_Device_SettingsSync_Dashboard()
-        {
-            var (client, store) = await SignedIn();
-            Assert.Equal(2, (await client.PullPrintOptionsAsync()).최대출력매수);
-            Assert.Contains("최대출력매수", await client.PullPrintOptionsJsonAsync());
-
-            var marks = new[] { Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), Guid.NewGuid().ToString() };
-            Assert.Equal("SUCC", (await client.SyncPrintLogAsync(new PrintRequestSync { TokenBody = marks[0] })).ResultCode);
-            var batch = await client.SyncPrintLogBatchAsync(marks.Skip(1).Select(m => new PrintRequestSync { TokenBody = m }).ToList());
-            Assert.Equal(2, batch.SuccessCount);
-            using (var http = new HttpClient())
+            using (var program = new ProgramScope())
             {
-                var kept = await http.GetStringAsync(StandInServerFixture.BaseUrl + "/standin/print-logs");
+                await program.SignIn();
+                await program.Settings.LoadUserInfo();
+                var sync = program.Get<DatabaseSyncHelper>();
+                await sync.StartDatabaseSyncSequentiallyAsync();
+                Assert.True(program.Settings.IsLocalDrugInfoDBAvailable() && program.Settings.IsLocalPersonalDBAvailable());
+                Assert.NotNull(program.Get<DrugInfoDBContext>().ProductInfos.Find("199303108"));
+                var first = FileHelper.GetFileSha1(DrugInfoDBContext.DrugInfoDBFilePath);
+
+                var synchronized = 0;
+                Action count = () => synchronized++;
+                DatabaseSyncHelper.DrugInfoDatabaseSynchronized += count;
+                await ProgramScope.Post("/standin/druginfo/bump");
+                await sync.StartDatabaseSyncSequentiallyAsync();
+                DatabaseSyncHelper.DrugInfoDatabaseSynchronized -= count;
+                Assert.Equal(1, synchronized);
+                Assert.Equal((await program.Client.UpdateDrugDatabaseAsync()).SHA1Hash, FileHelper.GetFileSha1(DrugInfoDBContext.DrugInfoDBFilePath));
+                Assert.NotEqual(first, FileHelper.GetFileSha1(DrugInfoDBContext.DrugInfoDBFilePath));
+
+                await sync.GetDrugDbDeltaChangesAsync(true);
+                Assert.NotNull(program.Get<IPersonalDeltaChangeLogRepository>().GetLatestSyncedAtByUserBizNo("1018212345"));
+            }
+        }
+
+        [Fact]
+        public async Task PillImages_FetchedIntoTheLocalCache()
+        {
+            using (var program = new ProgramScope())
+            {
+                await program.SignIn();
+                await program.Settings.LoadUserInfo();
+                var pill = new PillViewModel { 약품이미지 = new RequestIdentity { ProductCode = "199303108", EdiCode = "645300650", PharmBizNo = "1018212345", 터울Base64 = false } };
+                var pills = await RalvitraRequestConverter.ConvertPrescriptionsToPills(new List<PillViewModel> { pill }, false, true);
+                Assert.StartsWith("data:image/png;base64,", pills[0].약품이미지.drugImageBase64);
+
+                ((IDisposable)program.Get<ICachedPillImageBlobWriteQueue>()).Dispose();   // writes what it holds
+                var cached = program.Get<ICachedPillImageBlobRepository>().GetCachedPillImageBlobByProductCode("199303108");
+                Assert.NotNull(cached.ETAG);
+                // The by-product variant (no caller in the program) answers the same image.
+                Assert.Equal(cached.Base64Blob, (await program.Client.GetDrugInfoBlobImageAsync("199303108")).Base64Blob);
+            }
+        }
+
+        [Fact]
+        public async Task PrintOptionsPulled_PrintLogsUploaded()
+        {
+            using (var program = new ProgramScope())
+            {
+                await program.SignIn();
+                program.Settings.SetPrintOptionType(await program.Client.PullPrintOptionsAsync());
+                Assert.Equal(2, program.Settings.GetPrintOptionType().최대출력매수);
+
+                var marks = new[] { Guid.NewGuid().ToString(), Guid.NewGuid().ToString() };
+                var logs = program.Get<IPrintRequestSyncLogRepository>();
+                foreach (var mark in marks)
+                    logs.Add(new PrintRequestSyncLog { Status = PrintRequestSyncLogStatus.PrintSuccess, RequestJson = JsonConvert.SerializeObject(new PrintRequestSync { TokenBody = mark }) });
+                // The scheduler's timer run (hours apart): health check, then the unsynced rows in batches.
+                var scheduler = program.Get<IPrintLogSyncScheduler>();
+                scheduler.InitializePrintLogSyncSchedule();
+                await (Task)typeof(PrintLogSyncScheduler).GetMethod("ExecutePrintLogSyncInternal", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(scheduler, null);
+                Assert.Empty(logs.GetUnsyncedPrintRequestLogsAsync());
+                var kept = await new HttpClient().GetStringAsync(StandInServerFixture.BaseUrl + "/standin/print-logs");
                 Assert.All(marks, m => Assert.Contains(m, kept));
             }
+        }
 
-            Assert.True(await client.HealthCheck());
-            var deviceId = (string)store.Values["DeviceId"];
-            var registered = await client.DeviceRegistrationAsync(new APIRequestDeviceRegistration { DeviceId = deviceId, UserId = "standin", AgentVersion = "2.1.0" });
-            Assert.Equal(200, registered.DeviceRegistration.ResultCode);
-            var release = await client.UpdateDeviceReleaseVersionAsync(new APIRequestDeviceReleaseVersion { DeviceId = deviceId, UserId = "standin", ReleaseVersion = "2.1.0" });
-            Assert.Equal(200, release.DeviceReleaseVersion.ResultCode);
-            Assert.True((await client.CheckSettingsSyncStatusAsync(deviceId, "standin")).SyncStatus);
-            Assert.NotEmpty((await client.QueryDashboardAsync()).Notices);
+        [Fact]
+        public async Task CallsNoCallerMakes_DeviceSettingsSyncSinglePrintLogDashboard_MigrationSignIn()
+        {
+            using (var program = new ProgramScope())
+            {
+                var client = program.Client;
+                // MainForm signs in with the V1 agent's token when the install flag says needToMigrationSignIn.
+                Assert.NotNull((await client.MigrationSignInAsync("standin-v1-agent-token")).AccessToken);
+                Assert.True(program.Settings.IsUserTokenAvailable());
+
+                var deviceId = program.Settings.GetDeviceId();
+                Assert.Equal(200, (await client.DeviceRegistrationAsync(new APIRequestDeviceRegistration { DeviceId = deviceId, UserId = "standin", AgentVersion = "2.1.0" })).DeviceRegistration.ResultCode);
+                Assert.Equal(200, (await client.UpdateDeviceReleaseVersionAsync(new APIRequestDeviceReleaseVersion { DeviceId = deviceId, UserId = "standin", ReleaseVersion = "2.1.0" })).DeviceReleaseVersion.ResultCode);
+                Assert.True((await client.CheckSettingsSyncStatusAsync(deviceId, "standin")).SyncStatus);
+                Assert.Equal("SUCC", (await client.SyncPrintLogAsync(new PrintRequestSync { TokenBody = Guid.NewGuid().ToString() })).ResultCode);
+                // NoticeNotifier (MainForm, after sign-in) reads the notices of the dashboard.
+                Assert.NotEmpty((await client.QueryDashboardAsync()).Notices);
+            }
         }
     }
 }

@@ -18,6 +18,9 @@ namespace BeltaDex.Helpers
 	{
 		private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 		private static readonly string configPath = AgentModel.Common.Constants.CONFIG_JSON_PATH;
+		// Setters run on several threads at once (logo and stamp are fetched together); two saves
+		// writing user.config at the same time break it.
+		private static readonly object saveLock = new object();
 
 		// userSettings/<AssemblyName><section>/setting[@name='<settingName>']/value
 		// https://learn.microsoft.com/ko-kr/dotnet/framework/configure-apps/how-to-utilize-xpath-to-modify-configuration-settings
@@ -350,7 +353,7 @@ namespace BeltaDex.Helpers
 
 				// Save runs on a pool thread so a hung write cannot block the caller for more than
 				// 5 seconds.
-				var saveTask = Task.Run(() => Settings.Default.Save());
+				var saveTask = Task.Run(() => { lock (saveLock) Settings.Default.Save(); });
 
 				bool completed = saveTask.Wait(TimeSpan.FromSeconds(5));
 				sw.Stop();

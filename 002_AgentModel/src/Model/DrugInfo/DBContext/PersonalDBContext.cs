@@ -49,6 +49,11 @@ namespace AgentModel.Model.DrugInfo.DBContext
         public PersonalDBContext(DbContextOptions<PersonalDBContext> options)
             : base(options) { }
 
+        // Under Mono, EF Core 3.1 cannot begin a transaction asynchronously (Mono's DbConnection returns
+        // corlib's ValueTask, EF expects the package's), so the save runs synchronously there.
+        public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, System.Threading.CancellationToken cancellationToken = default)
+            => Type.GetType("Mono.Runtime") == null ? base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken) : Task.FromResult(SaveChanges(acceptAllChangesOnSuccess));
+
         /// <summary>
         /// Creates the database folder when absent, because SQLite can create the file but not its
         /// parent directory.
