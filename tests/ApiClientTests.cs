@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using AgentModel.Common;
 using AgentModel.Events;
@@ -18,7 +17,6 @@ using AgentModel.Model.API.Requests.Auth;
 using AgentModel.Model.API.Responses.Errors;
 using AgentModel.Model.AppDatabase;
 using AgentModel.Model.DrugInfo.DBContext;
-using AgentModel.Model.Enums;
 using AgentModel.Model.MedicationGuide;
 using APIClient.Interfaces;
 using Autofac;
@@ -78,7 +76,7 @@ namespace Tests
             var settingsDirs = Directory.GetDirectories(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData))
                 .SelectMany(d => Directory.GetDirectories(d, "Tests_*"));
             var dir = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (var d in settingsDirs.Concat(new[] { AgentModel.Util.FileUtils.GetDatabaseFolderPath(), Path.Combine(dir, "Downloads"), Path.Combine(dir, "ExtractedDB") }))
+            foreach (var d in settingsDirs.Concat(new[] { AgentModel.Util.FileUtils.GetDatabaseFolderPath(), Path.Combine(dir, "Downloads"), Path.Combine(dir, "ExtractedDB"), Path.Combine(dir, "Files") }))
                 if (Directory.Exists(d)) Directory.Delete(d, true);
             File.Delete(Constants.CONFIG_JSON_PATH);
         }
@@ -161,7 +159,12 @@ namespace Tests
                     await ProgramScope.Until(() => settings.GetAccessToken() != second && JwtHelper.IsJwtFormat(settings.GetAuthenticationToken()));
                     ((IDisposable)tokens).Dispose();
                 }
-                finally { server.Kill(); }
+                finally
+                {
+                    server.Kill();
+                    server.WaitForExit();
+                    Directory.Delete(Path.Combine(Path.GetTempPath(), "standin-server-" + server.Id), true);
+                }
             }
         }
 
