@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using AgentModel.Model.PushPush;
+using Microsoft.EntityFrameworkCore;
 using static HiraClient.HiraApiClient;
 using PushQuery.Models;
 
@@ -43,7 +44,7 @@ namespace PushQuery
 
             // yyyyMM strings compare chronologically under ordinal comparison, so this filter
             // selects exactly the inclusive month range.
-            var rows = _db.ClaimProgresses.Where(x => x.InstitutionNo == institutionNo)
+            var rows = _db.ClaimProgresses.AsNoTracking().Where(x => x.InstitutionNo == institutionNo)
                 .ToList()
                 .Where(x => string.CompareOrdinal(x.ReceiptMonth, from) >= 0 && string.CompareOrdinal(x.ReceiptMonth, to) <= 0)
                 .ToList();
@@ -69,9 +70,9 @@ namespace PushQuery
             var from = months[0];
             var to = months[months.Count - 1];
 
-            var snapshot = _db.ClaimUnclaimedSnapshots.FirstOrDefault(x => x.InstitutionNo == institutionNo);
-            var returnRows = _db.ClaimReturns.Where(x => x.InstitutionNo == institutionNo).ToList();
-            var unpayableRows = _db.ClaimUnpayables.Where(x => x.InstitutionNo == institutionNo).ToList();
+            var snapshot = _db.ClaimUnclaimedSnapshots.AsNoTracking().FirstOrDefault(x => x.InstitutionNo == institutionNo);
+            var returnRows = _db.ClaimReturns.AsNoTracking().Where(x => x.InstitutionNo == institutionNo).ToList();
+            var unpayableRows = _db.ClaimUnpayables.AsNoTracking().Where(x => x.InstitutionNo == institutionNo).ToList();
 
             if (snapshot == null && returnRows.Count == 0 && unpayableRows.Count == 0)
                 return ClaimResult<ResPushUnclaimed>.Empty("저장된 미청구·반송·불능 자료가 없습니다. [심평원에서 조회]를 누르거나 자동 가져오기 일정을 켜 두세요.");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using AgentModel.Model.PushPush;
+using Microsoft.EntityFrameworkCore;
 using PushQuery.Models;
 
 namespace PushQuery
@@ -20,7 +21,8 @@ namespace PushQuery
         {
             // ToList before ordering runs the sort in memory, so CollectTime is compared as a
             // TimeSpan; ties on the same time fall back to LocalId to keep the order stable.
-            return Active(institutionNo)
+            // Untracked: the page's context lives as long as the program; the collect timer marks runs through its own.
+            return Active(institutionNo).AsNoTracking()
                 .ToList()
                 .OrderBy(x => x.CollectTime)
                 .ThenBy(x => x.LocalId)
