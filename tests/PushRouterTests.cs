@@ -35,9 +35,14 @@ namespace Tests
             if (File.Exists(DbPath) && !File.Exists(_aside)) File.Move(DbPath, _aside);
         }
 
+        public static void Delete()
+        {
+            foreach (var suffix in new[] { "", "-wal", "-shm" }) File.Delete(DbPath + suffix);
+        }
+
         public void Dispose()
         {
-            File.Delete(DbPath);
+            Delete();
             if (File.Exists(_aside)) File.Move(_aside, DbPath);
         }
     }
@@ -59,7 +64,7 @@ namespace Tests
 
         public PushRouterTests()
         {
-            File.Delete(PushPushDbAside.DbPath);
+            PushPushDbAside.Delete();
             Settings["APIHost"] = _baseUrl;
             Settings["HiraBaseUrl"] = _baseUrl + "/hira";
             // as RunApplication does
@@ -70,6 +75,9 @@ namespace Tests
 
         public void Dispose()
         {
+            // a collection's upload runs on after the answer (RequestSyncNow): it ends before the file goes
+            var sync = ServiceResolver.Resolve<ILocalSyncScheduler>();
+            for (var i = 0; i < 100 && (int)typeof(LocalSyncScheduler).GetField("_running", Any).GetValue(sync) != 0; i++) Thread.Sleep(100);
             _scope.Dispose();
             _container.Dispose();
             foreach (var name in new[] { "APIHost", "HiraBaseUrl" }) Settings[name] = Settings.Properties[name].DefaultValue;
@@ -180,14 +188,12 @@ namespace Tests
         {
             await Register();
             await Collect("20261001", "20261231");
-            // today 2026-12-13 at writing: 시험시럽 (2027-11-30) within a year, the rest later; the return is no stock
-            var year = (await Send("GET", "/push/expiration?bucket=5"))["data"];
-            var within = (string)year["items"][0]["expirationDate"];
-            Assert.All(year["items"], x => Assert.True(DateTime.Parse((string)x["expirationDate"]) <= DateTime.Today.AddDays(365)));
-            var all = (await Send("GET", "/push/expiration"))["data"];
-            Assert.Equal((int)all["totalCount"], all["bucketCounts"].Sum(x => (int)x["count"]));
-            Assert.Equal(4, (int)all["totalCount"]);
-            Assert.NotNull(within);
+            // 시험시럽 (2027-11-30) in the within-a-year band while it is under a year away; the return is no stock
+            var bands = (await Send("GET", "/push/expiration"))["data"];
+            Assert.Equal(4, (int)bands["totalCount"]);
+            var year = (await Send("GET", "/push/expiration?bucket=5"))["data"]["items"];
+            Assert.All(year, x => Assert.InRange(DateTime.Parse((string)x["expirationDate"]), DateTime.Today.AddMonths(6), DateTime.Today.AddDays(365)));
+            Assert.Equal((int)bands["bucketCounts"].Single(x => (int)x["bucket"] == 5)["count"], year.Count());
         }
 
         [Fact]
