@@ -224,6 +224,19 @@ namespace Microsoft.Web.WebView2.Core
                     Raise(() => NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs()));
                 }
 
+                // The page (file://) sends a CORS preflight before a POST/PUT/DELETE with a JSON body; WebView2
+                // raises no WebResourceRequested for it, so it is allowed here and the request itself follows.
+                if (request.Method.Method == "OPTIONS" && request.Headers.Keys.Any(k => k.Equals("Access-Control-Request-Method", StringComparison.OrdinalIgnoreCase)))
+                {
+                    await request.RespondAsync(new ResponseData
+                    {
+                        Status = HttpStatusCode.NoContent,
+                        Headers = new Dictionary<string, object> { ["Access-Control-Allow-Origin"] = "*",
+                            ["Access-Control-Allow-Methods"] = "GET, POST, PUT, DELETE", ["Access-Control-Allow-Headers"] = "Content-Type, Authorization" },
+                    }).ConfigureAwait(false);
+                    return;
+                }
+
                 if (!IsFiltered(request))
                 {
                     await request.ContinueAsync().ConfigureAwait(false);
