@@ -33,10 +33,6 @@ using Xunit;
 
 namespace Tests
 {
-    // Tests that build the program's container share its process-wide settings and files: they run one at a time.
-    [CollectionDefinition("Program")]
-    public class ProgramCollection { }
-
     /// <summary>
     /// The program's services as Program.BuildContainer() registers them (ServiceResolver initialised as RunApplication
     /// does), with Properties.Settings' APIHost on the stand-in. What the program stores (user settings, its databases,
@@ -91,7 +87,8 @@ namespace Tests
         }
     }
 
-    [Collection("Program")]
+    // Tests that build the program's container share its process-wide settings, files and ServiceResolver: one at a time.
+    [Collection("ServiceResolver")]
     public class ApiClientTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("Program")]
+    [Collection("ServiceResolver")]
     public class SignalRTests
     {
         [Fact]
