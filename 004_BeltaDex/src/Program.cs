@@ -525,6 +525,9 @@ namespace BeltaDex
                 // created, and that includes the font dialog and the splash screen.
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
+                // This thread's UI context, for RxEventHandler (resolved below) to capture: no
+                // window is made on this thread before it when the splash is skipped.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
                 DpiHelper.InitializeUiScale();
                 if (DpiHelper.ForcedScaleForDebug > 0f)
@@ -715,7 +718,8 @@ namespace BeltaDex
                     var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                     // Startup waits synchronously for Chromium to be checked, downloaded or
                     // repaired before the main form appears.
-                    CheckAndDownloadChromiumAvailable(_client, logger).Wait();
+                    // On the pool, so its awaits do not wait for this (blocked) UI thread.
+                    Task.Run(() => CheckAndDownloadChromiumAvailable(_client, logger)).Wait();
                     stopwatch.Stop();
                     logger.Info($"Total time taken to check and initiate Chromium download if needed: {stopwatch.ElapsedMilliseconds} ms");
 
@@ -1428,6 +1432,9 @@ namespace BeltaDex
             try
             {
                 var root = UserConfigMigrationHelper.GetUserConfigRootPath();
+                // No version folders there (Mono keeps user.config elsewhere): nothing to clean.
+                if (!System.IO.Directory.Exists(root))
+                    return;
                 var currentVersion = UserConfigMigrationHelper.GetCurrentAppVersion();
 
                 var versions = UserConfigMigrationHelper.GetVersionFolders(root);
