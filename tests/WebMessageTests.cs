@@ -11,9 +11,14 @@ using APIClient.Interfaces;
 using Autofac;
 using BeltaDex;
 using BeltaDex.Helpers;
+using BeltaDex.CustomControls;
 using BeltaDex.UserControls;
+using Microsoft.Win32;
+using TabName = BeltaDex.UserControls.MainWebViewUserControl.TabName;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
+using NLog;
+using NLog.Targets;
 using Xunit;
 
 namespace Tests
@@ -34,9 +39,13 @@ namespace Tests
         public MainForm Form;
         public MainWebViewUserControl View;
 
+        public readonly MemoryTarget Log = new MemoryTarget { Layout = "${message}" };
+
         public MainWindow()
         {
+            LogManager.Setup().LoadConfiguration(c => c.ForLogger().FilterMinLevel(NLog.LogLevel.Info).WriteTo(Log));
             Settings["APIHost"] = StandInServerFixture.EnsureStarted();
+            File.Delete(AgentModel.Common.Constants.CONFIG_JSON_PATH); // the defaults: the operation server
             _container = (IContainer)Program.GetType("BeltaDex.Program").GetMethod("BuildContainer").Invoke(null, null);
             Scope = _container.BeginLifetimeScope();
             ServiceResolver.Initialize(Scope);
@@ -50,12 +59,9 @@ namespace Tests
                 Scope.Resolve<IRxEventHandler>();
                 rxReady.Set();
                 signedIn.Wait();
-                File.AppendAllText("/tmp/web_ui.log", "resolving\n");
-                try { Form = Scope.Resolve<MainForm>(); } catch (Exception ex) { File.AppendAllText("/tmp/web_ui.log", ex + "\n"); }
-                File.AppendAllText("/tmp/web_ui.log", "resolved\n");
+                Form = Scope.Resolve<MainForm>();
                 Form.Shown += (s, e) => shown.Set();
-                Application.ThreadException += (s, e) => File.AppendAllText("/tmp/web_ui.log", e.Exception + "\n");
-                try { Application.Run(Form); } catch (Exception ex) { File.AppendAllText("/tmp/web_ui.log", ex + "\n"); }
+                Application.Run(Form);
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
@@ -67,31 +73,51 @@ namespace Tests
             View = ServiceResolver.Resolve<MainWebViewUserControl>();
         }
 
-        public void Switch(MainWebViewUserControl.TabName tab, string readyText)
+        public void Switch(TabName tab, string readyText)
         {
             Form.SwitchToTab(tab);
-            WaitText(readyText);
+            WaitScript("location.hash.toLowerCase() + document.body.innerText", "#/" + tab.ToString().ToLowerInvariant(), readyText);
         }
 
-        public string Eval(string script)
+        public string Eval(string script) => Eval((WebView2)typeof(MainWebViewUserControl).GetField("mainWebView", Any).GetValue(View), script);
+
+        public string Eval(WebView2 webView, string script)
         {
-            var webView = (WebView2)typeof(MainWebViewUserControl).GetField("mainWebView", Any).GetValue(View);
-            for (var i = 0; webView.CoreWebView2 == null && i < 300; i++) Thread.Sleep(100);
-            return JsonConvert.DeserializeObject<string>(webView.CoreWebView2.ExecuteScriptAsync(script).Result) ?? "";
+            for (var i = 0; ; i++, Thread.Sleep(100))
+                try
+                {
+                    return JsonConvert.DeserializeObject<string>(webView.CoreWebView2.ExecuteScriptAsync(script).Result) ?? "";
+                }
+                catch (Exception) when (i < 300) { } // not started yet, or the page is navigating
         }
 
         /// <summary>The page's text once it holds every one of the given texts.</summary>
-        public string WaitText(params string[] texts) => WaitText("document.body.innerText", texts);
+        public string WaitText(params string[] texts) => WaitScript("document.body.innerText", texts);
 
-        public string WaitText(string script, params string[] texts)
+        public string WaitScript(string script, params string[] texts) => Wait(() => Eval(script), texts);
+
+        /// <summary>The texts of the program's open windows of that type once they hold every one of the given texts.</summary>
+        public string WaitWindow<T>(params string[] texts) where T : Form => Wait(() => OnUi(() => string.Join("\n",
+            Application.OpenForms.OfType<T>().SelectMany(f => Texts(f)))), texts);
+
+        private static System.Collections.Generic.IEnumerable<string> Texts(Control c) =>
+            new[] { c.Text }.Concat(c.Controls.Cast<Control>().SelectMany(Texts));
+
+        public string LogText() => string.Join("\n", Log.Logs.ToArray());
+
+        public string Wait(Func<string> get, string[] texts)
         {
             var text = "";
             for (var i = 0; i < 600; i++, Thread.Sleep(100))
-                if (texts.All((text = Eval(script)).Contains)) return text;
+                if (texts.All((text = get()).Contains)) return text;
             throw new Xunit.Sdk.XunitException("page never showed [" + string.Join(", ", texts) + "]; it shows:\n" + text);
         }
 
         /// <summary>Types into the page's input (by placeholder or its row's label) and clicks the button with that label.</summary>
+        /// <summary>Posts a message the way the page does.</summary>
+        public void Post(string msgType, string body = null) => Eval("chrome.webview.postMessage({ msgType: " + JsonConvert.SerializeObject(msgType)
+            + ", body: " + JsonConvert.SerializeObject(body) + " })");
+
         public void Fill(string field, string value) => Eval("(() => { const i = [...document.querySelectorAll('input,select')].find(e => e.placeholder === "
             + JsonConvert.SerializeObject(field) + " || (e.closest('tr') && e.closest('tr').firstChild.textContent === " + JsonConvert.SerializeObject(field)
             + ")); if (i.type === 'checkbox') i.checked = " + JsonConvert.SerializeObject(value) + " === 'true'; else i.value = "
@@ -104,6 +130,7 @@ namespace Tests
 
         public void Dispose()
         {
+            File.WriteAllText("/tmp/web_log.txt", LogText());
             try { Form.Invoke(new Action(() => Form.Dispose())); } catch { }
             Scope.Dispose();
             _container.Dispose();
@@ -122,27 +149,85 @@ namespace Tests
         public WebMessageTests(MainWindow w) => _w = w;
 
         [Fact]
-        public void PrintOptions_SavedOption_IsWhatTheNextGetGives()
+        public void PrintOptions_SavedOption_IsWhatTheNextGetGives_AndEnglishModeIsAnswered()
         {
-            _w.Switch(MainWebViewUserControl.TabName.PrintOptions, "최대출력매수");
+            _w.Switch(TabName.PrintOptions, "최대출력매수");
             _w.Fill("최대출력매수", "7");
             _w.Click("저장");
             _w.WaitText("성공: Success");
             _w.Click("다시 불러오기");
             _w.WaitText("최대출력매수");
             Assert.Equal("7", _w.Eval("[...document.querySelectorAll('tr')].find(r => r.firstChild.textContent === '최대출력매수').querySelector('input').value"));
+
+            _w.Post("EnglishModeChanged", "{\"isEnglish\":true}");
+            _w.WaitScript("String(document.querySelector('label input').checked)", "true");
         }
 
         [Fact]
         public void DrugSearch_ListsDrugsFromDruginfoDb_AndPreview_ShowsTheGuideOfTheChosenCodes()
         {
-            _w.Switch(MainWebViewUserControl.TabName.PrintOptions, "약 검색");
+            _w.Switch(TabName.PrintOptions, "약 검색");
             _w.Fill("약품명", "타이레놀");
             _w.Click("검색");
             _w.WaitText("645300650", "타이레놀정500");
             _w.Click("추가");
             _w.Click("미리보기");
-            _w.WaitText("[...document.querySelectorAll('iframe')].map(f => f.contentDocument.body.innerText).join('\\n')", "복약안내문", "타이레놀정500");
+            _w.WaitScript("[...document.querySelectorAll('iframe')].map(f => f.contentDocument.body.innerText).join('\\n')", "복약안내문", "타이레놀정500");
+        }
+
+        [Fact]
+        public void ProgramSettings_Autorun_AndADirectServerWithoutTheApi_ShowsTheClientsMessage()
+        {
+            _w.Switch(TabName.Setting, "프로그램 설정");
+            _w.Fill("AutoRunWhenWindowsStarts", "true");
+            _w.Fill("APIServerSelected", "directlyInput");
+            _w.Fill("DirectlyInputAPIServerValue", StandInServerFixture.BaseUrl + "/wrong");
+            _w.Click("저장");
+            _w.WaitWindow<ToastNotification>("요청한 API 엔드포인트가 존재하지 않습니다(404 Not Found).");
+            Assert.Contains("Reconnecting to SignalR server", _w.LogText());
+            Assert.Equal(StandInServerFixture.BaseUrl + "/wrong", ServiceResolver.Resolve<IUserSettingProvider>().GetApiHost());
+            using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                Assert.NotNull(run.GetValue(AssemblyInfoHelper.AssemblyTitle));
+
+            _w.Fill("AutoRunWhenWindowsStarts", "false");
+            _w.Fill("APIServerSelected", "operationServer");
+            _w.Fill("DirectlyInputAPIServerValue", "");
+            _w.Click("저장");
+            _w.Wait(() => (ServiceResolver.Resolve<IUserSettingProvider>().GetApiHost() == StandInServerFixture.BaseUrl).ToString(), new[] { "True" });
+            using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                Assert.Null(run.GetValue(AssemblyInfoHelper.AssemblyTitle));
+        }
+
+        [Fact]
+        public void PrintSettings_PrinterAndPaper_AreSavedAndLoaded()
+        {
+            _w.Switch(TabName.PrintSettings, "프린터 설정");
+            _w.Fill("SelectedPaperSizeName", "A5");
+            _w.Fill("A5HeadMargin", "3");
+            _w.Click("저장");
+            _w.Wait(() => AgentConfig.GetConfig().SelectedPaperSizeName, new[] { "A5" });
+            _w.Click("다시 불러오기");
+            _w.WaitText("사용자 지정 용지 지원");
+            Assert.Equal("3", _w.Eval("[...document.querySelectorAll('tr')].find(r => r.firstChild.textContent === 'A5HeadMargin').querySelector('input').value"));
+        }
+
+        [Fact]
+        public void SwitchTab_Refresh_SendLog_OpenUrl_UpdateHistory_AndConfigEdit()
+        {
+            _w.Switch(TabName.PrintOptions, "약 검색");
+            _w.Post("SwitchMenuTab", "Setting");
+            _w.WaitText("프로그램 설정");
+            _w.Eval("window.__before = 'refresh'");
+            _w.Click("새로고침");
+            _w.WaitScript("String(window.__before) + document.body.innerText", "undefined", "프로그램 설정");
+
+            _w.Post("SendLog", "a line from the page");
+            _w.Post("OpenUrl", JsonConvert.SerializeObject(new { Url = _w.Eval("location.href.split('#')[0]") + "#/error", NavigateType = "internal" }));
+            _w.WaitText("페이지를 불러오지 못했습니다.");
+            Assert.Contains("a line from the page", _w.LogText());
+
+            _w.Post("OpenUpdateHistory");
+            _w.WaitWindow<UpdateHistory>("업데이트 내역");
         }
     }
 }

@@ -112,6 +112,9 @@ namespace BeltaDex
             rxEventHandler.AccessRefreshTokenStatusChangedEvent += RxEventHandler_AccessRefreshTokenStatusChanged;
             rxEventHandler.AuthenticationTokenStatusChangedEvent += RxEventHandler_AuthenticationTokenStatusChanged;
             rxEventHandler.InvokeProcessingReceivedMessageEvent += RxEventHandler_InvokeProcessingReceivedMessage;
+            // A directly entered API server the client cannot use is reported with the client's message.
+            rxEventHandler.InvalidUrlDetectedEvent += (s, e) => ToastNotificationManager.ShowWarning(e.Message, 3000);
+            rxEventHandler.ApiResponseNotFoundEvent += (s, e) => ToastNotificationManager.ShowWarning(e.Message, 3000);
             ApiAuthEvents.InvalidUserDetected += ApiAuthEvents_InvalidUserDetected;
             DatabaseSyncHelper.DrugInfoDatabaseSynchronized += DatabaseSyncHelper_DrugInfoDatabaseSynchronized;
         }
