@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AgentModel.Interfaces;
+using AgentModel.Model;
 using APIClient.Interfaces;
 using Autofac;
 using BeltaDex;
@@ -176,24 +177,26 @@ namespace Tests
         }
 
         [Fact]
-        public void ProgramSettings_Autorun_AndADirectServerWithoutTheApi_ShowsTheClientsMessage()
+        public void ProgramSettings_Autorun_DirectServer_AndTheCheckOfAMalformedOne()
         {
+            var settings = ServiceResolver.Resolve<IUserSettingProvider>();
             _w.Switch(TabName.Setting, "프로그램 설정");
             _w.Fill("AutoRunWhenWindowsStarts", "true");
             _w.Fill("APIServerSelected", "directlyInput");
-            _w.Fill("DirectlyInputAPIServerValue", StandInServerFixture.BaseUrl + "/wrong");
+            _w.Fill("DirectlyInputAPIServerValue", "127.0.0.1 not a url");
             _w.Click("저장");
-            _w.WaitWindow<ToastNotification>("요청한 API 엔드포인트가 존재하지 않습니다(404 Not Found).");
-            Assert.Contains("Reconnecting to SignalR server", _w.LogText());
-            Assert.Equal(StandInServerFixture.BaseUrl + "/wrong", ServiceResolver.Resolve<IUserSettingProvider>().GetApiHost());
+            _w.Wait(() => _w.LogText(), new[] { "Reconnecting to SignalR server", "[SignalR Client] Restart completed." });
+            Assert.Equal("", JsonConvert.DeserializeObject<UserConfig>(settings.GetAgentSetting()).DirectlyInputAPIServerValue); // put back by the check
             using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 Assert.NotNull(run.GetValue(AssemblyInfoHelper.AssemblyTitle));
 
+            _w.Fill("DirectlyInputAPIServerValue", StandInServerFixture.BaseUrl + "/");
+            _w.Click("저장");
+            _w.WaitText("API 서버\t" + StandInServerFixture.BaseUrl + "/");
             _w.Fill("AutoRunWhenWindowsStarts", "false");
             _w.Fill("APIServerSelected", "operationServer");
-            _w.Fill("DirectlyInputAPIServerValue", "");
             _w.Click("저장");
-            _w.Wait(() => (ServiceResolver.Resolve<IUserSettingProvider>().GetApiHost() == StandInServerFixture.BaseUrl).ToString(), new[] { "True" });
+            _w.Wait(() => (settings.GetApiHost() == StandInServerFixture.BaseUrl).ToString(), new[] { "True" });
             using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 Assert.Null(run.GetValue(AssemblyInfoHelper.AssemblyTitle));
         }
