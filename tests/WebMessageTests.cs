@@ -129,6 +129,15 @@ namespace Tests
 
         public T OnUi<T>(Func<T> f) => (T)Form.Invoke(f);
 
+        /// <summary>Answers the program's open dialog of that type as the user would.</summary>
+        public void Answer<T>(DialogResult result) where T : Form
+        {
+            Wait(() => OnUi(() => Application.OpenForms.OfType<T>().Count().ToString()), new[] { "1" });
+            OnUi(() => Application.OpenForms.OfType<T>().First().DialogResult = result);
+        }
+
+        public static object Field(object o, string name) => o.GetType().GetField(name, Any).GetValue(o);
+
         public void Dispose()
         {
             File.WriteAllText("/tmp/web_log.txt", LogText());
@@ -231,6 +240,43 @@ namespace Tests
 
             _w.Post("OpenUpdateHistory");
             _w.WaitWindow<UpdateHistory>("업데이트 내역");
+        }
+
+        [Fact]
+        public void Advertisement_InformationRequest_AndClick_AreAnswered()
+        {
+            var ad = (WebView2)MainWindow.Field(MainWindow.Field(MainWindow.Field(_w.Form, "mainPanel"), "advertisementUserControl"), "AdvertisementWebView");
+            _w.Wait(() => _w.Eval(ad, "document.body.innerText"), new[] { "고객센터: " + ServiceResolver.Resolve<IUserSettingProvider>().GetAdvertisementHotLineNumber() });
+            _w.Eval(ad, "document.querySelector('a').click()");
+            _w.Wait(() => _w.Eval(ad, "document.body.innerText"), new[] { "(Success)" });
+        }
+
+        [Fact]
+        public void ForceLogout_SignsOut_AndLogout_AsksFirst()
+        {
+            var settings = ServiceResolver.Resolve<IUserSettingProvider>();
+            _w.Switch(TabName.Setting, "계정");
+            _w.Click("강제 로그아웃");
+            _w.Wait(() => settings.IsUserTokenAvailable().ToString(), new[] { "False" });
+
+            ServiceResolver.Resolve<IRalviTraApiClient>().SignInAsync("standin", "standin1234").Wait();
+            _w.Click("로그아웃");
+            _w.Answer<ConfirmDialog>(DialogResult.No);
+            _w.Click("로그아웃");
+            _w.Answer<ConfirmDialog>(DialogResult.Yes);
+            _w.WaitWindow<LoginForm>("로그인");
+            Assert.False(settings.IsUserTokenAvailable());
+
+            _w.OnUi(() => // signed in again through the sign-in window, for the other jobs
+            {
+                var login = Application.OpenForms.OfType<LoginForm>().First();
+                ((TextBox)MainWindow.Field(login, "userIdTextBox")).Text = "standin";
+                ((TextBox)MainWindow.Field(login, "passwordTextBox")).Text = "standin1234";
+                ((Button)MainWindow.Field(login, "loginButton")).PerformClick();
+                return 0;
+            });
+            _w.Wait(() => _w.OnUi(() => _w.Form.Visible).ToString(), new[] { "True" });
+            _w.WaitScript("location.href", "/home"); // where the main window starts again
         }
     }
 }
