@@ -110,6 +110,9 @@ namespace BeltaDex
             rxEventHandler.LicenseStatusChangedEvent += RxEventHandler_LicenseStatusChanged;
             rxEventHandler.AccessRefreshTokenStatusChangedEvent += RxEventHandler_AccessRefreshTokenStatusChanged;
             rxEventHandler.AuthenticationTokenStatusChangedEvent += RxEventHandler_AuthenticationTokenStatusChanged;
+            // A directly entered API server the client cannot use is reported with the client's message.
+            rxEventHandler.InvalidUrlDetectedEvent += (s, e) => ToastNotificationManager.ShowWarning(e.Message, 3000);
+            rxEventHandler.ApiResponseNotFoundEvent += (s, e) => ToastNotificationManager.ShowWarning(e.Message, 3000);
             ApiAuthEvents.InvalidUserDetected += ApiAuthEvents_InvalidUserDetected;
             DatabaseSyncHelper.DrugInfoDatabaseSynchronized += DatabaseSyncHelper_DrugInfoDatabaseSynchronized;
         }
