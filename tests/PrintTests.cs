@@ -46,12 +46,11 @@ namespace Tests
         {
             StandInServerFixture.EnsureStarted();
             var started = new TaskCompletionSource<bool>();
-            var ui = new Thread(() =>
+            // RxEventHandler takes the UI thread's context when it is made, as under Program.Main.
+            UiThread.Post(() =>
             {
                 try
                 {
-                    // RxEventHandler takes the UI thread's context when it is made, as under Program.Main.
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                     // Program and the settings are internal to the program.
                     var settings = (System.Configuration.SettingsBase)typeof(MainForm).Assembly.GetType("BeltaDex.Properties.Settings").GetProperty("Default").GetValue(null);
                     settings["APIHost"] = StandInServerFixture.BaseUrl;
@@ -63,12 +62,10 @@ namespace Tests
                     SetPrinter("PDF");
                     Form = Scope.Resolve<MainForm>();
                     Form.Shown += (s, e) => started.TrySetResult(true);
-                    Application.Run(Form);
+                    Form.Show();
                 }
                 catch (Exception ex) { started.TrySetException(ex); }
-            }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
+            });
             Assert.True(started.Task.Wait(TimeSpan.FromSeconds(60)), "the main window did not show");
             // The signed-in work brings the drug and personal databases down; the web views load the page.
             ServiceResolver.Resolve<DatabaseSyncHelper>().StartDatabaseSyncSequentiallyAsync().Wait(TimeSpan.FromSeconds(120));

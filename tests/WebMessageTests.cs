@@ -46,32 +46,25 @@ namespace Tests
         {
             LogManager.Setup().LoadConfiguration(c => c.ForLogger().FilterMinLevel(NLog.LogLevel.Info).WriteTo(Log));
             Settings["APIHost"] = StandInServerFixture.EnsureStarted();
+            Settings["HomePageUrl"] = StandInServerFixture.BaseUrl + "/home";
             File.Delete(AgentModel.Common.Constants.CONFIG_JSON_PATH); // the defaults: the operation server
             _container = (IContainer)Program.GetType("BeltaDex.Program").GetMethod("BuildContainer").Invoke(null, null);
             Scope = _container.BeginLifetimeScope();
             ServiceResolver.Initialize(Scope);
-            var rxReady = new ManualResetEventSlim();
-            var signedIn = new ManualResetEventSlim();
             var shown = new ManualResetEventSlim();
-            var ui = new Thread(() =>
-            {
-                // as on the program's UI thread: the event handler observes on its synchronization context
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                Scope.Resolve<IRxEventHandler>();
-                rxReady.Set();
-                signedIn.Wait();
-                Form = Scope.Resolve<MainForm>();
-                Form.Shown += (s, e) => shown.Set();
-                Application.Run(Form);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            rxReady.Wait();
+            // as on the program's UI thread: the event handler observes on its synchronization context
+            UiThread.Invoke(() => Scope.Resolve<IRxEventHandler>());
             Scope.Resolve<IRalviTraApiClient>().SignInAsync("standin", "standin1234").Wait(); // as LoginForm does
-            signedIn.Set();
+            Form = UiThread.Invoke(() =>
+            {
+                var form = Scope.Resolve<MainForm>();
+                form.Shown += (s, e) => shown.Set();
+                form.Show();
+                return form;
+            });
             Assert.True(shown.Wait(60000));
             View = ServiceResolver.Resolve<MainWebViewUserControl>();
+            WaitScript("location.href", "/home"); // the signed-in start has opened the page at home
         }
 
         public void Switch(TabName tab, string readyText)
@@ -145,6 +138,7 @@ namespace Tests
             Scope.Dispose();
             _container.Dispose();
             Settings["APIHost"] = Settings.Properties["APIHost"].DefaultValue;
+            Settings["HomePageUrl"] = Settings.Properties["HomePageUrl"].DefaultValue;
             Settings["AccessToken"] = null;
             Settings.Save();
         }
