@@ -11,15 +11,11 @@ using AgentModel.Interfaces;
 using AgentModel.Model;
 using AgentModel.Model.AppDatabase;
 using AgentModel.Model.NamedPipe;
-using AgentModel.Model.WebView2Message;
 using AgentModel.Model.WebView2Message.Callback;
-using APIClient.Interfaces;
-using Autofac;
 using BeltaDex;
 using BeltaDex.Handler;
 using BeltaDex.Helpers;
 using BeltaDex.NamedPipeServer;
-using BeltaDex.Providers;
 using BeltaDex.Scheduler.Interfaces;
 using BeltaDex.UserControls;
 using NamedPipeWrapper;
@@ -34,12 +30,14 @@ namespace Tests
     /// The program as Program.RunApplication joins it (container, pipe server, signed-in MainForm), started once for
     /// the print tests; a print request goes in through a pipe client and ends as a PDF from the CUPS `PDF` queue.
     /// </summary>
-    public sealed class PrintProgram
+    public sealed class PrintProgram : IDisposable
     {
         public const string PipeName = "PrintTestsPipe";
         public static readonly string SavedPdfDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "print-tests-" + Guid.NewGuid().ToString("N"))).FullName;
         public static readonly string CupsPdfDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-        public ILifetimeScope Scope;
+        private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+        private object _marshalingControl;
+        private ProgramScope _program;
         public MainForm Form;
 
         public PrintProgram()
@@ -50,18 +48,19 @@ namespace Tests
             {
                 try
                 {
-                    // RxEventHandler takes the UI thread's context when it is made, as under Program.Main.
+                    // RxEventHandler takes the UI thread's context when it is made, as under Program.Main. Mono posts
+                    // every such context to one control, made on the first thread that used one (here maybe an
+                    // earlier test's): it is pointed at this thread while the window runs.
                     SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                    // Program and the settings are internal to the program.
-                    var settings = (System.Configuration.SettingsBase)typeof(MainForm).Assembly.GetType("BeltaDex.Properties.Settings").GetProperty("Default").GetValue(null);
-                    settings["APIHost"] = StandInServerFixture.BaseUrl;
-                    var buildContainer = typeof(MainForm).Assembly.GetType("BeltaDex.Program").GetMethod("BuildContainer");
-                    Scope = ((IContainer)buildContainer.Invoke(null, null)).BeginLifetimeScope();
-                    ServiceResolver.Initialize(Scope);
-                    new ReqTemplateNamedPipeServer(PipeName, Scope.Resolve<NLog.ILogger>(), Scope.Resolve<IRxEventHandler>(), null).StartServer();
-                    Task.Run(() => Scope.Resolve<IRalviTraApiClient>().SignInAsync("standin", "standin1234")).Wait();
+                    _marshalingControl = InvokeControl.GetValue(null);
+                    var control = new Control();
+                    control.CreateControl();
+                    InvokeControl.SetValue(null, control);
+                    _program = new ProgramScope();
+                    new ReqTemplateNamedPipeServer(PipeName, _program.Get<NLog.ILogger>(), _program.Get<IRxEventHandler>(), null).StartServer();
+                    Task.Run(() => _program.SignIn()).Wait();
                     SetPrinter("PDF");
-                    Form = Scope.Resolve<MainForm>();
+                    Form = _program.Get<MainForm>();
                     Form.Shown += (s, e) => started.TrySetResult(true);
                     Application.Run(Form);
                 }
@@ -74,6 +73,14 @@ namespace Tests
             ServiceResolver.Resolve<DatabaseSyncHelper>().StartDatabaseSyncSequentiallyAsync().Wait(TimeSpan.FromSeconds(120));
             var webView = (MainWebViewUserControl)Form.Invoke(new Func<Control>(() => Find(Form)));
             for (var i = 0; i < 300 && !webView.IsInitialized; i++) Thread.Sleep(200);
+        }
+
+        /// <summary>Ends the window's message loop (its background work stops as the program's exit stops it).</summary>
+        public void Dispose()
+        {
+            Form.Invoke(new Action(Application.ExitThread));
+            InvokeControl.SetValue(null, _marshalingControl);
+            _program.Dispose();
         }
 
         private static Control Find(Control parent) =>
@@ -135,11 +142,7 @@ namespace Tests
         }
     }
 
-    /// <summary>The running program answers process-wide events (a refused user signs it out), so these run alone.</summary>
-    [CollectionDefinition("Print", DisableParallelization = true)]
-    public class PrintCollection { }
-
-    [Collection("Print")]
+    [Collection("ServiceResolver")]
     public class PrintTests : IClassFixture<PrintProgram>
     {
         private readonly PrintProgram _program;
