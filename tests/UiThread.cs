@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -43,5 +45,21 @@ namespace Tests
         public static T Invoke<T>(Func<T> f) => (T)_invoker.Invoke(f);
 
         public static void Post(Action a) => _invoker.BeginInvoke(a);
+
+        /// <summary>
+        /// Closes the program's windows as a system shutdown closes them (the main window stops its background work and
+        /// leaves the process-wide events) and frees them, as Mono's Application.ExitThread does; the UI thread stays.
+        /// </summary>
+        public static void CloseWindows() => Invoke(() =>
+        {
+            var closing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (form is BeltaDex.MainForm)
+                    closing.Invoke(form, new object[] { new FormClosingEventArgs(CloseReason.WindowsShutDown, false) });
+                form.Dispose();
+            }
+            return 0;
+        });
     }
 }

@@ -134,7 +134,7 @@ namespace Tests
         public void Dispose()
         {
             File.WriteAllText("/tmp/web_log.txt", LogText());
-            try { Form.Invoke(new Action(() => Form.Dispose())); } catch { }
+            try { UiThread.CloseWindows(); } catch { }
             Scope.Dispose();
             _container.Dispose();
             Settings["APIHost"] = Settings.Properties["APIHost"].DefaultValue;

@@ -1868,8 +1868,8 @@ namespace BeltaDex.UserControls
 
         public async Task NavigateToHomePage()
         {
+            _currentTab = TabName.Home;
             await NavigateToPageAsync(TabName.Home);
-            CurrentTab = TabName.Home;
         }
 
         public async Task<bool> CheckInternetAvailabilityAsync()
