@@ -140,7 +140,6 @@ namespace Tests
 
         public void Dispose()
         {
-            File.WriteAllText("/tmp/web_log.txt", LogText());
             try { Form.Invoke(new Action(() => Form.Dispose())); } catch { }
             Scope.Dispose();
             _container.Dispose();
