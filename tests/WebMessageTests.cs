@@ -72,6 +72,7 @@ namespace Tests
             signedIn.Set();
             Assert.True(shown.Wait(60000));
             View = ServiceResolver.Resolve<MainWebViewUserControl>();
+            WaitScript("location.href", "/home"); // the page the main window opens with after sign-in
         }
 
         public void Switch(TabName tab, string readyText)
