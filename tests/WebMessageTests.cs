@@ -64,7 +64,7 @@ namespace Tests
             });
             Assert.True(shown.Wait(60000));
             View = ServiceResolver.Resolve<MainWebViewUserControl>();
-            WaitScript("location.href", "/home"); // the signed-in start has opened the page at home
+            WaitScript("location.href", "/home"); // the page the main window opens with after sign-in
         }
 
         public void Switch(TabName tab, string readyText)
@@ -133,7 +133,6 @@ namespace Tests
 
         public void Dispose()
         {
-            File.WriteAllText("/tmp/web_log.txt", LogText());
             try { UiThread.CloseWindows(); } catch { }
             Scope.Dispose();
             _container.Dispose();
