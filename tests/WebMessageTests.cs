@@ -217,7 +217,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SwitchTab_Refresh_SendLog_OpenUrl_UpdateHistory_AndConfigEdit()
+        public void SwitchTab_Refresh_SendLog_OpenUrl_UpdateHistory()
         {
             _w.Switch(TabName.PrintOptions, "약 검색");
             _w.Post("SwitchMenuTab", "Setting");
@@ -233,6 +233,20 @@ namespace Tests
 
             _w.Post("OpenUpdateHistory");
             _w.WaitWindow<UpdateHistory>("업데이트 내역");
+        }
+
+        [Fact]
+        public void ConfigEdit_ABrokenEdit_IsPutBackFromTheBackup()
+        {
+            var config = AgentModel.Common.Constants.CONFIG_JSON_PATH;
+            var broken = Path.Combine(Path.GetTempPath(), "broken-config.json");
+            File.WriteAllText(broken, "{ \"IsPrintByPrinter\": ");
+            Environment.SetEnvironmentVariable("VISUAL", "cp " + broken); // the editor notepad.exe's stand-in starts
+            _w.Switch(TabName.Setting, "도구");
+            _w.Click("설정 파일 편집");
+            _w.WaitWindow<ToastNotification>("설정 파일 형식이 올바르지 않습니다. 이전 설정으로 복원되었습니다.");
+            Assert.NotNull(JsonConvert.DeserializeObject<UserConfig>(File.ReadAllText(config)));
+            Assert.False(File.Exists(config + ".bak"));
         }
 
         [Fact]
