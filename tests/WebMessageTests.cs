@@ -217,6 +217,33 @@ namespace Tests
         }
 
         [Fact]
+        public void SaveAsPdf_WithoutAFolder_IsWarned_AndTheFolderIsChosenInTheDialog()
+        {
+            _w.Switch(TabName.PrintSettings, "프린터 설정");
+            _w.Fill("IsSaveAsPDF", "true");
+            _w.Fill("PDFSavePath", "");
+            _w.Click("저장");
+            _w.WaitWindow<WarningDialog>("PDF 저장 경로가 지정되지 않았습니다.");
+            _w.Answer<WarningDialog>(DialogResult.OK);
+
+            _w.Click("PDF 저장 폴더 선택");
+            var personal = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            _w.Wait(() => _w.OnUi(() => // the user picks their home folder and presses OK
+            {
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Select a folder"
+                    || f.Controls.OfType<Label>().Any(l => l.Text == "Select a folder"));
+                var node = dialog?.Controls.OfType<TreeView>().Single().Nodes.Cast<TreeNode>()
+                    .SelectMany(n => n.Nodes.Cast<TreeNode>()).FirstOrDefault(n => n.Text == "Personal");
+                if (node == null) return "no dialog";
+                node.TreeView.SelectedNode = node;
+                dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                return "picked";
+            }), new[] { "picked" });
+            _w.Wait(() => AgentConfig.GetConfig().PDFSavePath, new[] { personal });
+            _w.WaitScript("[...document.querySelectorAll('tr')].find(r => r.firstChild.textContent === 'PDFSavePath').querySelector('input').value", personal);
+        }
+
+        [Fact]
         public void SwitchTab_Refresh_SendLog_OpenUrl_UpdateHistory()
         {
             _w.Switch(TabName.PrintOptions, "약 검색");
@@ -230,6 +257,8 @@ namespace Tests
             _w.Post("OpenUrl", JsonConvert.SerializeObject(new { Url = _w.Eval("location.href.split('#')[0]") + "#/error", NavigateType = "internal" }));
             _w.WaitText("페이지를 불러오지 못했습니다.");
             Assert.Contains("a line from the page", _w.LogText());
+            _w.Post("RefreshPage"); // back to the current tab, which the other tests switch from
+            _w.WaitText("프로그램 설정");
 
             _w.Post("OpenUpdateHistory");
             _w.WaitWindow<UpdateHistory>("업데이트 내역");
