@@ -57,7 +57,7 @@ public static class ApiStandIn
         app.MapGet("/api/health", () => Results.Text("OK"));
         app.MapGet("/", () => Results.Redirect("/home"));
         app.MapGet("/home", () => Results.Content(
-            "<!DOCTYPE html><html lang=\"ko\"><head><meta charset=\"utf-8\"><title>STAND-IN</title></head><body>" +
+            "<!DOCTYPE html><html lang=\"ko\"><head><meta charset=\"utf-8\"><meta name=\"google\" content=\"notranslate\"><title>STAND-IN</title></head><body>" +
             "<h1>스탠드인 홈</h1><p>STAND-IN home page of the local stand-in server (not the vendor's site).</p></body></html>", "text/html; charset=utf-8"));
 
         // ---- sign-in ----
