@@ -265,7 +265,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ConfigEdit_ABrokenEdit_IsPutBackFromTheBackup()
+        public void ConfigEdit_ABrokenEdit_IsPutBackFromTheBackup_AndTheDebugFolderOpens()
         {
             var config = AgentModel.Common.Constants.CONFIG_JSON_PATH;
             var broken = Path.Combine(Path.GetTempPath(), "broken-config.json");
@@ -276,6 +276,14 @@ namespace Tests
             _w.WaitWindow<ToastNotification>("설정 파일 형식이 올바르지 않습니다. 이전 설정으로 복원되었습니다.");
             Assert.NotNull(JsonConvert.DeserializeObject<UserConfig>(File.ReadAllText(config)));
             Assert.False(File.Exists(config + ".bak"));
+
+            _w.Click("디버그 폴더"); // explorer.exe's stand-in shows the program's folder in Chromium
+            var folder = "file://" + Application.StartupPath;
+            var shown = _w.Wait(() => string.Join("\n", Directory.GetDirectories("/proc").Select(d =>
+            { try { return d + " " + File.ReadAllText(d + "/cmdline").Replace('\0', ' '); } catch (IOException) { return ""; } })
+                .Where(c => c.Contains(folder))), new[] { folder });
+            foreach (var pid in shown.Split('\n').Select(c => c.Split(' ')[0].Substring(6)))
+                try { System.Diagnostics.Process.GetProcessById(int.Parse(pid)).Kill(); } catch (Exception) { } // gone already
         }
 
         [Fact]
