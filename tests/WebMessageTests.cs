@@ -230,8 +230,7 @@ namespace Tests
             var personal = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             _w.Wait(() => _w.OnUi(() => // the user picks their home folder and presses OK
             {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Select a folder"
-                    || f.Controls.OfType<Label>().Any(l => l.Text == "Select a folder"));
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Controls.OfType<TreeView>().Any());
                 var node = dialog?.Controls.OfType<TreeView>().Single().Nodes.Cast<TreeNode>()
                     .SelectMany(n => n.Nodes.Cast<TreeNode>()).FirstOrDefault(n => n.Text == "Personal");
                 if (node == null) return "no dialog";
