@@ -39,7 +39,7 @@ namespace PushCollect
 
             // Loads only existing rows whose receipt numbers appear in this batch, in one query,
             // so the lookup cost follows the batch size, not the table size.
-            var receiptNos = rows.Select(r => Norm(r.ReceiptNo)).Where(x => x.Length > 0).Distinct().ToList();
+            var receiptNos = rows.Select(r => Cut(Norm(r.ReceiptNo), 30)).Where(x => x.Length > 0).Distinct().ToList();
             var existing = _db.ClaimProgresses
                 .Where(x => x.InstitutionNo == institutionNo && receiptNos.Contains(x.ReceiptNo))
                 .ToList()
@@ -48,7 +48,7 @@ namespace PushCollect
 
             foreach (var r in rows)
             {
-                var receipt = Norm(r.ReceiptNo);
+                var receipt = Cut(Norm(r.ReceiptNo), 30);
                 if (receipt.Length == 0) continue;
 
                 // 행 수준 중복(똑같은 차수가 응답에 두 번 온 경우)은 차수 단위로 한 번만 저장.
@@ -142,7 +142,7 @@ namespace PushCollect
         /// </summary>
         private void UpsertReturned(string institutionNo, List<HiraReturnedClaimRow> rows, DateTime seenAt)
         {
-            var receiptNos = rows.Select(r => Norm(r.ReceiptNo)).Where(x => x.Length > 0).Distinct().ToList();
+            var receiptNos = rows.Select(r => Cut(Norm(r.ReceiptNo), 30)).Where(x => x.Length > 0).Distinct().ToList();
             // With no receipt numbers the database is not queried.
             var existing = (receiptNos.Count == 0
                     ? new List<PharmacyClaimReturn>()
@@ -154,7 +154,7 @@ namespace PushCollect
 
             foreach (var r in rows)
             {
-                // Unlike the progress path, the receipt is cut to 30 before building the key, so
+                // As in the progress path, the receipt is cut to 30 before building the key, so
                 // the key agrees with the stored ReceiptNo.
                 var receipt = Cut(Norm(r.ReceiptNo), 30);
                 if (receipt.Length == 0) continue;
@@ -195,7 +195,7 @@ namespace PushCollect
         /// </summary>
         private void UpsertUnpayable(string institutionNo, List<HiraUnpayableClaimRow> rows, DateTime seenAt)
         {
-            var receiptNos = rows.Select(r => Norm(r.ReceiptNo)).Where(x => x.Length > 0).Distinct().ToList();
+            var receiptNos = rows.Select(r => Cut(Norm(r.ReceiptNo), 30)).Where(x => x.Length > 0).Distinct().ToList();
             var existing = (receiptNos.Count == 0
                     ? new List<PharmacyClaimUnpayable>()
                     : _db.ClaimUnpayables
