@@ -297,9 +297,9 @@ public partial class RaltavelPrescriptionsMapper : IRaltavelPrescriptionsMapper
         var drugNameMap = new Dictionary<string, string>();
         foreach (var v in latestByName)
         {
-            // Only entries of this work type with a product code go into the map; other latest
+            // Only entries of these work types with a product code go into the map; other latest
             // entries leave their name unresolved.
-            if (v.WorkType == MissingCodeWorkType.ToPharmCode && !string.IsNullOrEmpty(v.ProductCode))
+            if ((v.WorkType == MissingCodeWorkType.GetAutoCompliteDrugIfNull || v.WorkType == MissingCodeWorkType.GetAutoCompliteDrug) && !string.IsNullOrEmpty(v.ProductCode))
             {
                 drugNameMap[v.OrigName] = v.ProductCode;
             }
