@@ -47,15 +47,14 @@ namespace AgentModel.MedicationGuide
         };
 
         /// <summary>
-        /// True only when the converted unit is still one of the raw spellings; ConvertUnit returns
-        /// the target word, so for example "T" becomes "정", which is in the 정 list and passes,
-        /// while "cm/매" becomes "매", which is in no list and fails.
+        /// True when the converted unit is one of the target words; ConvertUnit returns the target
+        /// word, so for example "T" becomes "정" and "cm/매" becomes "매", and both pass.
         /// </summary>
         public static bool IsValidUnit(string source)
         {
 
             var 투여량단위 = ConvertUnit(source);
-            if (To매.Contains(투여량단위))
+            if (투여량단위 == "매")
                 return true;
             if (To캡슐.Contains(투여량단위))
                 return true;
@@ -227,7 +226,7 @@ namespace AgentModel.MedicationGuide
 
         /// <summary>
         /// "3.0" gives "3", "1.256" gives "1.25" (truncated, not rounded), and "1.2" gives "1.2".
-        /// Unlike the ".0" branch, double.Parse throws on a malformed number.
+        /// Unlike the ".0" branch, decimal.Parse throws on a malformed number.
         /// </summary>
         public static string ConvertNumber(string s)
         {
@@ -242,9 +241,9 @@ namespace AgentModel.MedicationGuide
             }
             else if (s.Contains("."))
             {
-                // Parses with the current culture, so in a culture that uses a comma as the
-                // decimal separator the dot is not read as one.
-                return ((int)(double.Parse(s) * 100) / 100.0).ToString(CultureInfo.CurrentCulture);
+                // Parses and prints with the invariant culture, so the dot is always the
+                // decimal separator.
+                return ((int)(decimal.Parse(s, CultureInfo.InvariantCulture) * 100) / 100.0).ToString(CultureInfo.InvariantCulture);
 
             }
             else
