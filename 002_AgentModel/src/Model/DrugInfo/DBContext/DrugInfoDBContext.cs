@@ -169,6 +169,7 @@ namespace AgentModel.Model.DrugInfo.DBContext
             catch (Exception ex)
             {
                 logger.Error("Error while syncing database: " + ex.Message);
+                throw;
             }
         }
 

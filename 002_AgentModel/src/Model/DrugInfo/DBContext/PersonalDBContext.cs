@@ -122,8 +122,7 @@ namespace AgentModel.Model.DrugInfo.DBContext
 
         /// <summary>
         /// Replaces the whole database file with the downloaded one, then adds tables and columns
-        /// the downloaded file may lack. Failures are only logged, so callers cannot tell a failed
-        /// sync from a successful one.
+        /// the downloaded file may lack. Failures are logged and rethrown to the caller.
         /// </summary>
         public void SyncDatabaseFile(string newDBFilePath)
         {
@@ -160,6 +159,7 @@ namespace AgentModel.Model.DrugInfo.DBContext
             catch (Exception ex)
             {
                 logger.Error("Error while syncing database: " + ex.Message);
+                throw;
             }
         }
 
@@ -259,12 +259,12 @@ namespace AgentModel.Model.DrugInfo.DBContext
             if (pictograms == null)
                 return;
 
-            // Deletion matches only 표준코드 and business number, so all pictogram codes for that drug
-            // are removed, whatever 픽토그램Code the input carries.
-            var keys = new HashSet<(string 표준코드, string 약국사업자등록번호)>(
+            // Deletion matches 표준코드, business number and 픽토그램Code, so only the listed
+            // pictograms are removed.
+            var keys = new HashSet<(string 표준코드, string 약국사업자등록번호, string 픽토그램Code)>(
                 pictograms
                     .Where(p => p.표준코드 != null && p.약국사업자등록번호 != null)
-                    .Select(p => (p.표준코드, p.약국사업자등록번호))
+                    .Select(p => (p.표준코드, p.약국사업자등록번호, p.픽토그램Code))
                     .Distinct());
 
             if (keys.Count == 0)
@@ -273,7 +273,7 @@ namespace AgentModel.Model.DrugInfo.DBContext
             // AsEnumerable reads the whole table and filters in memory, because a tuple set cannot
             // be translated to SQL.
             var toRemove = 약품부가정보_터울픽토그램.AsEnumerable()
-                .Where(p => keys.Contains((p.표준코드, p.약국사업자등록번호)));
+                .Where(p => keys.Contains((p.표준코드, p.약국사업자등록번호, p.픽토그램Code)));
 
             약품부가정보_터울픽토그램.RemoveRange(toRemove);
             await SaveChangesAsync();
