@@ -129,9 +129,10 @@ namespace AgentModel.Model.MedicationGuide
                 }
                 else
                 {
-                    // When the amount is not numeric, total stays 0, so 총량 becomes "0" whatever
-                    // the counts are.
+                    // When the amount is not numeric, the converted form is parsed into total; if
+                    // that also fails, total stays 0, so 총량 becomes "0" whatever the counts are.
                     일회투여량 = UnitConverter.ConvertNumber(does) ?? "";
+                    float.TryParse(일회투여량.Trim(), out total);
                 }
             }
 
