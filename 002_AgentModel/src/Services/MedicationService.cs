@@ -186,12 +186,12 @@ namespace AgentModel.Services
                     // Id가 같으면 
                     // 처방전의 모든 약품코드와,groupedMyList 안에 있는 모든 stuff 는 값은데 비교했을때
                     var groupedMyListCount = groupedMyList.AsEnumerable().Count(x => x.Id == distinctedAdvideId);
-                    // matchCount counts the prescription codes found in every group for this
-                    // advice, and groupedMyListCount counts the groups. The advice qualifies only
+                    // matchCount counts the groups for this advice that have a code on the
+                    // prescription, and groupedMyListCount counts the groups. The advice qualifies only
                     // when the two are equal and greater than zero. For example, three groups with
                     // one code each qualify only if all three codes appear on the prescription.
                     var matchCount = groupedMyList.Where(x => x.Id == distinctedAdvideId)
-                        .Sum(xx => xx.Stuff.Count(aa => ediCodes.Contains(aa.표준코드)));
+                        .Count(xx => xx.Stuff.Any(aa => ediCodes.Contains(aa.표준코드)));
                     if (groupedMyListCount == matchCount
                         && matchCount > 0
                        )
