@@ -59,9 +59,9 @@ namespace AgentModel.Services
                 // text.
                 if (list.Count > 1)
                 {
-                    // A name match yields one entry showing the first ingredient; only when the
-                    // name does not match is the row split per ingredient.
-                    if (v.pillName.Contains(q))
+                    // A name match, or a match on the EDI code alone, yields one entry showing the
+                    // first ingredient; otherwise the row is split per ingredient.
+                    if (v.pillName.Contains(q) || !v.ingredient.Contains(q))
                     {
                         result.Add(new SelectizeViewModel
                         {
