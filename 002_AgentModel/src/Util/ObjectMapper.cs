@@ -14,8 +14,8 @@ namespace AgentModel.Util
     public static class ObjectMapper
     {
         /// <summary>
-        /// This cache is a plain Dictionary with no locking, so calls from several threads at once
-        /// can corrupt it.
+        /// This cache is a plain Dictionary guarded by a lock, so calls from several threads at once
+        /// share it safely.
         /// </summary>
         private static readonly Dictionary<Type, PropertyInfo[]> _propertyCache = new Dictionary<Type, PropertyInfo[]>();
 
@@ -52,14 +52,17 @@ namespace AgentModel.Util
 
                     foreach (var item in sourceList)
                     {
-                        var mapped = MapToGeneric(item!, srcItemType, destItemType);
+                        var mapped = destItemType.IsAssignableFrom(srcItemType) && (srcItemType.IsValueType || srcItemType == typeof(string))
+                            ? item
+                            : MapToGeneric(item!, srcItemType, destItemType);
                         destList.Add(mapped);
                     }
 
                     destProp.SetValue(dest, destList);
                 }
                 // 2. 타입이 같으면 직접 대입
-                else if (destProp.PropertyType.IsAssignableFrom(srcProp.PropertyType))
+                else if (destProp.PropertyType.IsAssignableFrom(srcProp.PropertyType)
+                    || Nullable.GetUnderlyingType(srcProp.PropertyType) == destProp.PropertyType)
                 {
                     destProp.SetValue(dest, rawValue);
                 }
@@ -113,12 +116,15 @@ namespace AgentModel.Util
 
         private static PropertyInfo[] GetProperties(Type type)
         {
-            if (_propertyCache.ContainsKey(type))
-                return _propertyCache[type];
+            lock (_propertyCache)
+            {
+                if (_propertyCache.ContainsKey(type))
+                    return _propertyCache[type];
 
-            var props = type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
-            _propertyCache[type] = props;
-            return props;
+                var props = type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
+                _propertyCache[type] = props;
+                return props;
+            }
         }
 
         private static bool IsGenericList(Type type)
