@@ -41,11 +41,12 @@ public class GenericRepository<T, TContext> : IGenericRepository<T> where T : cl
         }
         catch (Exception ex)
         {
-            // After an ignored failure the entity stays tracked as Added, so later SaveChanges
-            // calls on this long-lived context will retry it.
+            // After an ignored failure the entity is detached, so later SaveChanges
+            // calls on this long-lived context do not retry it.
             if (IsUniqueConstraintViolation(ex))
             {
                 // 무시: 이미 존재하는 항목이므로 대체(Replace) 처리하지 않고 무시합니다.
+                _context.Entry(entity).State = EntityState.Detached;
                 return;
             }
             throw;
@@ -69,9 +70,9 @@ public class GenericRepository<T, TContext> : IGenericRepository<T> where T : cl
         }
         catch (Exception ex)
         {
-            if (IsUniqueConstraintViolation(ex))
+            if (ex is not InvalidOperationException && IsUniqueConstraintViolation(ex))
             {
-                // 무시: 이미 Context에 추적 중인(Tracked) 객체와 충돌하거나 DB Unique 제약 조건 위배 시 무시
+                // 무시: DB Unique 제약 조건 위배 시 무시
                 return;
             }
             throw;
@@ -113,8 +114,9 @@ public class GenericRepository<T, TContext> : IGenericRepository<T> where T : cl
         if (ex is Microsoft.EntityFrameworkCore.DbUpdateException dbEx && 
             dbEx.InnerException is Microsoft.Data.Sqlite.SqliteException sqliteEx)
         {
-            // SQLite Error code 19 : SQLITE_CONSTRAINT 
-            if (sqliteEx.SqliteErrorCode == 19)
+            // SQLite Error code 19 : SQLITE_CONSTRAINT (extended 2067 : UNIQUE, 1555 : PRIMARYKEY)
+            if (sqliteEx.SqliteErrorCode == 19 &&
+                (sqliteEx.SqliteExtendedErrorCode == 2067 || sqliteEx.SqliteExtendedErrorCode == 1555))
                 return true;
         }
 
