@@ -418,8 +418,8 @@ namespace BeltaDex.CustomControls
                     // 폼이 화면 전체를 커버하는지 체크
                     if (isMaximized ||
                         ralvitraFormApp.WindowState == FormWindowState.Maximized ||
-                        (ralvitraFormApp.Width >= Screen.PrimaryScreen.WorkingArea.Width &&
-                        ralvitraFormApp.Height >= Screen.PrimaryScreen.WorkingArea.Height))
+                        (ralvitraFormApp.Width >= Screen.FromControl(ralvitraFormApp).WorkingArea.Width &&
+                        ralvitraFormApp.Height >= Screen.FromControl(ralvitraFormApp).WorkingArea.Height))
                     {
                         // 커서 위치 기준으로 폼 위치 조정 (마우스 다운 위치)
                         var mousePosition = this.PointToScreen(e.Location);
@@ -530,7 +530,9 @@ namespace BeltaDex.CustomControls
             }
             else if (ralvitraFormApp.WindowState == FormWindowState.Normal)
             {
-                if (isMaximized)
+                var formWorkArea = Screen.FromControl(ralvitraFormApp).WorkingArea;
+                if (isMaximized &&
+                    (ralvitraFormApp.Width < formWorkArea.Width || ralvitraFormApp.Height < formWorkArea.Height))
                 {
                     isMaximized = false;
                     // 폼이 일반 상태일 때 버튼 가시성 업데이트
