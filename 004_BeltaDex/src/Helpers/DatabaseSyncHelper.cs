@@ -510,7 +510,7 @@ namespace BeltaDex.Helpers
 
                 // Step 5: Process Downloaded status - check file and synchronize
                 bool justSynchronizedFile = false;
-                if (currentPersonalSyncRecord.FileStatus == FileStatus.Downloaded)
+                if (currentPersonalSyncRecord.FileStatus == FileStatus.Downloaded || currentPersonalSyncRecord.FileStatus == FileStatus.Synchronizing)
                 {
                     // Check if database file exists, if not download
                     if (!File.Exists(dbFilePath) && !downloadedJustNow)
@@ -810,7 +810,7 @@ namespace BeltaDex.Helpers
 
                 // Step 5: Process Downloaded status - check file and synchronize
                 bool justSynchronizedFile = false;
-                if (currentDrugInfoSyncRecord.FileStatus == FileStatus.Downloaded)
+                if (currentDrugInfoSyncRecord.FileStatus == FileStatus.Downloaded || currentDrugInfoSyncRecord.FileStatus == FileStatus.Synchronizing)
                 {
                     // Check if database file exists, if not download
                     if (!File.Exists(dbFilePath) && !downloadedJustNow)
