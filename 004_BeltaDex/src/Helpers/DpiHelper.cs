@@ -174,10 +174,14 @@ namespace BeltaDex.Helpers
 
                 // The parent is scaled before its children so that child positions stay relative
                 // to the already scaled container.
-                ScaleControl(ctrl, scaleFont, scaleBounds);
+                ScaleControl(ctrl, false, scaleBounds);
 
                 // 자식 컨트롤도 재귀적으로 처리
                 ScaleControlTree(ctrl, scaleFont, scaleBounds, skip);
+
+                // The font is scaled after the children, so children that inherit it are not scaled twice.
+                if (scaleFont)
+                    ScaleControl(ctrl, true, false);
             }
         }
 
