@@ -255,9 +255,9 @@ namespace BeltaDex.Helpers
 
                         if (isLandscapeDigitalA5)
                         {
-                            // The landscape bag swaps width and height to 827x610, which matches
-                            // the Landscape flag set later. The portrait bag keeps 610x827.
-                            setPaperSize = new PaperSize("Bongto", 827, 610) { RawKind = rawKind };
+                            // The landscape bag keeps 610x827 like the driver size, and the
+                            // Landscape flag set later turns it. The portrait bag keeps 610x827.
+                            setPaperSize = new PaperSize("Bongto", 610, 827) { RawKind = rawKind };
                             logger.Info($"[PaperSize] '{setPaperSize.PaperName}' {setPaperSize.Width}x{setPaperSize.Height}, Printer='{printerName}', RawKind={rawKind}");
                         }
                         else
