@@ -850,7 +850,7 @@ namespace BeltaDex.Helpers
 
             // The counter is incremented here only on the fast path, so the limit counts calls
             // rather than launches.
-            if (incrementRequest && Interlocked.Increment(ref _requestCount) > MAX_REQUEST_BEFORE_RESTART)
+            if ((incrementRequest ? Interlocked.Increment(ref _requestCount) : Volatile.Read(ref _requestCount)) > MAX_REQUEST_BEFORE_RESTART)
             {
                 logger.Warn("[PuppeteerHost] Restarting browser after many requests.");
                 return true;
