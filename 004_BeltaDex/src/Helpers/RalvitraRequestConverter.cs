@@ -250,7 +250,7 @@ namespace BeltaDex.Helpers
                     의약품명 = item.의약품명,
                     약품이미지 = new RequestIdentity
                     {
-                        erpProgramKind = item.약품이미지.erpProgramKind,
+                        erpProgramKind = item.약품이미지 != null ? item.약품이미지.erpProgramKind : default,
                         ProductCode = productCode,
                         EdiCode = item.약품이미지?.EdiCode ?? string.Empty,
                         PharmBizNo = item.약품이미지?.PharmBizNo ?? string.Empty,
