@@ -85,7 +85,7 @@ namespace BeltaDex.Helpers
 		///   {APPLOCALDATA}\Company\ProductName_Url_{evidence-hash}\1.0.9.0\user.config
 		///
 		/// Excludes the current version directory and returns the user.config of the first other
-		/// directory, in descending folder name order, that has one.
+		/// version directory below the current version, in descending version order, that has one.
 		/// </summary>
 		public static string FindLegacyUserConfig(string currentUserConfigPath)
 		{
@@ -99,10 +99,14 @@ namespace BeltaDex.Helpers
 
 			logger.Info("[UserConfigMigrationHelper] User config base dir=\"{BaseDir}\"", baseDir);
 
+			var currentVersion = ParseFolderVersion(currentDir);
 			var legacyDirs = Directory
 				.GetDirectories(baseDir)
 				.Where(d => !string.Equals(d, currentDir, StringComparison.OrdinalIgnoreCase))
-				.OrderByDescending(d => d, StringComparer.OrdinalIgnoreCase)
+				.Select(d => new { Dir = d, Version = ParseFolderVersion(d) })
+				.Where(x => x.Version != null && (currentVersion == null || x.Version < currentVersion))
+				.OrderByDescending(x => x.Version)
+				.Select(x => x.Dir)
 				.ToList();
 
 			foreach (var dir in legacyDirs)
@@ -112,6 +116,11 @@ namespace BeltaDex.Helpers
 			}
 
 			return null;
+		}
+
+		private static Version ParseFolderVersion(string dir)
+		{
+			return Version.TryParse(Path.GetFileName(dir), out var v) ? v : null;
 		}
 
 		/// <summary>
@@ -355,7 +364,7 @@ namespace BeltaDex.Helpers
 				// 5 seconds.
 				var saveTask = Task.Run(() => { lock (saveLock) Settings.Default.Save(); });
 
-				bool completed = saveTask.Wait(TimeSpan.FromSeconds(5));
+				bool completed = ((IAsyncResult)saveTask).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5));
 				sw.Stop();
 
 				// On timeout the save keeps running in the background. Its outcome is only logged
@@ -391,6 +400,8 @@ namespace BeltaDex.Helpers
 					// 🚨 Stop execution immediately if corruption suspected
 					return;
 				}
+
+				saveTask.GetAwaiter().GetResult();
 
 				logger.Info(
 					$"[UserConfigMigrationHelper] {changedProperties.Count} setting(s) changed. " +
