@@ -1651,10 +1651,11 @@ namespace BeltaDex
                     // 제거한 설정이 다시 Settings.Default에 로드되지 않도록 다시 로드한다.
                     try
                     {
+                        UserConfigMigrationHelper.SafeSaveSettings();
                         UserConfigMigrationHelper.RemoveLegacyMedicineTypeAndQuantitySettings();
                         // Reload runs after the legacy keys are removed from the file, so
                         // Settings.Default does not hold the old values in memory. Values changed
-                        // above but not yet saved are lost by this reload.
+                        // above are saved before this reload, so they are kept.
                         Properties.Settings.Default.Reload();
                     }
                     catch (Exception ex)
