@@ -1005,7 +1005,7 @@ namespace BeltaDex.Providers
                 : languageCode.Trim().ToLowerInvariant();
 
             Settings.Default.PrintLanguageCode = normalized;
-            Settings.Default.IsEnglishPrint = normalized == TEXT_LANGUAGE.Eng.ToString();
+            Settings.Default.IsEnglishPrint = string.Equals(normalized, TEXT_LANGUAGE.Eng.ToString(), StringComparison.OrdinalIgnoreCase);
             UserConfigMigrationHelper.SafeSaveSettings();
         }
 
