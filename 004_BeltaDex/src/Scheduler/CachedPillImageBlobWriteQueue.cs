@@ -90,12 +90,12 @@ namespace BeltaDex.Scheduler
 
                 _repository.UpsertRange(snapshot);
 
-                // The snapshot already removed these keys, so here TryRemove only drops a blob
-                // that was enqueued for the same code during the upsert, and that blob is never
-                // written.
+                // The snapshot already removed these keys, so here only an entry that still holds
+                // the written blob is dropped; a newer blob enqueued during the upsert stays pending.
                 foreach (var key in snapshot)
                 {
-                    _pending.TryRemove(key.ProductCode, out _);
+                    ((ICollection<KeyValuePair<string, CachedPillImageBlob>>)_pending).Remove(
+                        new KeyValuePair<string, CachedPillImageBlob>(key.ProductCode, key));
                 }
             }
             catch (Exception ex)
@@ -116,7 +116,8 @@ namespace BeltaDex.Scheduler
             // 현재 갖고온 스냅샷은 비우기
             foreach (var key in snapshot)
             {
-                _pending.TryRemove(key.ProductCode, out _);
+                ((ICollection<KeyValuePair<string, CachedPillImageBlob>>)_pending).Remove(
+                    new KeyValuePair<string, CachedPillImageBlob>(key.ProductCode, key));
             }
 
             return snapshot;
