@@ -93,11 +93,11 @@ namespace BeltaDex.Scheduler
                 _logger.Info("Starting scheduled print log synchronization");
 
                 List<PrintRequestSyncLog> unsyncedLogs = _printRequestSyncLogRepository.GetUnsyncedPrintRequestLogsAsync();
-                // Logs with an empty body or JSON that deserializes to null are left out. They
-                // stay unsynced and are read again on every run.
+                // Logs with an empty body, invalid JSON or JSON that deserializes to null are left
+                // out. They stay unsynced and are read again on every run.
                 var requestPairs = unsyncedLogs
                     .Where(log => !string.IsNullOrWhiteSpace(log.RequestJson))
-                    .Select(log => new { Log = log, Request = JsonConvert.DeserializeObject<PrintRequestSync>(log.RequestJson) })
+                    .Select(log => new { Log = log, Request = TryDeserializePrintRequest(log.RequestJson) })
                     .Where(x => x.Request != null)
                     .ToList();
                 // requestLogs and printRequests are built from the same list in the same order, so
@@ -206,6 +206,19 @@ namespace BeltaDex.Scheduler
                 // Runs on every exit path, including early returns and exceptions, so the one-shot
                 // timer always gets its next due time.
                 ScheduleNextPrintLogSync();
+            }
+        }
+
+        private PrintRequestSync TryDeserializePrintRequest(string json)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<PrintRequestSync>(json);
+            }
+            catch (JsonException ex)
+            {
+                _logger.Warn(ex, "Skipping print log with invalid request JSON");
+                return null;
             }
         }
 
