@@ -70,7 +70,21 @@ namespace APIClient
                 }
 
                 _logger.Info($"Performing health check before calling API: {endpoint}");
-                if (!await HealthCheck())
+                bool healthy;
+                try
+                {
+                    healthy = await HealthCheck();
+                }
+                catch (InvalidDirectlyInputAPIServerUrlException ex)
+                {
+                    _logger.Warn($"Invalid directly input API server url: {ex.Message}");
+                    _rxEventHandler.InvokeInvalidUrlDetected(
+                        new InvalidUrlDetectedEvent(
+                                ex.Message,
+                                "입력된 API URL이 유효하지 않습니다."));
+                    return GetSafeDefaultValue<T>();
+                }
+                if (!healthy)
                 {
                     _logger.Warn("Health check failed. Unable to verify internet connectivity.");
                     throw new OfflineException("인터넷 연결이 없습니다. 인터넷 연결을 확인해 주세요.");
@@ -564,8 +578,9 @@ namespace APIClient
         }
 
         /// <summary>
-        /// Returns false instead of throwing on any failure, so ExecuteAsync reports every health
-        /// problem as offline. It uses the same client selection as real calls, so it checks the
+        /// Returns false instead of throwing on any failure except an invalid user-entered server
+        /// URL, which propagates so ExecuteAsync can report it; other health problems are reported
+        /// as offline. It uses the same client selection as real calls, so it checks the
         /// server the request will actually go to.
         /// </summary>
         private async Task<bool> HealthCheck()
@@ -582,6 +597,10 @@ namespace APIClient
                 // If "status" == "OK", return true
                 return response.StatusCode == HttpStatusCode.OK &&
                     string.Equals(response.Content?.Trim().Trim('"'), Constants.HEALTH_CHECK_OK_STATUS_RESPONSE, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (InvalidDirectlyInputAPIServerUrlException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
