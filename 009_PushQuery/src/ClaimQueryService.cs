@@ -147,8 +147,8 @@ namespace PushQuery
             {
                 // Each missing end is taken from the other, so passing a single month yields just
                 // that month.
-                if (!TryParseMonth(fromMonth ?? toMonth!, out from)) return (null, "시작 년월은 yyyyMM 형식이어야 합니다.");
-                if (!TryParseMonth(toMonth ?? fromMonth!, out to)) return (null, "종료 년월은 yyyyMM 형식이어야 합니다.");
+                if (!TryParseMonth(string.IsNullOrWhiteSpace(fromMonth) ? toMonth! : fromMonth, out from)) return (null, "시작 년월은 yyyyMM 형식이어야 합니다.");
+                if (!TryParseMonth(string.IsNullOrWhiteSpace(toMonth) ? fromMonth! : toMonth, out to)) return (null, "종료 년월은 yyyyMM 형식이어야 합니다.");
             }
 
             if (from > to) return (null, "시작 년월이 종료 년월보다 늦을 수 없습니다.");
