@@ -124,7 +124,7 @@ namespace PushQuery
             // add up to less than the company totals.
             var byDay = query
                 .Where(x => x.SupplyDate != null)
-                .GroupBy(x => x.SupplyDate)
+                .GroupBy(x => (DateTime?)x.SupplyDate.Value.Date)
                 .Select(g => new
                 {
                     SupplyDate = g.Key,
