@@ -3,6 +3,7 @@ using AgentModel.MedicationGuide;
 using AgentModel.Model.Enums;
 using AgentModel.Model.NamedPipe;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace AgentModel.Model.MedicationGuide
 {
@@ -121,18 +122,18 @@ namespace AgentModel.Model.MedicationGuide
             this.주성분코드 = 주성분코드;
             if (!string.IsNullOrEmpty(does))
             {
-                if (float.TryParse(does.Trim(), out total))
+                if (float.TryParse(does.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out total))
                 {
                     // The format drops trailing zeros and keeps up to four decimals; 1.50 prints
                     // "1.5".
-                    일회투여량 = total.ToString("##0.####");
+                    일회투여량 = total.ToString("##0.####", CultureInfo.InvariantCulture);
                 }
                 else
                 {
                     // When the amount is not numeric, the converted form is parsed into total; if
                     // that also fails, total stays 0, so 총량 becomes "0" whatever the counts are.
                     일회투여량 = UnitConverter.ConvertNumber(does) ?? "";
-                    float.TryParse(일회투여량.Trim(), out total);
+                    float.TryParse(일회투여량.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out total);
                 }
             }
 
@@ -154,7 +155,7 @@ namespace AgentModel.Model.MedicationGuide
                 }
             }
             // Set even when every input is empty, producing "0".
-            총량 = total.ToString("##0.####");
+            총량 = total.ToString("##0.####", CultureInfo.InvariantCulture);
         }
     }
 }

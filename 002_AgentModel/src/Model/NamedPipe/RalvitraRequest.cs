@@ -2,6 +2,7 @@ using AgentModel.Model.NamedPipe;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace AgentModel.Model.NamedPipe
@@ -194,9 +195,9 @@ namespace AgentModel.Model.NamedPipe
                 // amount makes the line contribute 0, not days × doses.
                 float does = 1;
 
-                float.TryParse(medicineData.Days, out days);
-                float.TryParse(medicineData.NumberDoses, out numberDoses);
-                float.TryParse(medicineData.Does, out does);
+                float.TryParse(medicineData.Days, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out days);
+                float.TryParse(medicineData.NumberDoses, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out numberDoses);
+                float.TryParse(medicineData.Does, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out does);
 
                 total += days * numberDoses * does;
             }
