@@ -1,3 +1,4 @@
+using AgentModel.MedicationGuide;
 using AgentModel.Util;
 using Xunit;
 
@@ -15,6 +16,14 @@ namespace Tests
             Assert.Equal("<h2>주의</h2><p>복용 <img src=\"https://e.kr/a.png\" width=\"10\">" +
                          "<a href=\"https://e.kr\" target=\"_blank\" rel=\"nofollow\">안내</a></p>", html);
             Assert.Equal("", HtmlSanitizerUtils.CleanHtml(null));
+        }
+
+        [Fact]
+        public void Doses_AreCutToHundredthsWithoutLosingOne_AndASheetUnitIsValid()
+        {
+            Assert.Equal("1.15", UnitConverter.ConvertNumber("1.15"));
+            Assert.Equal("1.25", UnitConverter.ConvertNumber("1.256"));
+            Assert.True(UnitConverter.IsValidUnit("cm/매"));
         }
     }
 }
