@@ -123,7 +123,7 @@ namespace Tests
 
         private static IEnumerable<string> Col(JToken items, string name) => items.Select(x => (string)x[name]);
 
-        // ── issue 4: certificate, collection, live claims ──
+        // ── certificate, collection, live claims ──
 
         [Fact]
         public async Task Certificate_IsRegisteredShownAndDeleted_AndAWrongPasswordIsRefused()
@@ -163,7 +163,7 @@ namespace Tests
             Assert.Equal((2, 1, 2), (unclaimed["unclaimedNotes"].Count(), unclaimed["returned"].Count(), unclaimed["unpayable"].Count()));
         }
 
-        // ── issue 10: the pharmacy-data jobs ──
+        // ── the pharmacy-data jobs ──
 
         [Fact]
         public async Task PurchaseListAndSummary_FilterTheRange_AndAnEmptyRangeGivesAnEmptyList()

@@ -1,4 +1,4 @@
-// STAND-IN: the program's API (006_ApiClient), its drug-database files and its SignalR hub (issue 6), answering
+// STAND-IN: the program's API (006_ApiClient), its drug-database files and its SignalR hub, answering
 // from data/ and what it is sent. Replies use the client's wrapper {data, success, message, errors, resultCode}.
 // /standin/* are the stand-in's own controls and read-backs for tests. The licence server always refuses.
 using System.Text.Json.Nodes;

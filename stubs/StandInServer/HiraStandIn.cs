@@ -1,4 +1,4 @@
-// STAND-IN: HIRA's portal (issue 4), not the real one. It reads the SSV requests HiraApiClient sends,
+// STAND-IN: HIRA's portal, not the real one. It reads the SSV requests HiraApiClient sends,
 // checks the login's CMS signature and the certificate in it, and answers per institution from data/hira.json,
 // filtered by the period asked, in the SSV format 010_HiraClient/src/SSV.cs parses (that file is linked in).
 using System.Collections.Concurrent;
