@@ -111,10 +111,9 @@ public partial class RaltavelPrescriptionsMapper : IRaltavelPrescriptionsMapper
 
         // Only @lang is referenced in the text shown; both parameters are still handed to
         // FromSqlRaw.
-        var models = _pharmInfoDbContext.RaltavelPrescriptionQueryModel
+        return _pharmInfoDbContext.RaltavelPrescriptionQueryModel
                             .FromSqlRaw(query, biz, langParam)
                             .AsNoTracking().ToList();
-        return models;
     }
 
     private List<RaltavelPrescriptionQueryModel> EdiOnlyCase(ImmutableHashSet<string> edis, string pharmCodeStrings, Microsoft.Data.Sqlite.SqliteParameter biz, TEXT_LANGUAGE textLanguage = TEXT_LANGUAGE.ko)
@@ -158,9 +157,7 @@ public partial class RaltavelPrescriptionsMapper : IRaltavelPrescriptionsMapper
                          출력제외 = n.n.출력제외
                      });
 
-        var personals = p.ToList();
-
-        return personals;
+        return p.ToList();
     }
     private static void Mapping(PrescriptionInfoDto source, RaltavelPrescriptionQueryModel item, PersonalPrescriptionViewModel? personal)
     {
@@ -212,10 +209,8 @@ public partial class RaltavelPrescriptionsMapper : IRaltavelPrescriptionsMapper
     /// </summary>
     private List<PharmProductMapping> GetPharmProductMappingByBizNo(string bizNo, ImmutableHashSet<string> edis)
     {
-        List<PharmProductMapping> personals = _personalDbContext.PharmProductMappings.AsNoTracking()
-                                                                .Where(n => bizNo == n.BizNo && edis.Contains(n.PharmCode)).ToList();
-
-        return personals;
+        return _personalDbContext.PharmProductMappings.AsNoTracking()
+                                                  .Where(n => bizNo == n.BizNo && edis.Contains(n.PharmCode)).ToList();
     }
 
     /// <summary>
@@ -312,34 +307,34 @@ public partial class RaltavelPrescriptionsMapper : IRaltavelPrescriptionsMapper
         
         // Only pharmacy codes beginning with "TC" count. A product without such a code cannot
         // resolve a name.
-        var physString = await _personalDbContext.PharmProductMappings.AsNoTracking()
+        var tcMappings = await _personalDbContext.PharmProductMappings.AsNoTracking()
                                                   .Where(m => m.BizNo == request.bizNo && distinctProductCodes.Contains(m.ProductCode) && m.PharmCode.StartsWith("TC"))
                                                   .Select(m => new { m.ProductCode, m.PharmCode })
                                                   .ToListAsync();
 
-        if (physString.Count == 0) return;
+        if (tcMappings.Count == 0) return;
 
         // When one product has several TC codes, the first returned row is used. The query sets no
         // order.
-        var productToPharm = physString.GroupBy(p => p.ProductCode).ToDictionary(g => g.Key, g => g.First().PharmCode);
+        var productToPharm = tcMappings.GroupBy(p => p.ProductCode).ToDictionary(g => g.Key, g => g.First().PharmCode);
 
         var nameToEdi = drugNameMap.Where(kv => productToPharm.ContainsKey(kv.Value))
                                              .ToDictionary(kv => kv.Key, kv => productToPharm[kv.Value]);
 
         // The exact name is tried first, then the normalized form. Lines with no match keep their
         // empty code.
-        foreach (var name in emptyEdiLines)
+        foreach (var line in emptyEdiLines)
         {
-            if (nameToEdi.TryGetValue(name.DrugName, out var ediCode))
+            if (nameToEdi.TryGetValue(line.DrugName, out var ediCode))
             {
-                name.Edicode = ediCode;
+                line.Edicode = ediCode;
             }
             else
             {
-                var normalized = NormalizeDrugName(name.DrugName);
+                var normalized = NormalizeDrugName(line.DrugName);
                 if (nameToEdi.TryGetValue(normalized, out var ediCode2))
                 {
-                    name.Edicode = ediCode2;
+                    line.Edicode = ediCode2;
                 }
             }
         }
@@ -487,10 +482,10 @@ public partial class RaltavelPrescriptionsMapper : IRaltavelPrescriptionsMapper
         
         // Attach 방식(Views/동시성)에서는 DbContext 병렬 접근 시 무한 메모리 국한됨 리스크가 있으므로
         // 해당 조 쿼리는 단일 런드리 수행됨
-        var converted = new SqliteParameter("bizNo", request.bizNo);
+        var bizNoParam = new SqliteParameter("bizNo", request.bizNo);
 
         // With no codes the query is skipped entirely, so the SQL never contains an empty IN ().
-        var list = edis.Any() ? EdiOnlyCase(edis, mapped, converted, request.TextLanguage) : [];
+        var list = edis.Any() ? EdiOnlyCase(edis, mapped, bizNoParam, request.TextLanguage) : [];
         return Task.FromResult(list);
     }
 

@@ -54,13 +54,8 @@ namespace AgentModel.Services
         public async Task<MedicationGuideViewModel> Process(ProcessViewModel param)
         {
             // The prescription query runs before the page parameters are built, because
-            // CreatePageStrategyParam needs its result; the last argument 1 is the
-            // nutrient-depletion max count passed to the mapper, not
-            // DefaultDepletionNutrientMaxCount.
-            var get처방전 = GetPrescriptionInfos(param.MedicationGuideType, param.DrugInfoOptions, param.RequestBody, param.BizNo, 1, param.TextLanguage);
-
-
-            var prescriptionList = await get처방전;
+            // CreatePageStrategyParam needs its result.
+            var prescriptionList = await GetPrescriptionInfos(param.MedicationGuideType, param.DrugInfoOptions, param.RequestBody, param.BizNo, DefaultDepletionNutrientMaxCount, param.TextLanguage);
             var pageSplitParam = CreatePageStrategyParam(param.BizNo, param.DrugInfoOptions, param.RequestBody,
                 prescriptionList, param.GetMaxPageCount, param.TextLanguage);
 
@@ -174,7 +169,7 @@ namespace AgentModel.Services
                     })
                 .ToList();
 
-            var dic = new List<PharmacistAdviceViewModel>()
+            var qualifiedAdvices = new List<PharmacistAdviceViewModel>()
                     {
                     };
             groupedMyList
@@ -196,7 +191,7 @@ namespace AgentModel.Services
                         && matchCount > 0
                        )
                     {
-                        dic.Add(groupedMyList.FirstOrDefault(x => x.Id == distinctedAdvideId)?.Stuff
+                        qualifiedAdvices.Add(groupedMyList.FirstOrDefault(x => x.Id == distinctedAdvideId)?.Stuff
                             .Select(zz => new PharmacistAdviceViewModel
                             { Date = zz.등록일, AdviceId = zz.어드바이스_일련번호, MatchCount = matchCount }).FirstOrDefault());
 
@@ -204,9 +199,9 @@ namespace AgentModel.Services
                 });
             // The highest match count wins, and ties go to the earliest date. Only the id of the
             // winner is kept; its text is read again from the table below.
-            var gg = dic.OrderByDescending(z => z.MatchCount).ThenBy(z => z.Date).Take(1).FirstOrDefault();
+            var bestAdvice = qualifiedAdvices.OrderByDescending(z => z.MatchCount).ThenBy(z => z.Date).Take(1).FirstOrDefault();
             var vo = new ResponsePharmacyAdvice { AdviceHeader = "약사" };
-            if (gg == null)
+            if (bestAdvice == null)
             {
                 // Default advice rows are those for this pharmacy whose combination name equals
                 // DefaultAdviceKey.
@@ -219,7 +214,7 @@ namespace AgentModel.Services
                 return Task.FromResult(vo);
             }
 
-            var adviceRecord = _personalDbContext.약사어드바이스.FirstOrDefault(n => n.어드바이스_일련번호 == gg.AdviceId);
+            var adviceRecord = _personalDbContext.약사어드바이스.FirstOrDefault(n => n.어드바이스_일련번호 == bestAdvice.AdviceId);
             return Task.FromResult(new ResponsePharmacyAdvice { AdviceContents = adviceRecord?.어드바이스, AdviceHeader = "약사" });
         }
 

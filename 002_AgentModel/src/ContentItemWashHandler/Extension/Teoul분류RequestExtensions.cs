@@ -34,8 +34,8 @@ namespace AgentModel.ContentItemWashHandler.Extension
             {
                 // Words are not trimmed, so "a, b" looks for " b" with its leading space. Empty
                 // entries from ",," are skipped.
-                string[] cleaningItemCategory = request.제외할단어.Split(',');
-                foreach (string item in cleaningItemCategory)
+                string[] excludedWords = request.제외할단어.Split(',');
+                foreach (string item in excludedWords)
                 {
                     // A plain substring match, so excluding "제" hides any class containing that
                     // character.

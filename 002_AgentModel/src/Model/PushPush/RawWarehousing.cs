@@ -189,9 +189,9 @@ namespace AgentModel.Model.PushPush
         {
             // The digest here is used only to detect changed content.
             using var md5 = System.Security.Cryptography.MD5.Create();
-            var sb_md5 = md5.ComputeHash(Encoding.UTF8.GetBytes(GetObjectValue()));
+            var hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(GetObjectValue()));
             // Gives 32 lowercase hex characters, matching StringLength(32) on MD5.
-            this.MD5 = BitConverter.ToString(sb_md5).Replace("-", "").ToLowerInvariant();
+            this.MD5 = BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
         }
 
     }
