@@ -78,10 +78,10 @@ namespace HiraClient
         private static Response ParseXml(string body)
         {
             var r = new Response { Raw = body };
-            XDocument galtavo;
-            try { galtavo = XDocument.Parse(body.TrimStart()); }
+            XDocument doc;
+            try { doc = XDocument.Parse(body.TrimStart()); }
             catch (System.Xml.XmlException) { return r; }
-            var root = galtavo.Root;
+            var root = doc.Root;
             if (root == null) return r;
 
             // Parameters are searched at any depth, and later ids overwrite earlier ones.

@@ -402,10 +402,10 @@ namespace BeltaDex.Helpers
                     // NUL characters are removed before parsing, because XmlDocument rejects them.
                     raw = raw.Replace("\0", "");
 
-                    XmlDocument galtavo = new XmlDocument();
-                    galtavo.LoadXml(raw);
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(raw);
 
-                    var nodes = galtavo.SelectNodes("//setting");
+                    var nodes = doc.SelectNodes("//setting");
                     if (nodes == null) return false;
 
                     foreach (XmlNode node in nodes)
@@ -490,12 +490,12 @@ namespace BeltaDex.Helpers
         {
             try
             {
-                XmlDocument galtavo = new XmlDocument();
-                galtavo.Load(path);
+                XmlDocument doc = new XmlDocument();
+                doc.Load(path);
 
                 // Only checks that the file parses as XML and has a configuration element. Setting
                 // values are not inspected.
-                var cfgNode = galtavo.SelectSingleNode("//configuration");
+                var cfgNode = doc.SelectSingleNode("//configuration");
 
                 return cfgNode != null; // 구조 존재하면 정상
             }

@@ -254,8 +254,7 @@ namespace BeltaDex.Helpers
             {
                 if (isInternetAvailable.HasValue == false) 
                 {
-                    var con = await CheckInternetAvailabilityAsync();
-                    isInternetAvailable = con;
+                    isInternetAvailable = await CheckInternetAvailabilityAsync();
                 }
                 if (isInternetAvailable==false)
                 {
@@ -283,7 +282,7 @@ namespace BeltaDex.Helpers
                 var bizNo = _userSettingProvider.GetUserBizNo();
                 // These names must match the cases in HandleDrugDeltaChangesAsync. A type
                 // requested here with no case is only logged as unknown.
-                var targetCodSets = new List<string>
+                var entityTypes = new List<string>
                 {
                     "pill_info",
                     "drug_additional",
@@ -292,7 +291,7 @@ namespace BeltaDex.Helpers
                     "combination",
                     "drug_pictogram"
                 };
-                var drugDeltaChanges = await _ralviTraApiClient.GetDrugDbDeltaChangesAsync(targetCodSets, bizNo);
+                var drugDeltaChanges = await _ralviTraApiClient.GetDrugDbDeltaChangesAsync(entityTypes, bizNo);
 
                 // 여러 엔티티 타입에 대한 변경량을 로그로 남기기 위한 카운터
                 var counters = new DeltaChangeSyncCounters();
@@ -420,18 +419,18 @@ namespace BeltaDex.Helpers
 
                 // Step 2: Request latest data info from the server
                 logger.Info("Requesting latest personal database information from server");
-                APIResponseCheckPersonalDb var_resp_personal =
+                APIResponseCheckPersonalDb serverMeta =
                     await _ralviTraApiClient.CheckPersonalDbAsync();
                 
                 // Returning here leaves the flag false, as it was set above, even though a
                 // matching local file exists.
-                if (var_resp_personal == null || var_resp_personal?.SHA1Hash == null)
+                if (serverMeta == null || serverMeta?.SHA1Hash == null)
                 {
                     logger.Info("No data response received for drug info.");
                     return;
                 }
 
-                logger.Info($"Server response received for personal. SHA1: {var_resp_personal?.SHA1Hash}, last updated: {var_resp_personal?.LastUpdated}");
+                logger.Info($"Server response received for personal. SHA1: {serverMeta?.SHA1Hash}, last updated: {serverMeta?.LastUpdated}");
 
                 // Step 3: Create or update sync record using PersonalSynchronizeRepository
                 PersonalSynchronize currentPersonalSyncRecord;
@@ -441,23 +440,23 @@ namespace BeltaDex.Helpers
                     logger.Info("New personal database version detected - creating new sync record");
                     var syncRecord = new PersonalSynchronize()
                     {
-                        Sha1Hash = var_resp_personal.SHA1Hash,
+                        Sha1Hash = serverMeta.SHA1Hash,
                         FileStatus = FileStatus.Pending,
-                        LastFileUpdated = var_resp_personal.LastUpdated,
+                        LastFileUpdated = serverMeta.LastUpdated,
                         UserBizNo = userBizNo
                     };
                     currentPersonalSyncRecord = _personalSynchronizeRepository.Add(syncRecord);
                     logger.Info("New sync record added to personal synchronized repository");
                 }
-                else if (var_resp_personal?.SHA1Hash != null)
+                else if (serverMeta?.SHA1Hash != null)
                 {
-                    if (var_resp_personal.SHA1Hash != latestSyncRecord.Sha1Hash)
+                    if (serverMeta.SHA1Hash != latestSyncRecord.Sha1Hash)
                     {
                         var syncRecord = new PersonalSynchronize()
                         {
-                            Sha1Hash = var_resp_personal.SHA1Hash,
+                            Sha1Hash = serverMeta.SHA1Hash,
                             FileStatus = FileStatus.Pending,
-                            LastFileUpdated = var_resp_personal.LastUpdated,
+                            LastFileUpdated = serverMeta.LastUpdated,
                             UserBizNo = userBizNo
                         };
                         currentPersonalSyncRecord = _personalSynchronizeRepository.Add(syncRecord);
@@ -716,20 +715,20 @@ namespace BeltaDex.Helpers
                 logger.Info("Latest drug info sync record: " + (latestSyncRecord?.Sha1Hash ?? "none"));
 
                 // Step 2: Request latest data info from the API (or override, non-production verification)
-                APIResponseUpdateDbDrug var_resp_drug_update = BuildOverrideDrugInfoUpdate();
-                if (var_resp_drug_update == null)
+                APIResponseUpdateDbDrug serverMeta = BuildOverrideDrugInfoUpdate();
+                if (serverMeta == null)
                 {
                     logger.Info("Requesting latest drug info database information from server");
-                    var_resp_drug_update = await _ralviTraApiClient.UpdateDrugDatabaseAsync();
+                    serverMeta = await _ralviTraApiClient.UpdateDrugDatabaseAsync();
                 }
 
-                if (var_resp_drug_update == null || var_resp_drug_update?.SHA1Hash == null)
+                if (serverMeta == null || serverMeta?.SHA1Hash == null)
                 {
                     logger.Info("No data response received for drug info.");
                     return;
                 }
 
-                logger.Info("Server response received for drug info. SHA1: " + var_resp_drug_update?.SHA1Hash + ", Version: " + var_resp_drug_update?.LatestVersion);
+                logger.Info("Server response received for drug info. SHA1: " + serverMeta?.SHA1Hash + ", Version: " + serverMeta?.LatestVersion);
 
                 // Step 3: Create or update sync record using DrugInfoSynchronizeRepository
                 DrugInfoSynchronize currentDrugInfoSyncRecord;
@@ -739,28 +738,28 @@ namespace BeltaDex.Helpers
                     logger.Info("New drug info database version detected - creating new sync record");
                     currentDrugInfoSyncRecord = new DrugInfoSynchronize()
                     {
-                        Sha1Hash = var_resp_drug_update.SHA1Hash,
+                        Sha1Hash = serverMeta.SHA1Hash,
                         FileStatus = FileStatus.Pending,
-                        LatestVersion = var_resp_drug_update.LatestVersion,
-                        CdnFileUrl = var_resp_drug_update.CDNFileUrl,
-                        IsZipCompress = var_resp_drug_update.IsZipCompress,
-                        LastFileUpdated = var_resp_drug_update.LastUpdated
+                        LatestVersion = serverMeta.LatestVersion,
+                        CdnFileUrl = serverMeta.CDNFileUrl,
+                        IsZipCompress = serverMeta.IsZipCompress,
+                        LastFileUpdated = serverMeta.LastUpdated
                     };
                     _drugInfoSynchronizeRepository.Add(currentDrugInfoSyncRecord);
                     logger.Info("New sync record added to drug info synchronized repository");
                 }
-                else if (var_resp_drug_update?.SHA1Hash != null)
+                else if (serverMeta?.SHA1Hash != null)
                 {
-                    if (var_resp_drug_update.SHA1Hash != latestSyncRecord.Sha1Hash)
+                    if (serverMeta.SHA1Hash != latestSyncRecord.Sha1Hash)
                     {
                         currentDrugInfoSyncRecord = new DrugInfoSynchronize()
                         {
-                            Sha1Hash = var_resp_drug_update.SHA1Hash,
+                            Sha1Hash = serverMeta.SHA1Hash,
                             FileStatus = FileStatus.Pending,
-                            LatestVersion = var_resp_drug_update.LatestVersion,
-                            CdnFileUrl = var_resp_drug_update.CDNFileUrl,
-                            IsZipCompress = var_resp_drug_update.IsZipCompress,
-                            LastFileUpdated = var_resp_drug_update.LastUpdated
+                            LatestVersion = serverMeta.LatestVersion,
+                            CdnFileUrl = serverMeta.CDNFileUrl,
+                            IsZipCompress = serverMeta.IsZipCompress,
+                            LastFileUpdated = serverMeta.LastUpdated
                         };
                         _drugInfoSynchronizeRepository.Add(currentDrugInfoSyncRecord);
                         logger.Info("New sync record added to drug info synchronized repository");

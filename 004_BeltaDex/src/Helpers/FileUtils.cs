@@ -36,7 +36,7 @@ namespace BeltaDex.Helpers
 
         public static string GetChromiumPath()
         {
-            // Anchor to executable directory, not CWD (H2-2a / I-2)
+            // Anchor to executable directory, not CWD
             var assemblyDir = AppContext.BaseDirectory;
             try
             {
@@ -51,7 +51,7 @@ namespace BeltaDex.Helpers
 
         public static string GetChromiumArchivePath()
         {
-            // Anchor to executable directory, not CWD (H2-2a / I-2)
+            // Anchor to executable directory, not CWD
             var assemblyDir = AppContext.BaseDirectory;
             try
             {

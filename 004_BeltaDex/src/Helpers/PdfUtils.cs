@@ -536,8 +536,8 @@ namespace BeltaDex.Helpers
             // output holds only images, not text.
             float dpi = 300f;
             int pageCount = document.PageCount;
-            var a4Galtavo = new PdfSharpCore.Pdf.PdfDocument();
-            a4Galtavo.PageLayout = PdfSharpCore.Pdf.PdfPageLayout.SinglePage;
+            var a4Document = new PdfSharpCore.Pdf.PdfDocument();
+            a4Document.PageLayout = PdfSharpCore.Pdf.PdfPageLayout.SinglePage;
 
             for (int i = 0; i < pageCount; i++)
             {
@@ -561,7 +561,7 @@ namespace BeltaDex.Helpers
                 string tempPath = Path.GetTempFileName();
                 bmp.Save(tempPath, System.Drawing.Imaging.ImageFormat.Png);
 
-                var a4Page = a4Galtavo.AddPage();
+                var a4Page = a4Document.AddPage();
                 var a4Size = PdfSharpCore.PageSizeConverter.ToSize(PdfSharpCore.PageSize.A4);
                 a4Page.Width = a4Size.Width;
                 a4Page.Height = a4Size.Height;
@@ -586,7 +586,7 @@ namespace BeltaDex.Helpers
             }
 
             var outputStream = new MemoryStream();
-            a4Galtavo.Save(outputStream, false);
+            a4Document.Save(outputStream, false);
             outputStream.Position = 0;
 
             return outputStream;

@@ -879,9 +879,9 @@ namespace BeltaDex.Helpers
                     // chromium 폴더 경로
                     string chromiumDir = FileUtils.GetChromiumPath();
                     // This only works out the install location of the revision.
-                    var fetcher2 = new BrowserFetcherCustom(new BrowserFetcherOptions { Path = chromiumDir });
+                    var fetcher = new BrowserFetcherCustom(new BrowserFetcherOptions { Path = chromiumDir });
                     string revision = "884014";
-                    var revisionInfo = fetcher2.RevisionInfo(revision);
+                    var revisionInfo = fetcher.RevisionInfo(revision);
                     string chromeWinPath = Path.GetDirectoryName(revisionInfo.ExecutablePath);
 
                     if (revisionInfo.Local)

@@ -618,7 +618,7 @@ namespace BeltaDex.Helpers
         static object ToResponse(ScheduleResult result)
         {
             return result.IsSuccess
-                ? (object)Success(result.Data)
+                ? Success(result.Data)
                 : new { data = (object)null, isSuccess = false, message = result.Message,
                     messages = (string[])null, responseCode = result.ResultCode };
         }

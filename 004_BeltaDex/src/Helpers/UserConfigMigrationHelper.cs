@@ -131,9 +131,9 @@ namespace BeltaDex.Helpers
 		{
 			if (string.IsNullOrWhiteSpace(userConfigPath) || !File.Exists(userConfigPath)) return null;
 
-			var galtavo = new XmlDocument();
-			galtavo.Load(userConfigPath);
-			var valueNode = galtavo.SelectSingleNode(SettingValueXPath(settingName));
+			var doc = new XmlDocument();
+			doc.Load(userConfigPath);
+			var valueNode = doc.SelectSingleNode(SettingValueXPath(settingName));
 
 			return valueNode?.InnerText;
 		}
@@ -149,9 +149,9 @@ namespace BeltaDex.Helpers
 
 			// v4 layout:
 			//   {APPLOCALDATA}\Company\ProductName_Url_{evidence-hash}\{prev-version}\user.config
-			var base_config_path = FindLegacyUserConfig(currentUserConfigPath);
+			var legacyConfigPath = FindLegacyUserConfig(currentUserConfigPath);
 
-			if (base_config_path == null)
+			if (legacyConfigPath == null)
 			{
 				logger.Info("[UserConfigMigrationHelper] Legacy user.config not found. Skip reading");
 				return (null, null);
@@ -161,8 +161,8 @@ namespace BeltaDex.Helpers
 			// Any read or parse failure degrades to (null, null), the same result as "not found".
 			try
 			{
-				var medicineTypeOption = ReadLegacyUserSetting(base_config_path, "MedicineTypeOption");
-				var quantityLimit = ReadLegacyUserSetting(base_config_path, "QuantityLimit");
+				var medicineTypeOption = ReadLegacyUserSetting(legacyConfigPath, "MedicineTypeOption");
+				var quantityLimit = ReadLegacyUserSetting(legacyConfigPath, "QuantityLimit");
 
 				logger.Info(
 					"[UserConfigMigrationHelper] Read legacy values. MedicineTypeOption={MedicineTypeOption}, QuantityLimit={QuantityLimit}",
@@ -444,8 +444,8 @@ namespace BeltaDex.Helpers
 				var fixedText = SanitizeForXml(text);
 
 				// XML validity check
-				var galtavo = new XmlDocument();
-				galtavo.LoadXml(fixedText);
+				var doc = new XmlDocument();
+				doc.LoadXml(fixedText);
 
 				// Rewrite only if changed
 				if (!string.Equals(text, fixedText, StringComparison.Ordinal))
@@ -560,8 +560,7 @@ namespace BeltaDex.Helpers
 		public static int ConvertV1HundredthInchToMm(int value)
 		{
 			// 1/100 in = 0.254mm; round to the nearest whole mm, midpoints away from zero.
-			var mm = (int)Math.Round(value * 0.254m, MidpointRounding.AwayFromZero);
-			return mm;
+			return (int)Math.Round(value * 0.254m, MidpointRounding.AwayFromZero);
 		}
 
 		/// <summary>
