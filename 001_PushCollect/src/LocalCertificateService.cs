@@ -83,7 +83,7 @@ namespace PushCollect
 
             // Any type other than "pfx" (case-insensitive) is treated as der/key and needs a key
             // file. This includes a null or empty CertType.
-            var isDerKey = !string.Equals(request.CertType, "pfx", StringComparison.OrdinalIgnoreCase);
+            var isDerKey = !string.Equals(request.CertType, HiraCertTypes.Pfx, StringComparison.OrdinalIgnoreCase);
             if (isDerKey && string.IsNullOrWhiteSpace(request.KeyFile))
                 return RegisterResult.Fail("der/key 형식은 key 파일이 함께 필요합니다.");
 
@@ -158,7 +158,7 @@ namespace PushCollect
                 // CertFile is expected to be Base64. Invalid text throws FormatException, which
                 // the catch below turns into null.
                 var bytes = System.Convert.FromBase64String(request.CertFile);
-                var notAfter = Npki.TryReadNotAfter(isDerKey ? "1" : "pfx", bytes, request.CertPassword);
+                var notAfter = Npki.TryReadNotAfter(isDerKey ? HiraCertTypes.DerKey : HiraCertTypes.Pfx, bytes, request.CertPassword);
                 if (notAfter == null)
                     _logger.LogWarning("인증서에서 만료일을 읽지 못했습니다. 만료 안내가 동작하지 않습니다.");
                 return notAfter;

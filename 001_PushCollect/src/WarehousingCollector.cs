@@ -51,11 +51,9 @@ namespace PushCollect
             if (!opened.IsSuccess)
                 return CollectResult.Fail(opened.Error, 0, 0, 0);
 
-            HiraSessionOpener.OpenResult sessionHolder = null;
             try
             {
-                sessionHolder = opened;
-                var session = sessionHolder.Session;
+                var session = opened.Session;
                 var pharmacyName = session.OrganizationName;
 
                 int inserted = 0, fetched = 0, chunks = 0;
@@ -107,7 +105,7 @@ namespace PushCollect
             {
                 // The session is disposed on success, on failure and on an exception, and only
                 // after the claim collection has finished.
-                sessionHolder?.Session?.Dispose();
+                opened.Session?.Dispose();
             }
         }
 
@@ -117,7 +115,7 @@ namespace PushCollect
         private async Task<ClaimCollector.Result> CollectClaimsAsync(HiraApiClient.HiraSession session,
             string institutionNo, DateTime baseDate, CancellationToken ct)
         {
-            var months = ClaimCollector.ResolveMonths(baseDate, 3);
+            var months = ClaimCollector.ResolveMonths(baseDate, ClaimCollector.DefaultMonths);
             try
             {
                 return await _claims.CollectAsync(session, institutionNo, months, DateTime.Now, ct).ConfigureAwait(false);
@@ -209,7 +207,7 @@ namespace PushCollect
             // Null strings and null dates become "", so null and empty compare equal. Numbers and
             // dates use the invariant culture, so the fingerprint does not depend on machine
             // locale.
-            return string.Join(Fields,
+            return string.Join(FieldSeparator,
                 x.ContractMethod ?? "", x.SupplyType ?? "", x.EdiCode ?? "",
                 x.DrugName ?? "", x.StandardCode ?? "", x.Category ?? "", x.DrugKind ?? "",
                 x.DangerousGrade ?? "",
@@ -222,7 +220,7 @@ namespace PushCollect
                 x.ExpirationDate?.ToString("yyyyMMdd", CultureInfo.InvariantCulture) ?? "");
         }
 
-        private const string Fields = "";
+        private const string FieldSeparator = "";
 
         private sealed class KeyState
         {

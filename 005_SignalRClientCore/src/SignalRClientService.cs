@@ -440,9 +440,8 @@ namespace SignalRClientCore
                 if (lastDot > 0)
                 {
                     // ABC.NET => ***.NET
-                    string masked = "***";
                     string ext = domainPart.Substring(lastDot); // .NET hoặc .VN
-                    maskedDomain = masked + ext;
+                    maskedDomain = "***" + ext;
                 }
                 else
                 {
@@ -460,11 +459,9 @@ namespace SignalRClientCore
             // Always at least 1 here, because values of 6 characters or fewer were returned
             // earlier.
             int maskedLength = value.Length - keepStart - keepEnd;
-            string masked2 = value.Substring(0, keepStart) +
-                             new string('*', maskedLength) +
-                             value.Substring(value.Length - keepEnd);
-
-            return masked2;
+            return value.Substring(0, keepStart) +
+                   new string('*', maskedLength) +
+                   value.Substring(value.Length - keepEnd);
         }
 
         private string GetSignalServerUrl()

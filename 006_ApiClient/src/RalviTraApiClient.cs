@@ -315,8 +315,7 @@ namespace APIClient
         public async Task<byte[]> DownloadPersonalDbAsync()
         {
             _logger.Info("Download personal database");
-            var response = await _apiExecutor.ExecuteAsync<byte[]>(_config.DownloadPersonalDbEndpoint, Method.Get, null, null, true);
-            return response;
+            return await _apiExecutor.ExecuteAsync<byte[]>(_config.DownloadPersonalDbEndpoint, Method.Get, null, null, true);
         }
 
         #region AuthTokensAsync
@@ -576,9 +575,7 @@ namespace APIClient
         {
             _logger.Info("Pull print options from server");
 
-			var result = await _apiExecutor.ExecuteAsync<PrintOptions>(_config.PullPrintOptionsEndpoint, Method.Get, null, null, needHealthCheck);
-  
-			return result;
+			return await _apiExecutor.ExecuteAsync<PrintOptions>(_config.PullPrintOptionsEndpoint, Method.Get, null, null, needHealthCheck);
 		}
 
 		/// <summary>
@@ -589,9 +586,7 @@ namespace APIClient
         {
             _logger.Info("Pull print options from server");
 
-			var result = await _apiExecutor.ExecuteAsync<string>(_config.PullPrintOptionsEndpoint, Method.Get, null, null, needHealthCheck);
-
-			return result;
+			return await _apiExecutor.ExecuteAsync<string>(_config.PullPrintOptionsEndpoint, Method.Get, null, null, needHealthCheck);
 		}
 
 		#endregion
@@ -628,8 +623,7 @@ namespace APIClient
 
             var request = new APIRequestPrintLog { RenderRequest = printRequestSync };
 
-			var response = await _apiExecutor.ExecuteAsync<APIResponsePrintLog>(_config.PrintLogEndpoint, Method.Post, request);
-            return response;
+			return await _apiExecutor.ExecuteAsync<APIResponsePrintLog>(_config.PrintLogEndpoint, Method.Post, request);
         }
 
 		/// <summary>
@@ -641,8 +635,7 @@ namespace APIClient
 
 			var request = new APIRequestPrintLogBatch { RenderRequests = printRequestSyncs };
 
-			var response = await _apiExecutor.ExecuteAsync<APIResponsePrintLogBatch>(_config.PrintLogBatchEndpoint, Method.Post, request);
-			return response;
+			return await _apiExecutor.ExecuteAsync<APIResponsePrintLogBatch>(_config.PrintLogBatchEndpoint, Method.Post, request);
 		}
 
 		#endregion

@@ -44,8 +44,7 @@ namespace Utils
             var korLocation = FindKoreaTimeZone();
 
             // Convert from KST (korLocation) to local
-            var localDateTime = TimeZoneInfo.ConvertTime(dt, korLocation, TimeZoneInfo.Local);
-            return localDateTime;
+            return TimeZoneInfo.ConvertTime(dt, korLocation, TimeZoneInfo.Local);
         }
 
         /// <summary>

@@ -123,7 +123,7 @@ namespace PushQuery
                 // This check sits inside the loop, so a very wide range stops at the 13th month
                 // instead of building a long list. For example, 202401 to 202501 is 13 months and
                 // is rejected.
-                if (months.Count > 12) return (null, "한 번에 최대 12개월까지 조회할 수 있습니다.");
+                if (months.Count > ClaimCollector.MaxMonths) return (null, "한 번에 최대 12개월까지 조회할 수 있습니다.");
             }
 
             return (months, null);

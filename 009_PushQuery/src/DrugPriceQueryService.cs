@@ -42,7 +42,7 @@ namespace PushQuery
             // 1) 해당 기관의 유효 입고건
             var warehousings = _db.RawWarehousings
                 .Where(x => x.InstitutionNo == institutionNo
-                         && (int)x.Status != 9
+                         && x.Status != RECORD_STATUS.DELETED
                          && x.EdiCode != null && x.EdiCode != "" && x.EdiCode != "-"
                          && x.SupplyDate != null && x.SupplyDate >= fromDate
                          && HoldingSupplyTypes.Contains(x.SupplyType))
@@ -52,7 +52,7 @@ namespace PushQuery
                     DrugName = x.DrugName,
                     StandardCode = x.StandardCode,
                     SupplyDate = x.SupplyDate.Value,
-                    IsProcessed = (int)x.ProcessStatus == 1
+                    IsProcessed = x.ProcessStatus == PROCESS_STATUS.PROCESSED
                 })
                 .ToList();
 

@@ -153,7 +153,7 @@ namespace PushQuery
         {
             // Rows with Status 9 are always left out, for both the list and the summary.
             var query = _db.RawWarehousings
-                .Where(x => x.InstitutionNo == institutionNo && (int)x.Status != 9);
+                .Where(x => x.InstitutionNo == institutionNo && x.Status != RECORD_STATUS.DELETED);
             return ApplyFilters(query, q);
         }
 

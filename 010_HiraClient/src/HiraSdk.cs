@@ -50,7 +50,7 @@ namespace HiraClient
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError(ex, "인증서 검증 중 오류");
-                return new HiraVerifyResult { IsSuccess = false, FailureCode = "HIRA-UNAVAILABLE", Message = $"인증서 확인 중 오류가 발생했습니다. ({ex.Message})" };
+                return new HiraVerifyResult { IsSuccess = false, FailureCode = HiraFailureCodes.Unavailable, Message = $"인증서 확인 중 오류가 발생했습니다. ({ex.Message})" };
             }
             finally
             {

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace PushSync
 {
 	/// <summary>
-	/// 🔧 서버 주소·토큰을 받아 HTTP로 /push/*를 호출하는 기본 ISyncUploader.
+	/// 서버 주소·토큰을 받아 HTTP로 /push/*를 호출하는 기본 ISyncUploader.
 	/// </summary>
 	public class HttpSyncUploader : ISyncUploader
 	{
@@ -100,7 +100,7 @@ namespace PushSync
 
 		public Task<SyncUploadResult> UploadCertificateMetaAsync(string institutionNo, CertificateMetaPayload meta, CancellationToken ct = default)
 		{
-			// 🆕 meta → {institutionNo, certName, expDate, lastCollectedAt} PUT sync/certificate-meta.
+			// meta → {institutionNo, certName, expDate, lastCollectedAt} PUT sync/certificate-meta.
 			var body = new
 			{
 				institutionNo = institutionNo,

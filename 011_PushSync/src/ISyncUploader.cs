@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace PushSync
 {
 	/// <summary>
-	/// 🆕 서버 주소(과 토큰). <see cref="HttpSyncUploader"/>가 요청마다 이 값을 받아 쓴다.
+	/// 서버 주소(과 토큰). <see cref="HttpSyncUploader"/>가 요청마다 이 값을 받아 쓴다.
 	/// </summary>
 	public class SyncEndpoint
 	{
@@ -18,7 +18,7 @@ namespace PushSync
 	}
 
 	/// <summary>
-	/// 🆕 약국 청구 데이터를 한 번 보내는 분량.
+	/// 약국 청구 데이터를 한 번 보내는 분량.
 	/// </summary>
 	public class ClaimBatch
 	{
@@ -30,7 +30,7 @@ namespace PushSync
 		public List<PharmacyClaimReturn> Returns { get; set; } = new List<PharmacyClaimReturn>();
 		public List<PharmacyClaimUnpayable> Unpayables { get; set; } = new List<PharmacyClaimUnpayable>();
 
-		/// <summary>🆕 삭제 동기화 안전장치: 지금까지 본 가장 큰 LocalId.</summary>
+		/// <summary>삭제 동기화 안전장치: 지금까지 본 가장 큰 LocalId.</summary>
 		public long MaxLocalId { get; set; }
 
 		public PharmacyClaimUnclaimedSnapshot Snapshot { get; set; }
@@ -44,7 +44,7 @@ namespace PushSync
 	}
 
 	/// <summary>
-	/// 🆕 약국 전용 — 서버 sync/certificate-meta가 기대하는 모양.
+	/// 약국 전용 — 서버 sync/certificate-meta가 기대하는 모양.
 	/// </summary>
 	public class CertificateMetaPayload
 	{

@@ -167,8 +167,7 @@ namespace ZenroZo.Utils
         {
             WebRequest wRequest = WebRequest.Create(Url);
             WebResponse wResp = wRequest.GetResponse();
-            Stream stream = wResp.GetResponseStream();
-            return stream;
+            return wResp.GetResponseStream();
         }
         /// <summary>
         /// FileFullName 이랑 data 받아서 파일 저장하기
