@@ -107,11 +107,11 @@ namespace Tests
             throw new Xunit.Sdk.XunitException("page never showed [" + string.Join(", ", texts) + "]; it shows:\n" + text);
         }
 
-        /// <summary>Types into the page's input (by placeholder or its row's label) and clicks the button with that label.</summary>
         /// <summary>Posts a message the way the page does.</summary>
         public void Post(string msgType, string body = null) => Eval("chrome.webview.postMessage({ msgType: " + JsonConvert.SerializeObject(msgType)
             + ", body: " + JsonConvert.SerializeObject(body) + " })");
 
+        /// <summary>Types into the page's input (by placeholder or its row's label) and clicks the button with that label.</summary>
         public void Fill(string field, string value) => Eval("(() => { const i = [...document.querySelectorAll('input,select')].find(e => e.placeholder === "
             + JsonConvert.SerializeObject(field) + " || (e.closest('tr') && e.closest('tr').firstChild.textContent === " + JsonConvert.SerializeObject(field)
             + ")); if (i.type === 'checkbox') i.checked = " + JsonConvert.SerializeObject(value) + " === 'true'; else i.value = "

@@ -164,7 +164,7 @@ namespace BeltaDex
             try
             {
                 // Shutdown-correlated Chromium/TCP/IPC faults: log and suppress locally
-                // instead of forwarding a 0-participant crash event to Sentry (RALVITRA-AGENT-V3-7 etc.).
+                // instead of forwarding a 0-participant crash event to Sentry.
                 if (AppState.IsShuttingDown && ExceptionHelper.IsShutdownRelatedException(ex))
                 {
                     logger.Warn(ex, "[Shutdown] Ignored shutdown-related exception.");
@@ -884,16 +884,16 @@ namespace BeltaDex
             builder.RegisterType<PushQuery.ExpirationQueryService>().AsSelf()
                 .InstancePerLifetimeScope();
 
-            // Local browse views (local-first receiving / disposal slices 4a+4b). IPC-only,
+            // Local browse views (local-first receiving / disposal). IPC-only,
             // resolved per request inside ExecuteQueryEndpointInternalAsync — mirrors the
             // WarehousingQueryService registration above.
             builder.RegisterType<PushQuery.ClaimQueryService>().AsSelf()
                 .InstancePerLifetimeScope();
-            // Live (re-derived) disposal — the success-claims slice (slice 5).
+            // Live (re-derived) disposal — the success claims.
             builder.RegisterType<PushQuery.ClaimLiveService>().AsSelf()
                 .InstancePerLifetimeScope();
 
-            // Reference-data slice (development/reference/type-tree-spec.md):
+            // Reference data (development/reference/type-tree-spec.md):
             // PC-local SQLite cache populated on demand; a successful pull
             // overwrites that device's rows only. Token + host are read through
             // lambdas so the source tracks the user's current login session —
@@ -913,7 +913,7 @@ namespace BeltaDex
                     httpClient: () => ReferenceHttpClient);
             }).As<PushQuery.Reference.IReferenceDataSource>().SingleInstance();
 
-            // Slice 5: drug policy reference (약가기준) + recall flags.
+            // Drug policy reference (약가기준) + recall flags.
             builder.RegisterType<PushQuery.DrugPriceQueryService>().AsSelf()
                 .InstancePerLifetimeScope();
             builder.RegisterType<PushQuery.RecallQueryService>().AsSelf()
@@ -929,11 +929,11 @@ namespace BeltaDex
             builder.RegisterType<PushQuery.ManualCollectService>().AsSelf()
                 .InstancePerLifetimeScope();
 
-            // Collection-controls slice: effective schedule state for the settings screen.
+            // Collection controls: effective schedule state for the settings screen.
             builder.RegisterType<PushQuery.CollectScheduleQueryService>().AsSelf()
                 .InstancePerLifetimeScope();
 
-            // P-12 sync uploader: POSTs /sync/upload with the caller's bearer token.
+            // Sync uploader: POSTs /sync/upload with the caller's bearer token.
             builder.Register<PushSync.ISyncUploader>(c =>
             {
                 var settings = c.Resolve<IUserSettingProvider>();
@@ -1768,12 +1768,12 @@ namespace BeltaDex
                     logger.Info("{LogPrefix} V1 migration already completed. Skip", logPrefix);
 
                     // V2 업데이트 설치파일 삭제
-                    var v2aOfUpdating = UserConfigMigrationHelper.GetV2InstallerOfUpdating();
+                    var v2InstallerPath = UserConfigMigrationHelper.GetV2InstallerOfUpdating();
 
-                    if (File.Exists(v2aOfUpdating))
+                    if (File.Exists(v2InstallerPath))
                     {
-                        try { File.Delete(v2aOfUpdating); }
-                        catch (Exception delEx) { logger.Warn(delEx, "{LogPrefix} Failed to remove V2 installer at {InstallerPath}", logPrefix, v2aOfUpdating); }
+                        try { File.Delete(v2InstallerPath); }
+                        catch (Exception delEx) { logger.Warn(delEx, "{LogPrefix} Failed to remove V2 installer at {InstallerPath}", logPrefix, v2InstallerPath); }
                     }
 
                     return;

@@ -477,7 +477,7 @@ namespace BeltaDex
                 localSyncScheduler?.Stop();
                 (tokenService as IDisposable)?.Dispose();
                 tokenService = null;
-                (cachedPillImageBlobWriteQueue as IDisposable)?.Dispose();
+                cachedPillImageBlobWriteQueue?.Dispose();
                 cachedPillImageBlobWriteQueue = null;
             }
             catch (Exception ex)

@@ -22,7 +22,7 @@ namespace BeltaDex.Handler
         /// Messages from the web view are pushed through this subject so that a burst of UI changes
         /// can be collapsed into a single call to Execute.
         /// </summary>
-        private readonly Subject<string> _UILangChangeSubject = new Subject<string>();
+        private readonly Subject<string> _uiComponentChangeSubject = new Subject<string>();
 
         /// <summary>
         /// Call this on the UI thread. The subscription captures SynchronizationContext.Current at
@@ -34,7 +34,7 @@ namespace BeltaDex.Handler
             _provider = provider;
 
             // 이벤트 스트림 구독
-            _UILangChangeSubject
+            _uiComponentChangeSubject
                 .ObserveOn(System.Threading.SynchronizationContext.Current)
                 .Throttle(TimeSpan.FromMilliseconds(500))
                 .Subscribe(Execute);
@@ -46,7 +46,7 @@ namespace BeltaDex.Handler
         public void OnUIComponentChanged(WebViewMessage content)
         {
             // 받은 객체를 이벤트 스트림에 전달
-            _UILangChangeSubject.OnNext(content.Data ?? string.Empty);
+            _uiComponentChangeSubject.OnNext(content.Data ?? string.Empty);
         }
 
         /// <summary>

@@ -59,9 +59,9 @@ namespace BeltaDex.NamedPipeServer
             ResponseTemplateBodyHandler = Observable.FromEventPattern<NamedMessageInfo>(
                     eventHandler => _rxEventHandler.ResponseTemplateBodyEvent += eventHandler,
                     eventHandler => _rxEventHandler.ResponseTemplateBodyEvent -= eventHandler)
-                .Subscribe(args2 =>
+                .Subscribe(eventPattern =>
                 {
-                    PushMessage(args2.EventArgs.Message, args2.EventArgs.ConnectionName);
+                    PushMessage(eventPattern.EventArgs.Message, eventPattern.EventArgs.ConnectionName);
                 });
         }
 

@@ -28,13 +28,12 @@ namespace BeltaDex.NlogTarget
             // Velopack levels must map onto NLog levels for NLog rules and the Sentry target's
             // Error threshold to see them correctly.
             var nlogLevel = MapLevel(logLevel);
-            var assembledMessage = (message ?? string.Empty);
-            var youMessage = "[Velopack] " + assembledMessage;
+            var prefixedMessage = "[Velopack] " + (message ?? string.Empty);
 
             var logEvent = new LogEventInfo
             {
                 Level = nlogLevel,
-                Message = youMessage,
+                Message = prefixedMessage,
                 Exception = exception
             };
             logEvent.Properties["Source"] = "Velopack";

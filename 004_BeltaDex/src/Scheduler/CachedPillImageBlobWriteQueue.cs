@@ -92,10 +92,10 @@ namespace BeltaDex.Scheduler
 
                 // The snapshot already removed these keys, so here only an entry that still holds
                 // the written blob is dropped; a newer blob enqueued during the upsert stays pending.
-                foreach (var key in snapshot)
+                foreach (var blob in snapshot)
                 {
                     ((ICollection<KeyValuePair<string, CachedPillImageBlob>>)_pending).Remove(
-                        new KeyValuePair<string, CachedPillImageBlob>(key.ProductCode, key));
+                        new KeyValuePair<string, CachedPillImageBlob>(blob.ProductCode, blob));
                 }
             }
             catch (Exception ex)
@@ -114,10 +114,10 @@ namespace BeltaDex.Scheduler
             var snapshot = _pending.Values.ToList();
 
             // 현재 갖고온 스냅샷은 비우기
-            foreach (var key in snapshot)
+            foreach (var blob in snapshot)
             {
                 ((ICollection<KeyValuePair<string, CachedPillImageBlob>>)_pending).Remove(
-                    new KeyValuePair<string, CachedPillImageBlob>(key.ProductCode, key));
+                    new KeyValuePair<string, CachedPillImageBlob>(blob.ProductCode, blob));
             }
 
             return snapshot;

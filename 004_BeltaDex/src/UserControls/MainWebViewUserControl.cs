@@ -424,7 +424,7 @@ namespace BeltaDex.UserControls
                     case Hash.Inventory:
                     case Hash.Order:
                     case Hash.Claim:
-                        for (int apiHostWaited = 0; !isReactReady && apiHostWaited < 3000 && IsCoreWebViewReady(); apiHostWaited += 25)
+                        for (int waited = 0; !isReactReady && waited < 3000 && IsCoreWebViewReady(); waited += 25)
                         {
                             await Task.Delay(25);
                         }
@@ -1133,7 +1133,7 @@ namespace BeltaDex.UserControls
                             if (postData.AutoRunWhenWindowsStarts)
                             {
                                 StartupManager.AddApplicationToStartup(
-                                    BeltaDex.Helpers.AssemblyInfoHelper.AssemblyTitle, Application.ExecutablePath.ToString());
+                                    BeltaDex.Helpers.AssemblyInfoHelper.AssemblyTitle, Application.ExecutablePath);
                             }
                             else
                             {
@@ -1161,8 +1161,8 @@ namespace BeltaDex.UserControls
                                 _ = _signalRClientService.RestartAsync();
                             }
 
-                            string message2 = await PrepareMessageForSettingsAsync();
-                            SendMessageToReact(message2);
+                            string settingsMessage = await PrepareMessageForSettingsAsync();
+                            SendMessageToReact(settingsMessage);
 
                             break;
                         }
@@ -1444,8 +1444,8 @@ namespace BeltaDex.UserControls
                                 break;
                             }
 
-                            string zipFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"data.json");
-                            RalvitraRequest data = JsonConvert.DeserializeObject<RalvitraRequest>(File.ReadAllText(Path.Combine(zipFilePath)));
+                            string testRequestPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"data.json");
+                            RalvitraRequest data = JsonConvert.DeserializeObject<RalvitraRequest>(File.ReadAllText(testRequestPath));
                             _ = HandlePrintTestPage(data, webViewRenderer, bottomBarPanel);
                             break;
                         }
@@ -1662,7 +1662,7 @@ namespace BeltaDex.UserControls
                 isPaperSourceCustomSizeCapable = UnsupportedCustomSizeManager.SupportsCustomPaperSize(configUserSetting.A5SelectedPrinterName, configUserSetting.A5TrayName);
             }
 
-            string responseJson = JsonConvert.SerializeObject(
+            return JsonConvert.SerializeObject(
                          new
                          {
                              msgType = "PrintSettingsUpdated",
@@ -1672,12 +1672,10 @@ namespace BeltaDex.UserControls
                              isPaperSourceCustomSizeCapable
                          },
                          Formatting.Indented);
-            
-            return responseJson;
         }
         private string PrepareMessageForPrintPrintTestPage(bool isSuccess, string message = "")
         {
-            string responseJson = JsonConvert.SerializeObject(
+            return JsonConvert.SerializeObject(
                          new
                          {
                              msgType = "PrintTestPageResult",
@@ -1685,8 +1683,6 @@ namespace BeltaDex.UserControls
                              message
                          },
                          Formatting.Indented);
-
-            return responseJson;
         }
         /// <summary>The test print's result goes to the page; a pipe request's result goes back to the pipe client that sent it.</summary>
         private void SendPrintResult(RalvitraRequest ralvitraRequest, bool isTestPrint, bool isSuccess, string message)

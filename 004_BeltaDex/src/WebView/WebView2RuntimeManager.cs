@@ -210,12 +210,10 @@ namespace BeltaDex.WebView
                          System.Net.DecompressionMethods.Deflate
             };
 
-            var client = new HttpClient(handler)
+            return new HttpClient(handler)
             {
                 Timeout = Timeout.InfiniteTimeSpan
             };
-
-            return client;
         }
 
         private static string GetDownloadUrl(string architecture)
