@@ -70,21 +70,7 @@ namespace APIClient
                 }
 
                 _logger.Info($"Performing health check before calling API: {endpoint}");
-                bool healthy;
-                try
-                {
-                    healthy = await HealthCheck();
-                }
-                catch (InvalidDirectlyInputAPIServerUrlException ex)
-                {
-                    _logger.Warn($"Invalid directly input API server url: {ex.Message}");
-                    _rxEventHandler.InvokeInvalidUrlDetected(
-                        new InvalidUrlDetectedEvent(
-                                ex.Message,
-                                "입력된 API URL이 유효하지 않습니다."));
-                    return GetSafeDefaultValue<T>();
-                }
-                if (!healthy)
+                if (!await HealthCheck())
                 {
                     _logger.Warn("Health check failed. Unable to verify internet connectivity.");
                     throw new OfflineException("인터넷 연결이 없습니다. 인터넷 연결을 확인해 주세요.");
@@ -578,10 +564,10 @@ namespace APIClient
         }
 
         /// <summary>
-        /// Returns false instead of throwing on any failure except an invalid user-entered server
-        /// URL, which propagates so ExecuteAsync can report it; other health problems are reported
-        /// as offline. It uses the same client selection as real calls, so it checks the
-        /// server the request will actually go to.
+        /// Returns false instead of throwing on any failure, so ExecuteAsync reports every health
+        /// problem as offline, except an invalid user-entered server URL: that gives true, so the
+        /// call itself goes on and reports it. It uses the same client selection as real calls, so
+        /// it checks the server the request will actually go to.
         /// </summary>
         private async Task<bool> HealthCheck()
         {
@@ -600,7 +586,7 @@ namespace APIClient
             }
             catch (InvalidDirectlyInputAPIServerUrlException)
             {
-                throw;
+                return true;
             }
             catch (Exception ex)
             {
