@@ -88,15 +88,9 @@ namespace BeltaDex.Scheduler
 
                 Logger.Info("[CachedPillImageBlobWriteQueue] Processing {Count} pending items.", snapshot.Count);
 
+                // The snapshot already took these blobs out of pending, so a newer blob enqueued
+                // during the upsert stays pending for the next tick.
                 _repository.UpsertRange(snapshot);
-
-                // The snapshot already removed these keys, so here only an entry that still holds
-                // the written blob is dropped; a newer blob enqueued during the upsert stays pending.
-                foreach (var blob in snapshot)
-                {
-                    ((ICollection<KeyValuePair<string, CachedPillImageBlob>>)_pending).Remove(
-                        new KeyValuePair<string, CachedPillImageBlob>(blob.ProductCode, blob));
-                }
             }
             catch (Exception ex)
             {
