@@ -209,6 +209,10 @@ namespace Tests
                 Assert.Equal(1, synchronized);
                 Assert.Equal((await program.Client.UpdateDrugDatabaseAsync()).SHA1Hash, FileHelper.GetFileSha1(DrugInfoDBContext.DrugInfoDBFilePath));
                 Assert.NotEqual(first, FileHelper.GetFileSha1(DrugInfoDBContext.DrugInfoDBFilePath));
+                // A local file deleted after the sync is downloaded again.
+                File.Delete(DrugInfoDBContext.DrugInfoDBFilePath);
+                await sync.StartDatabaseSyncSequentiallyAsync();
+                Assert.Equal((await program.Client.UpdateDrugDatabaseAsync()).SHA1Hash, FileHelper.GetFileSha1(DrugInfoDBContext.DrugInfoDBFilePath));
 
                 await sync.GetDrugDbDeltaChangesAsync(true);
                 Assert.NotNull(program.Get<IPersonalDeltaChangeLogRepository>().GetLatestSyncedAtByUserBizNo("1018212345"));

@@ -144,7 +144,9 @@ namespace Tests
             var since = DateTime.Now;
             var names = new[] { NewName("홍길동"), NewName("김환자") };
 
-            var replies = PrintProgram.Send(PrintProgram.Request(names[0]), PrintProgram.Request(names[1]));
+            var second = PrintProgram.Request(names[1]);
+            second.Remove("PatientBirthYear"); // its year then comes from the yymmdd birth date
+            var replies = PrintProgram.Send(PrintProgram.Request(names[0]), second);
 
             Assert.All(replies, r => Assert.True((bool)r["isSuccess"], r?.ToString()));
             Assert.Equal(names, replies.Select(r => (string)r["PatientName"]).OrderBy(n => Array.IndexOf(names, n)));
@@ -161,6 +163,7 @@ namespace Tests
             var rows = repository.GetUnsyncedPrintRequestLogsAsync().Where(r => names.Any(r.RequestJson.Contains)).ToList();
             Assert.Equal(2, rows.Count);
             Assert.Equal("645300650", (string)JObject.Parse(rows[0].RequestJson)["PrescriptionList"][0]["EDI_CODE"]);
+            Assert.All(rows, r => Assert.Equal("1985", (string)JObject.Parse(r.RequestJson)["BirthYear"]));
 
             // The scheduler's run uploads the rows to the server and marks them.
             var scheduler = ServiceResolver.Resolve<IPrintLogSyncScheduler>();

@@ -89,7 +89,9 @@ public class AppDBContext : DbContext
         // come only from the migration steps.
         Database.EnsureCreated();
 
-        using (var connection = Database.GetDbConnection())
+        // The context goes on using its own connection, so it is closed here, not disposed.
+        var connection = Database.GetDbConnection();
+        try
         {
             connection.Open();
             // The order matters: tables must exist before columns are added to them, and
@@ -106,6 +108,10 @@ public class AppDBContext : DbContext
             Migrate_PersonalSynchronize(connection);
             Migrate_AddUserBizNo_ToPersonalTables(connection);
             Migrate_AddDrugPictogramCount_ToPersonalDeltaChangeLogs(connection);
+        }
+        finally
+        {
+            connection.Close();
         }
     }
 

@@ -35,8 +35,8 @@ namespace BeltaDex.Handler
 
             // 이벤트 스트림 구독
             _uiComponentChangeSubject
-                .ObserveOn(System.Threading.SynchronizationContext.Current)
                 .Throttle(TimeSpan.FromMilliseconds(500))
+                .ObserveOn(System.Threading.SynchronizationContext.Current)
                 .Subscribe(Execute);
         }
 

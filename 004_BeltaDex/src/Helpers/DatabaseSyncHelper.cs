@@ -776,6 +776,14 @@ namespace BeltaDex.Helpers
                     currentDrugInfoSyncRecord = latestSyncRecord;
                 }
 
+                // A record already synchronized is downloaded again when the local file no longer
+                // matches it, as when that file was deleted or replaced.
+                if (currentDrugInfoSyncRecord.FileStatus == FileStatus.FullySynchronizedWithServer
+                    && FileHelper.GetFileSha1(DrugInfoDBContext.DrugInfoDBFilePath) != currentDrugInfoSyncRecord.Sha1Hash)
+                {
+                    currentDrugInfoSyncRecord.FileStatus = FileStatus.Pending;
+                }
+
                 // Step 4: Process based on current status
                 bool downloadedJustNow = false;
                 // Default location of the extracted file. It is replaced by whatever path

@@ -490,15 +490,14 @@ namespace BeltaDex.Helpers
                         logger.Info("[Chromium Check] Chromium not found locally. Downloading...");
                     }
 
-                    // cts is never passed to the download, so cancelling it does not stop a
-                    // timed-out DownloadAsync. That download can keep running after the partial
-                    // folder is deleted.
+                    // A timed-out download is cancelled through cts and awaited before the partial
+                    // folder is deleted, so nothing goes on writing into it.
                     var cts = new CancellationTokenSource();
                     bool downloaded = false;
                     try
                     {
                         logger.Info("[Chromium Check] Preparing Chromium (download or extract from cache)...");
-                        var downloadTask = customFetcher.DownloadAsync(revision);
+                        var downloadTask = customFetcher.DownloadAsync(revision, cts.Token);
 
                         // The timeout is 5 minutes for a download or extraction. After the timeout
                         // the folder at chromiumPath is deleted, which is the whole fetcher folder
@@ -509,6 +508,8 @@ namespace BeltaDex.Helpers
                         if (completedTask == timeoutTask)
                         {
                             logger.Error("[Chromium Check] Chromium download timed out (5 minutes).");
+                            cts.Cancel();
+                            try { await downloadTask; } catch (Exception) { }
 
                             // cleanup partial download
                             try

@@ -319,7 +319,8 @@ namespace BeltaDex.UserControls
                 mainWebView.CoreWebView2.NavigationStarting += handlerNavigationStartingEvent;
                 mainWebView.CoreWebView2.Navigate(url);
 
-                _ = Task.Run(async () =>
+                // The timeout runs on this (UI) thread, as it touches the web view and the sidebar.
+                _ = Task.Factory.StartNew(async () =>
                 {
                     try
                     {
@@ -342,7 +343,7 @@ namespace BeltaDex.UserControls
                     catch (TaskCanceledException)
                     {
                     }
-                }, cts.Token);
+                }, cts.Token, TaskCreationOptions.None, TaskScheduler.FromCurrentSynchronizationContext());
 
                 return await tcs.Task;
             }

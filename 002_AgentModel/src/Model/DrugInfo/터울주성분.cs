@@ -22,7 +22,7 @@ namespace AgentModel.Model.DrugInfo
 		public string 심평원성분코드 { get; set; }
 		public int? 복약안내A4ID { get; set; }
 		[DisplayFormat(DataFormatString = "{0:yyyy-MM-dd}", ApplyFormatInEditMode = true)]
-		public System.Nullable<System.DateTime> 등록일 { get; set; } = DateTime.MinValue;
+		public System.Nullable<System.DateTime> 등록일 { get; set; } = DateTime.Now;
 	}
 
 	// Join table linking 터울주성분 to 터울복약안내A5
@@ -31,7 +31,7 @@ namespace AgentModel.Model.DrugInfo
 		public string 심평원성분코드 { get; set; }
 		public int? 복약안내A5ID { get; set; }
 		[DisplayFormat(DataFormatString = "{0:yyyy-MM-dd}", ApplyFormatInEditMode = true)]
-		public System.Nullable<System.DateTime> 등록일 { get; set; } = DateTime.MinValue;
+		public System.Nullable<System.DateTime> 등록일 { get; set; } = DateTime.Now;
 	}
 
 	// Join table linking 터울주성분 to 터울픽토그램

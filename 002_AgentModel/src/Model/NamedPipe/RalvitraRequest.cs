@@ -10,8 +10,8 @@ namespace AgentModel.Model.NamedPipe
     public static class RalvitraRequestExtention
     {
         /// <summary>
-        /// Returns PatientBirthYear when it is set, otherwise the first four characters of
-        /// PatientBirthDate, otherwise an empty string, so callers never get null.
+        /// Returns PatientBirthYear when it is set, otherwise the year of PatientBirthDate,
+        /// otherwise an empty string, so callers never get null.
         /// </summary>
         public static string GetPatientBirthYear(this RalvitraRequest ralvitraRequest)
         {
@@ -21,10 +21,16 @@ namespace AgentModel.Model.NamedPipe
             }
 
             // The length must be greater than 4, so a date of exactly four characters falls
-            // through to the empty result. The first four characters are taken as they stand; for
-            // a yymmdd value such as "850312" the result is "8503".
+            // through to the empty result. A yymmdd value such as "850312" takes the century that
+            // keeps the year from lying ahead of this one ("1985"); a longer value gives its first
+            // four characters.
             if (!string.IsNullOrEmpty(ralvitraRequest.PatientBirthDate) && ralvitraRequest.PatientBirthDate.Length > 4)
             {
+                if (ralvitraRequest.PatientBirthDate.Length == 6 && int.TryParse(ralvitraRequest.PatientBirthDate.Substring(0, 2), out int twoDigitYear))
+                {
+                    int year = DateTime.Today.Year / 100 * 100 + twoDigitYear;
+                    return (year > DateTime.Today.Year ? year - 100 : year).ToString();
+                }
                 return ralvitraRequest.PatientBirthDate.Substring(0, 4);
             }
             else

@@ -176,12 +176,18 @@ namespace AgentModel.Model.DrugInfo.DBContext
         public void InitDatabase()
         {
             this.Database.EnsureCreated();
-            using (var conn = this.Database.GetDbConnection())
+            // The context goes on using its own connection, so it is closed here, not disposed.
+            var conn = this.Database.GetDbConnection();
+            try
             {
                 conn.Open();
                 Ensure등록일Columns(conn);
                 EnsureOrderSeqColumns(conn);
                 EnsureMultilingualTables(conn); // ← 다국어 테이블 (비파괴적)
+            }
+            finally
+            {
+                conn.Close();
             }
         }
 

@@ -169,9 +169,9 @@ namespace AgentModel.Model.DrugInfo.DBContext
             // EnsureCreated does nothing to an existing file, so newer tables and columns are
             // added by hand afterwards.
             Database.EnsureCreated();
-            // Disposing the context's own connection here leaves the context without a usable
-            // connection for later calls.
-            using (var conn = Database.GetDbConnection())
+            // The context goes on using its own connection, so it is closed here, not disposed.
+            var conn = Database.GetDbConnection();
+            try
             {
                 conn.Open();
 
@@ -179,6 +179,10 @@ namespace AgentModel.Model.DrugInfo.DBContext
                 EnsureDrugAdditionalPictogramTable(conn);
                 EnsureColumn(conn, "약품부가정보", "출력제외 BOOLEAN DEFAULT FALSE");
                 EnsureMissingCodeWorkTables(conn);
+            }
+            finally
+            {
+                conn.Close();
             }
         }
 
